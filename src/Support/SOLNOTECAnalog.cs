@@ -303,8 +303,8 @@ public class SOLNOTECAnalog : IDisposable
     private void hold(bool trigger)
     {
         // Takes one step at once. Only if room remains does it start a one-shot startTimer delay,
-        // whose callback replaces itself with a repeating incrementTimer timer under the same
-        // ticket, so Stop at either stage cancels it. Math.Max keeps a zero setting from becoming
+        // whose callback replaces itself with a repeating incrementTimer timer under the ticket
+        // that replacement moved to, so Stop at either stage cancels it. Math.Max keeps a zero setting from becoming
         // an invalid 0 ms interval.
         lock (_semaphore)
         {
@@ -319,6 +319,7 @@ public class SOLNOTECAnalog : IDisposable
                     {
                         if (ticket != _ticket) { return; }
                         invalidateTimer();
+                        ticket = _ticket;
 
                         _timer = new Timer(Math.Max((int)incrementTimer, 1)) { AutoReset = true };
                         _timer.Elapsed += (sender, args) =>

@@ -227,7 +227,7 @@ namespace SOLNOTEC.Support
             string value = (text ?? string.Empty).Trim().ToLowerInvariant().Replace(" ", string.Empty);
 
             if (value.StartsWith("starttls")) return SOLNOTECSmtpSecurity.StartTls;
-            if (value == "tls" || value == "ssl" || value == "tlsssl") return SOLNOTECSmtpSecurity.Tls;
+            if (value == "tls" || value == "ssl" || value == "tlsssl" || value == "tls/ssl") return SOLNOTECSmtpSecurity.Tls;
             if (value == "none" || value == "plain" || value == "off") return SOLNOTECSmtpSecurity.None;
             return SOLNOTECSmtpSecurity.Auto;
         }
