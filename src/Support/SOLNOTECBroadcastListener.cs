@@ -175,6 +175,8 @@ public class SOLNOTECBroadcastListener : IDisposable
                     Thread.Sleep(250);
                     continue;
                 }
+                // On Linux, Receive on the socket Stop closed returns an empty datagram instead of throwing.
+                if (!_running) { break; }
 
                 // Handler exceptions are reported per datagram, and the loop keeps receiving.
                 try
