@@ -83,7 +83,7 @@ public static class SOLNOTECCopy
         for (int i = 0; i < bytes.Length; i++)
         {
             if (!byte.TryParse(text.Substring(i * 2, 2),
-                NumberStyles.HexNumber, CultureInfo.InvariantCulture, out bytes[i]))
+                NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out bytes[i]))
             {
                 return null;
             }

@@ -52,6 +52,7 @@ public class CopyAesTests
     [InlineData("F02", null)]
     [InlineData("0G", null)]
     [InlineData("+1", null)]
+    [InlineData("a 1b", null)]
     public void FromHex(string text, string expected)
     {
         var bytes = SOLNOTECCopy.FromHex(text);
