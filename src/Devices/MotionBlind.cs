@@ -1,6 +1,6 @@
 /*
  * Models one motorized cover driven through a bridge. User commands build JSON operations that are
- * sent with mBridge.controlMotor, and bridge reports arrive in applyState, where they update
+ * sent with mBridge.Send, and bridge reports arrive in applyState, where they update
  * position, tilt, battery and signal. Positions are kept as cover fractions from 0 (closed) to 1
  * (open), which is the reverse of the device's 0 to 100 scale. Every move arms a watchdog timer,
  * and if no final report arrives the timer calls confirmStop itself. One-way motors (wirelessMode
@@ -355,7 +355,7 @@ namespace SOLNOTEC.Devices
             // The stop code 2 goes under the rail's key, or under targetPosition for a whole
             // motor.
             string op = rail == MotionRail.top ? "Right" : rail == MotionRail.bottom ? "Left" : "targetPosition";
-            mBridge.controlMotor(this, new JObject { { op, 2 } });
+            mBridge.Send(this, new JObject { { op, 2 } });
             lock (mLock)
             {
                 mCommandedPosition = null;
@@ -392,7 +392,7 @@ namespace SOLNOTEC.Devices
             value = System.Math.Min(System.Math.Max(value, 0.0), 1.0);
             // Tilt is sent as a share of maxAngle, so 0.5 with maxAngle 90 sends 45. The local
             // tilt is updated without waiting for a report.
-            mBridge.controlMotor(this, new JObject { { "targetAngle", (int)System.Math.Round(value * maxAngle) } });
+            mBridge.Send(this, new JObject { { "targetAngle", (int)System.Math.Round(value * maxAngle) } });
             lock (mLock) { tilt = value; }
             onChanged?.Invoke(this);
         }
@@ -407,7 +407,7 @@ namespace SOLNOTEC.Devices
             if (!hasFavorite) { return; }
             // Sends the go-favorite code 12. The target isn't known locally, so the pending
             // command is cleared and the cover is marked stopped until a report sets its position.
-            mBridge.controlMotor(this, new JObject { { "targetPosition", 12 } });
+            mBridge.Send(this, new JObject { { "targetPosition", 12 } });
             lock (mLock)
             {
                 mCommandedPosition = null;
@@ -423,21 +423,21 @@ namespace SOLNOTEC.Devices
             if (!hasSaveFavorite) { return; }
             // Save-favorite (11) and jog (7, 8) only send their code and leave local state to
             // later reports.
-            mBridge.controlMotor(this, new JObject { { "targetPosition", 11 } });
+            mBridge.Send(this, new JObject { { "targetPosition", 11 } });
         }
 
         public override void setJogOpen()
         {
             onConsole?.Invoke("jogging blind up: " + ID);
             if (!hasJog) { return; }
-            mBridge.controlMotor(this, new JObject { { "targetPosition", 7 } });
+            mBridge.Send(this, new JObject { { "targetPosition", 7 } });
         }
 
         public override void setJogClose()
         {
             onConsole?.Invoke("jogging blind down: " + ID);
             if (!hasJog) { return; }
-            mBridge.controlMotor(this, new JObject { { "targetPosition", 8 } });
+            mBridge.Send(this, new JObject { { "targetPosition", 8 } });
         }
 
         /// <summary>
@@ -446,7 +446,7 @@ namespace SOLNOTEC.Devices
         private void moveWhole(double commanded, JObject op)
         {
             onConsole?.Invoke(string.Format(@"({0}) moving whole blind - commanded: {1}", ID, commanded));
-            mBridge.controlMotor(this, op);
+            mBridge.Send(this, op);
             beginMove(commanded);
         }
 

@@ -504,11 +504,11 @@ namespace SOLNOTEC.Devices
             lock (_lock) { if (_blinds.ContainsKey(probe.mac)) return true; _blinds[probe.mac] = list; }
             foreach (MotionBlind blind in list)
             {
-                // onChanged is attached only after the first ProcessDeviceData call, and the host
+                // onChanged is attached only after the first applyState call, and the host
                 // learns of the new blind through onAdd.
                 blind.onConsole = onConsole; blind.onException = onException;
                 blind.Address = bridge.endpoint.Address.ToString();
-                blind.ProcessDeviceData(data, false);
+                blind.applyState(data, false);
                 blind.onChanged = OnChanged;
                 onConsole?.Invoke(string.Format("AddBlind: added {0}", blind));
                 onAdd?.Invoke(blind);
@@ -644,7 +644,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(string.Format("OnStatus: sub={0} push={1}", sub, push));
             JObject data = pay["data"] as JObject; if (data == null) return;
             List<MotionBlind> list; lock (_lock) { if (!_blinds.TryGetValue(sub, out list)) return; }
-            foreach (MotionBlind b in list) b.ProcessDeviceData(data, push);
+            foreach (MotionBlind b in list) b.applyState(data, push);
         }
 
         private void OnLive(cCoverBridge b, bool live)
@@ -653,7 +653,7 @@ namespace SOLNOTEC.Devices
             // The live argument is replaced by the bridge's flag read under the lock, so blinds
             // get the current state even if it changed after the caller decided.
             List<MotionBlind> list; lock (_lock) { live = b.live; list = _blinds.Values.SelectMany(L => L).Where(d => d.bridgeMac == b.mac).ToList(); }
-            foreach (MotionBlind d in list) d.SetOnline(live);
+            foreach (MotionBlind d in list) d.markAvailable(live);
         }
 
         /// <summary>
