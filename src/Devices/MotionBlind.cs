@@ -224,10 +224,10 @@ namespace SOLNOTEC.Devices
                 }
 
                 int? pos = MotionProtocol.number(d["currentAngle" + own]);
-                int? target = MotionProtocol.number(d["targetPosition" + own]);
-                // The target code gives the direction of travel; when the rail key is absent, the
-                // motor-wide key is used instead.
-                int? motion = target ?? MotionProtocol.number(d["targetPosition"]);
+                int? target = MotionProtocol.number(d[own.Length == 0 ? "operation" : "targetPosition" + own]);
+                // The operation code gives the direction of travel; when the rail key is absent, the
+                // motor-wide operation is used instead.
+                int? motion = target ?? MotionProtocol.number(d["operation"]);
                 // One-way motors and reports without a position stop here. Because the return is
                 // inside the lock, the onChanged call at the end is skipped as well.
                 if (!isBiDirectional || !pos.HasValue) { return; }
@@ -335,7 +335,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("moving blind up: " + ID);
             if (rail != MotionRail.none) { moveRail(0); return; }
-            moveWhole(1.0, new JObject { { "targetPosition", 1 } });
+            moveWhole(1.0, new JObject { { "operation", 1 } });
         }
 
         /// <summary>
@@ -346,15 +346,14 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("moving blind down: " + ID);
             if (rail != MotionRail.none) { moveRail(100); return; }
-            moveWhole(0.0, new JObject { { "targetPosition", 0 } });
+            moveWhole(0.0, new JObject { { "operation", 0 } });
         }
 
         public override void setStop()
         {
             onConsole?.Invoke("stopping blind: " + ID);
-            // The stop code 2 goes under the rail's key, or under targetPosition for a whole
-            // motor.
-            string op = rail == MotionRail.top ? "Right" : rail == MotionRail.bottom ? "Left" : "targetPosition";
+            // The stop code 2 goes under the rail's key, or under operation for a whole motor.
+            string op = rail == MotionRail.top ? "Right" : rail == MotionRail.bottom ? "Left" : "operation";
             mBridge.Send(this, new JObject { { op, 2 } });
             lock (mLock)
             {
@@ -407,7 +406,7 @@ namespace SOLNOTEC.Devices
             if (!hasFavorite) { return; }
             // Sends the go-favorite code 12. The target isn't known locally, so the pending
             // command is cleared and the cover is marked stopped until a report sets its position.
-            mBridge.Send(this, new JObject { { "targetPosition", 12 } });
+            mBridge.Send(this, new JObject { { "operation", 12 } });
             lock (mLock)
             {
                 mCommandedPosition = null;
@@ -423,21 +422,21 @@ namespace SOLNOTEC.Devices
             if (!hasSaveFavorite) { return; }
             // Save-favorite (11) and jog (7, 8) only send their code and leave local state to
             // later reports.
-            mBridge.Send(this, new JObject { { "targetPosition", 11 } });
+            mBridge.Send(this, new JObject { { "operation", 11 } });
         }
 
         public override void setJogOpen()
         {
             onConsole?.Invoke("jogging blind up: " + ID);
             if (!hasJog) { return; }
-            mBridge.Send(this, new JObject { { "targetPosition", 7 } });
+            mBridge.Send(this, new JObject { { "operation", 7 } });
         }
 
         public override void setJogClose()
         {
             onConsole?.Invoke("jogging blind down: " + ID);
             if (!hasJog) { return; }
-            mBridge.Send(this, new JObject { { "targetPosition", 8 } });
+            mBridge.Send(this, new JObject { { "operation", 8 } });
         }
 
         /// <summary>

@@ -35,8 +35,7 @@ namespace SOLNOTEC.Devices
         public const string cWiFiBlind = "22000002";
         public const string cWiFiGate = "22000005";
         /// <summary>
-        /// Operation codes sent as the value of targetPosition or of a rail key in writeDevice
-        /// data.
+        /// Operation codes sent as the value of operation or of a rail key in writeDevice data.
         /// </summary>
         public const int cClose = 0;
         public const int cOpen = 1;

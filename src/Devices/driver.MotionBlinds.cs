@@ -493,7 +493,7 @@ namespace SOLNOTEC.Devices
             List<MotionBlind> list = new List<MotionBlind>();
             // A top-down bottom-up motor becomes two blinds, top rail and bottom rail, built from
             // the same status data.
-            if (probe.deviceType == "TopDownBottomUp")
+            if (probe.deviceType == MotionProtocol.cTopDownBottomUp)
             {
                 list.Add(new MotionBlind(this, probe.mac, probe.deviceType, bridge.mac, MotionRail.top, data));
                 list.Add(new MotionBlind(this, probe.mac, probe.deviceType, bridge.mac, MotionRail.bottom, data));
@@ -528,7 +528,7 @@ namespace SOLNOTEC.Devices
             Dictionary<string, cDeviceInfo> found = new Dictionary<string, cDeviceInfo>(); lock (_lock) _scans.Add(found);
             try
             {
-                IPEndPoint broadcast = new IPEndPoint(IPAddress.Parse("255.255.255.255"), port);
+                IPEndPoint broadcast = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("MOTION_BROADCAST") ?? "255.255.255.255"), port);
                 for (int pass = 0; pass < 2; pass++)
                 {
                     string message = MotionProtocol.getDeviceList(); Transmit(message, broadcast); foreach (IPEndPoint ep in endpoints) Transmit(MotionProtocol.getDeviceList(), ep); Thread.Sleep(pass == 0 ? 1000 : 2000);
