@@ -75,8 +75,8 @@ namespace SOLNOTEC.License
 
         /// <summary>
         /// Accepts either SOAP body prefix. MD_Version must follow the body tag, with only
-        /// whitespace between, and hold four dot-separated numbers, of which the first two are
-        /// captured. Returns Match.Empty when neither form matches, which includes a null body.
+        /// whitespace between, and hold four dot-separated numbers: all as group 1, the first two as
+        /// groups 2 and 3. Returns Match.Empty when neither form matches, which includes a null body.
         /// </summary>
         private static Match parseSoap(string b)
         {
@@ -87,7 +87,7 @@ namespace SOLNOTEC.License
             })
             {
                 Match m = Regex.Match(b  ?? string.Empty,
-                    Regex.Escape(open) + @"\s*<MD_Version>\s*([0-9]+)\.([0-9]+)\.[0-9]+\.[0-9]+");
+                    Regex.Escape(open) + @"\s*<MD_Version>\s*(([0-9]+)\.([0-9]+)\.[0-9]+\.[0-9]+)");
                 if (m.Success) { return m; }
             }
             return Match.Empty;
