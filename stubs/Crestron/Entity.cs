@@ -3,7 +3,7 @@
  * its PropertyChangeTracker), commands the host runs through the executors registered with
  * AddCommand, data types it registers, and child controllers it adds and removes. The host's side
  * reads PropertyValues, SubControllers and TypeReferences, listens to the events, and calls
- * DoCommand and SetPropertyValue.
+ * DoCommand and SetPropertyValue. Events a driver declares reach the host through EventRaised.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +24,16 @@ namespace Crestron.DeviceDrivers.EntityModel.Events
         {
             PropertyId = propertyId;
             Value = value;
+        }
+    }
+
+    public class DriverEventRaisedEventArgs : EventArgs
+    {
+        public string EventId { get; }
+
+        public DriverEventRaisedEventArgs(string eventId)
+        {
+            EventId = eventId;
         }
     }
 
@@ -128,6 +138,12 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             PropertyChangeTracker.Changed(propertyId, value);
         }
 
+        /// <summary>Withdraws a property: the host no longer reads a value for it.</summary>
+        public void RemoveProperty(string propertyId)
+        {
+            lock (_values) { _values.Remove(propertyId); }
+        }
+
         private void publish(string propertyId, DriverEntityValue value)
         {
             lock (_values) { _values[propertyId] = value; }
@@ -216,6 +232,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         private readonly List<KeyValuePair<string, object>> _executors = new List<KeyValuePair<string, object>>();
         private readonly Dictionary<string, EntityTypeInstance> _types = new Dictionary<string, EntityTypeInstance>();
         private readonly Dictionary<string, ConfigurableDriverEntity> _children = new Dictionary<string, ConfigurableDriverEntity>();
+        private readonly Dictionary<string, string> _events = new Dictionary<string, string>();
 
         public ReflectedAttributeDriverEntity(string controllerId)
         {
@@ -226,6 +243,8 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
         public event EventHandler DefinitionChanged;
         public event EventHandler<SubControllersChangedEventArgs> SubControllersChanged;
+        /// <summary>Host side: a declared event fired.</summary>
+        public event EventHandler<DriverEventRaisedEventArgs> EventRaised;
 
         public void RegisterCommand(string id, DelegateCommandInstance command)
         {
@@ -235,6 +254,30 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public void UnregisterCommand(string id)
         {
             lock (_lock) { _commands.Remove(id); }
+        }
+
+        /// <summary>Declares an event the host can bind to, by id with its display name.</summary>
+        public void RegisterEvent(string id, string name)
+        {
+            lock (_lock) { _events[id] = name; }
+        }
+
+        public void UnregisterEvent(string id)
+        {
+            lock (_lock) { _events.Remove(id); }
+        }
+
+        public IReadOnlyDictionary<string, string> RegisteredEvents
+        {
+            get { lock (_lock) { return new Dictionary<string, string>(_events); } }
+        }
+
+        /// <summary>Fires a declared event; an undeclared id reaches no one.</summary>
+        public void RaiseEvent(string id)
+        {
+            bool known;
+            lock (_lock) { known = id != null && _events.ContainsKey(id); }
+            if (known) EventRaised?.Invoke(this, new DriverEventRaisedEventArgs(id));
         }
 
         public IReadOnlyCollection<string> CommandIds
