@@ -41,5 +41,11 @@ namespace SOLNOTEC.BaseClass
         /// Asks the device for fresh state; a device with hasPolling overrides it.
         /// </summary>
         public virtual void pollingUpdate() {}
+
+        /// <summary>
+        /// Records on the owner that a command for this device arrived from the home, so the owner
+        /// stops re-announcing itself online (see CPLLCSDKExtensionBase.resendOnline).
+        /// </summary>
+        public void commandArrived(SOLNOTEC.SDK.ICPLLCOwner owner) { owner?.commandArrived(); }
     }
 }

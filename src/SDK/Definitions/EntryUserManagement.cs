@@ -113,3 +113,21 @@ namespace SOLNOTEC.SDK.Definitions {
     } 
   }
 }
+
+namespace SOLNOTEC.SDK.Definitions {
+  public enum EntryUserManagementErrorCode {
+    None,
+    UserExists,
+    InvalidPin,
+    PinInUse,
+    UserLimitReached,
+    Failed
+  }
+
+  public enum EntryUserManagementAccessType {
+    Always,
+    Weekly,
+    TimeInterval,
+    Never
+  }
+}

@@ -22,3 +22,15 @@ namespace SOLNOTEC.SDK.Definitions {
         }
     }
 }
+
+namespace SOLNOTEC.SDK.Definitions {
+    public enum LockEventType {
+        Locked,
+        Unlocked,
+        LockedByKeypad,
+        UnlockedByKeypad,
+        LockFailed,
+        UnlockFailed,
+        Jammed
+    }
+}

@@ -22,7 +22,7 @@ namespace SOLNOTEC.SDK.Platform
     /// linkLock before both of those, and saveLock before entityLock; pairedLock and entityLock are
     /// never held at the same time.
     /// </summary>
-    public class CPLLCSDKPlatform : Crestron.DeviceDrivers.SDK.EntityModel.ReflectedAttributeDriverEntity, SOLNOTEC.SDK.Platform.Interfaces.IPlatform, SOLNOTEC.SDK.Platform.ICPLLCConfigurable
+    public class CPLLCSDKPlatform : Crestron.DeviceDrivers.SDK.EntityModel.ReflectedAttributeDriverEntity, SOLNOTEC.SDK.Platform.Interfaces.IPlatform, SOLNOTEC.SDK.ICPLLCConfigurable
     {
         /// <summary>
         /// Raised by licenseChanged; each established child subscribes its onLicenseStateChanged

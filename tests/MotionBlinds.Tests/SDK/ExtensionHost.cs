@@ -1,0 +1,133 @@
+/*
+ * The host's part for extension tests: a gate device and an extension driver for it, written as a
+ * hub's driver would write one on CPLLCSDKExtensionBase, and the host side that applies its
+ * configuration and records what it publishes.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Crestron.DeviceDrivers.EntityModel;
+using Crestron.DeviceDrivers.EntityModel.Attributes;
+using Crestron.DeviceDrivers.EntityModel.Base;
+using Crestron.DeviceDrivers.EntityModel.Data;
+using Crestron.DeviceDrivers.SDK;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK;
+using SOLNOTEC.SDK.Extension;
+
+namespace MotionBlinds.Tests
+{
+    public class Gate : SOLNOTECBaseDeviceOpenCloseStop
+    {
+        public int polls;
+
+        public Gate(int pollingMin = 1, int pollingMax = 1)
+        {
+            ID = "gate"; Name = "Gate"; Model = "G1"; URL = "https://example.com/gate";
+            hasPolling = true;
+            this.pollingMin = pollingMin;
+            this.pollingMax = pollingMax;
+        }
+
+        public override void pollingUpdate() { Interlocked.Increment(ref polls); }
+    }
+
+    public class GateDriver : CPLLCSDKExtensionBase
+    {
+        public readonly ConcurrentQueue<string> ran = new ConcurrentQueue<string>();
+
+        public GateDriver(string dir, string id, Gate gate, Action<CPLLCSDKDeviceSettings> settings = null)
+            : base(new DriverControllerCreationArgs(dir), new DriverImplementationResources(new ConsoleComponentLogger(), new DriverInitLogger()), id)
+        {
+            Base = this;
+            Entity = this;
+            Device = gate;
+            Settings.isTcp = true;
+            Settings.defHost = "192.168.1.20";
+            Settings.defPort = 23;
+            Settings.promptPolling = true;
+            Settings.promptShadeTime = true;
+            Settings.useSaveState = true;
+            settings?.Invoke(Settings);
+            beginExtension(true);
+            standardPromptsExtension();
+            endExtension(ApplyConfigurationItems);
+            beginProperties();
+            SOLNOTECAction.SQ(this, "Open", "Open Gate").onExecuted = (a, args) =>
+            {
+                ran.Enqueue(a + ":" + args["speed"].AsLong());
+                Events["Opened"].Trigger();
+            };
+            Properties["Speed"] = new SOLNOTECProperty<long>(this, "Speed", (v) => { ran.Enqueue("Speed:" + v); ((SOLNOTECProperty<long>)Properties["Speed"]).Value = v; });
+            new SOLNOTECEvent(this, "Opened", "Gate Opened", true);
+        }
+
+        protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
+        {
+            base.ApplyConfigurationItems(action, stepId, values);
+            if (!IPAddress.TryParse(nd.getString(CPLLCIO.ioHost), out IPAddress ip)) { CPLLCIO.invalidIPAddress(eDict, nd); }
+            if (eDict.Count == 0) { startPolling(); }
+            onEnd();
+            return handleApplyConfigurationItemsReturn();
+        }
+
+        public override void onInitialize()
+        {
+            setOnline(this, Device, isLicensed, toConsole, "gate");
+            isInitialized = true;
+        }
+    }
+
+    /// <summary>
+    /// The host's side: applies configuration through the driver's controller and records the
+    /// property values and events it receives.
+    /// </summary>
+    public sealed class HostSide : IDisposable
+    {
+        public readonly string dir = Path.Combine(Path.GetTempPath(), "i4-" + Guid.NewGuid().ToString("N"));
+        public readonly ConcurrentQueue<KeyValuePair<string, DriverEntityValue>> published = new ConcurrentQueue<KeyValuePair<string, DriverEntityValue>>();
+        public readonly ConcurrentQueue<string> events = new ConcurrentQueue<string>();
+
+        public T watch<T>(T entity) where T : ReflectedAttributeDriverEntity
+        {
+            entity.PropertyValueChanged += (s, e) => published.Enqueue(new KeyValuePair<string, DriverEntityValue>(e.PropertyId, e.Value));
+            entity.EventRaised += (s, e) => events.Enqueue(e.EventId);
+            return entity;
+        }
+
+        public static ConfigurationItemErrors defaults(DataDrivenConfigurationController c)
+        {
+            return c.ApplyConfigurationItemValues(DataDrivenConfigurationController.ApplyConfigurationAction.ApplyDefaults, null,
+                c.Args.Definition.Items.Where(i => i.Kind != ConfigurationItemKind.Saved).ToDictionary(i => i.Id, i => i.Default));
+        }
+
+        public static ConfigurationItemErrors apply(DataDrivenConfigurationController c, string step, params object[] idValue)
+        {
+            Dictionary<string, DriverEntityValue?> values = new Dictionary<string, DriverEntityValue?>();
+            for (int i = 0; i < idValue.Length; i += 2) { values[(string)idValue[i]] = DriverEntityValue.From(idValue[i + 1]); }
+            return c.ApplyConfigurationItemValues(DataDrivenConfigurationController.ApplyConfigurationAction.UpdateValue, step, values);
+        }
+
+        public List<DriverEntityValue> values(string id)
+        {
+            return published.Where(p => p.Key == id).Select(p => p.Value).ToList();
+        }
+
+        public static bool until(Func<bool> done, int ms = 3000)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!done() && DateTime.UtcNow < end) { Thread.Sleep(20); }
+            return done();
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(dir)) { Directory.Delete(dir, true); }
+        }
+    }
+}
