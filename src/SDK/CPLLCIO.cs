@@ -406,7 +406,7 @@ namespace SOLNOTEC.SDK
 		public void holdSaved()												{ lock (_lock) { _holding = true; } }
 
 		/// <summary>
-		/// Ends a hold: waiting writes are stored, and saved items show their values live.
+		/// Ends a hold: waiting writes are stored.
 		/// </summary>
 		public void releaseSaved()
 			{
@@ -419,7 +419,6 @@ namespace SOLNOTEC.SDK
 				if (_stopLater)			{ _stopped = true; }
 				stored					= _stored.ToList();
 				_stored.Clear();
-				foreach (KeyValuePair<string, string> s in load().Where(s => find(s.Key)?.Config != null))	{ ConfigurationController?.SetLiveValue(s.Key, new DriverEntityValue(s.Value)); }
 				}
 			foreach (Action a in stored)									{ a?.Invoke(); }
 			}
