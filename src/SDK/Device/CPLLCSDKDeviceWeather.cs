@@ -67,12 +67,12 @@ namespace SOLNOTEC.SDK.Device
     private static readonly Dictionary<string, string>
       AlertEvents = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
       {
-        { "Winter Weather Advisory", DefaultAlertEvents[15] },
-        { "Freeze Warning", DefaultAlertEvents[14] },
-        { "Freeze Watch", DefaultAlertEvents[12] },
-        { "Thunderstorm Warning", DefaultAlertEvents[15] },
-        { "Thunderstorm Watch", DefaultAlertEvents[10] },
-        { "Tornado Warning", DefaultAlertEvents[20] }
+        { "Winter Weather Advisory", DefaultAlertEvents[4] },
+        { "Freeze Warning", DefaultAlertEvents[4] },
+        { "Freeze Watch", DefaultAlertEvents[17] },
+        { "Thunderstorm Warning", DefaultAlertEvents[1] },
+        { "Thunderstorm Watch", DefaultAlertEvents[15] },
+        { "Tornado Warning", DefaultAlertEvents[0] }
       };
 
     /// <summary>
@@ -98,7 +98,7 @@ namespace SOLNOTEC.SDK.Device
 
     /// <summary>
     /// Maps an alert name to its issued/ended change event. establishEvents rebuilds it, and
-    /// updateAlertEvents sets each entry to whether any current alert has that name.
+    /// updateAlertEvents sets each entry to whether any current alert has that name or its alias.
     /// </summary>
     private Dictionary<string, SOLNOTECChangeEvent> mAlertsMap =
       new Dictionary<string, SOLNOTECChangeEvent>(StringComparer.OrdinalIgnoreCase);
@@ -1109,10 +1109,10 @@ namespace SOLNOTEC.SDK.Device
       // True while at least one relevant alert exists.
       activeAlerts?.Update(relevant.Count > 0);
 
-      // Per-name events use every current alert, whatever its severity, with names matched
-      // ignoring case.
+      // Per-name events use every current alert, whatever its severity, with alias names mapped
+      // to their default names and names matched ignoring case.
       var active = new HashSet<string>(
-        device.alerts.Select(a => a.eventName ?? string.Empty),
+        device.alerts.Select(a => mappedEvent(a.eventName)),
         StringComparer.OrdinalIgnoreCase);
       foreach (var feed in mAlertsMap)
         feed.Value.Update(active.Contains(feed.Key));
