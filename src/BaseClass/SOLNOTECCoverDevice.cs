@@ -23,9 +23,9 @@ namespace SOLNOTEC.BaseClass
 
         protected SOLNOTECCoverDevice() {}
 
-        public abstract void setOpen();
-        public abstract void setClose();
-        public abstract void setStop();
+        public abstract override void setOpen();
+        public abstract override void setClose();
+        public abstract override void setStop();
         /// <param name="value">0 (closed) to 1 (open).</param>
         public abstract void setPosition(double value);
         /// <param name="value">0 to 1.</param>

@@ -1,6 +1,7 @@
 /*
  * An open/close/stop device that reports where it is in its travel: a move state and, when
- * hasPosition, a position.
+ * hasPosition, a position. Its commands are the driver's: a hub's subclass sends them to the
+ * device; a device that only reports leaves them as they are.
  */
 namespace SOLNOTEC.BaseClass
 {
@@ -8,5 +9,9 @@ namespace SOLNOTEC.BaseClass
     {
         public bool hasPosition { get; set; }
         public SOLNOTECMoveState state { get; set; }
+
+        public virtual void setOpen() {}
+        public virtual void setClose() {}
+        public virtual void setStop() {}
     }
 }
