@@ -22,7 +22,10 @@ namespace MotionBlinds.Tests
     /// </summary>
     public sealed class DeviceChild : CPLLCSDKExtensionBase
     {
-        public Action applied;
+        /// <summary>
+        /// A page is driven as the paired children drive theirs (applyPage, onUpdate, onInitialize).
+        /// </summary>
+        public CPLLCSDKDevicePage page;
 
         public DeviceChild(SOLNOTECBaseDevice device, Action<CPLLCSDKDeviceSettings> settings = null)
             : base(new DriverControllerCreationArgs(null), new DriverImplementationResources(null, new DriverInitLogger()), device.ID)
@@ -43,9 +46,19 @@ namespace MotionBlinds.Tests
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             base.ApplyConfigurationItems(action, stepId, values);
-            if (eDict.Count == 0) applied?.Invoke();
+            if ((eDict.Count == 0) && (page != null))
+            {
+                page.RetrieveAttributes();
+                page.establishActions();
+                page.establishEvents();
+                page.handleInitialization();
+                onEnd();
+            }
             return handleApplyConfigurationItemsReturn();
         }
+
+        public override void onUpdate() { if (page == null) base.onUpdate(); else page.updateUI(); }
+        public override void onInitialize() { page?.updateUIInitialize(); }
 
         public bool Run(string command, params object[] nameValue)
         {
@@ -138,6 +151,40 @@ namespace MotionBlinds.Tests
             model.Dispose();
             Assert.False(child.Run("Open"));
             Assert.DoesNotContain("Move State", child.Properties.Keys);
+            child.Dispose();
+        }
+
+        [Fact]
+        public void TriStatePageShowsCommandedTravelUntilTheDeviceReportsAndClosesAgainByItself()
+        {
+            TestCover cover = new TestCover { hasPosition = true, position = 0.5 };
+            DeviceChild child = new DeviceChild(cover, (s) =>
+            {
+                s.uiOpen = "o"; s.uiOpening = "opening"; s.uiOpenFeedback = "open"; s.hasOpen = true;
+                s.uiClose = "c"; s.uiClosing = "closing"; s.uiCloseFeedback = "closed"; s.hasClose = true;
+                s.promptAuto = true; s.promptTransition = true;
+            });
+            List<string> events = new List<string>();
+            child.EventRaised += (o, e) => events.Add(e.EventId);
+            CPLLCSDKDeviceTriState page = new CPLLCSDKDeviceTriState(child, cover);
+            child.page = page;
+            page.establishAttributes(child.Apply);
+            page.establishProperties();
+            page.Link();
+            Func<string> state = () => child.PropertyValues["Device State"].AsString();
+
+            Assert.Null(HostSide.apply(child.ConfigurationController, "Device", "Transition Open", 1, "Transition Close", 0, "Use Auto", true, "Units", 2));
+            Assert.Equal(50, child.PropertyValues["Position"].AsLong());
+            Assert.True(child.Run("Open"));
+            Assert.Equal("opening", state());
+            Assert.True(HostSide.until(() => state() == "open", 1500));
+            Assert.True(HostSide.until(() => state() == "closed", 2500));
+            Assert.Equal(new[] { "open", "close" }, cover.ran);
+            cover.state = SOLNOTECMoveState.opened;
+            page.update();
+            Assert.Equal("open", state());
+            Assert.Equal(new[] { "Opened", "Closed", "Opened" }, events);
+            page.Dispose();
             child.Dispose();
         }
     }
