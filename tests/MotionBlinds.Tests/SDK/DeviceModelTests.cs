@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
@@ -17,82 +16,79 @@ using Xunit;
 
 namespace MotionBlinds.Tests
 {
-    /// <summary>
-    /// A paired child's entity: its own Base and Entity, built for a device model, not an extension.
-    /// </summary>
-    public sealed class DeviceChild : CPLLCSDKExtensionBase
-    {
-        /// <summary>
-        /// A page is driven as the paired children drive theirs (applyPage, onUpdate, onInitialize).
-        /// </summary>
-        public CPLLCSDKDevicePage page;
-
-        public DeviceChild(SOLNOTECBaseDevice device, Action<CPLLCSDKDeviceSettings> settings = null)
-            : base(new DriverControllerCreationArgs(null), new DriverImplementationResources(null, new DriverInitLogger()), device.ID)
-        {
-            Base = this;
-            Entity = this;
-            Device = device;
-            Settings.isExtension = false;
-            isEnabled = true;
-            settings?.Invoke(Settings);
-        }
-
-        public ConfigurationItemErrors Apply(DataDrivenConfigurationController.ApplyConfigurationAction action, string step, IDictionary<string, DriverEntityValue?> values)
-        {
-            return ApplyConfigurationItems(action, step, values);
-        }
-
-        protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
-        {
-            base.ApplyConfigurationItems(action, stepId, values);
-            if ((eDict.Count == 0) && (page != null))
-            {
-                page.RetrieveAttributes();
-                page.establishActions();
-                page.establishEvents();
-                page.handleInitialization();
-                onEnd();
-            }
-            return handleApplyConfigurationItemsReturn();
-        }
-
-        public override void onUpdate() { if (page == null) base.onUpdate(); else page.updateUI(); }
-        public override void onInitialize() { page?.updateUIInitialize(); }
-
-        public bool Run(string command, params object[] nameValue)
-        {
-            Dictionary<string, DriverEntityValue> args = new Dictionary<string, DriverEntityValue>();
-            for (int i = 0; i < nameValue.Length; i += 2) args[(string)nameValue[i]] = DriverEntityValue.From(nameValue[i + 1]);
-            return DoCommand(command, args);
-        }
-    }
-
-    public class TestCover : SOLNOTECCoverDevice
-    {
-        public readonly List<string> ran = new List<string>();
-
-        public TestCover(bool tilt = true)
-        {
-            ID = "cover"; Name = "Cover"; Model = "C1";
-            hasTilt = tilt; hasJog = tilt; hasStop = true; hasTransition = true;
-        }
-
-        public override void setOpen() { ran.Add("open"); state = SOLNOTECMoveState.opening; }
-        public override void setClose() { ran.Add("close"); state = SOLNOTECMoveState.closing; }
-        public override void setStop() { ran.Add("stop"); }
-        public override void setPosition(double value) { ran.Add("position " + value); }
-        public override void setTiltPosition(double value) { ran.Add("tilt " + value); }
-        public override void setTiltOpen() { ran.Add("tilt open"); }
-        public override void setTiltClose() { ran.Add("tilt close"); }
-        public override void setFavorite() { ran.Add("favorite"); }
-        public override void saveFavorite() { ran.Add("save favorite"); }
-        public override void setJogOpen() { ran.Add("jog open"); }
-        public override void setJogClose() { ran.Add("jog close"); }
-    }
-
     public class DeviceModelTests
     {
+        /// <summary>
+        /// A paired child's entity, built for a device model; a page is driven as the paired children drive theirs.
+        /// </summary>
+        sealed class DeviceChild : CPLLCSDKExtensionBase
+        {
+            public CPLLCSDKDevicePage page;
+
+            public DeviceChild(SOLNOTECBaseDevice device, Action<CPLLCSDKDeviceSettings> settings = null)
+                : base(new DriverControllerCreationArgs(null), new DriverImplementationResources(null, new DriverInitLogger()), device.ID)
+            {
+                Base = this;
+                Entity = this;
+                Device = device;
+                Settings.isExtension = false;
+                isEnabled = true;
+                settings?.Invoke(Settings);
+            }
+
+            public ConfigurationItemErrors Apply(DataDrivenConfigurationController.ApplyConfigurationAction action, string step, IDictionary<string, DriverEntityValue?> values)
+            {
+                return ApplyConfigurationItems(action, step, values);
+            }
+
+            protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
+            {
+                base.ApplyConfigurationItems(action, stepId, values);
+                if ((eDict.Count == 0) && (page != null))
+                {
+                    page.RetrieveAttributes();
+                    page.establishActions();
+                    page.establishEvents();
+                    page.handleInitialization();
+                    onEnd();
+                }
+                return handleApplyConfigurationItemsReturn();
+            }
+
+            public override void onUpdate() { if (page == null) base.onUpdate(); else page.updateUI(); }
+            public override void onInitialize() { page?.updateUIInitialize(); }
+
+            public bool Run(string command, params object[] nameValue)
+            {
+                Dictionary<string, DriverEntityValue> args = new Dictionary<string, DriverEntityValue>();
+                for (int i = 0; i < nameValue.Length; i += 2) args[(string)nameValue[i]] = DriverEntityValue.From(nameValue[i + 1]);
+                return DoCommand(command, args);
+            }
+        }
+
+        class TestCover : SOLNOTECCoverDevice
+        {
+            public readonly List<string> ran = new List<string>();
+
+            public TestCover(bool tilt = true)
+            {
+                ID = "cover"; Name = "Cover";
+                hasTilt = tilt; hasJog = tilt; hasStop = true; hasTransition = true;
+            }
+
+            public override void setOpen() { ran.Add("open"); state = SOLNOTECMoveState.opening; }
+            public override void setClose() { ran.Add("close"); state = SOLNOTECMoveState.closing; }
+            public override void setStop() { ran.Add("stop"); }
+            public override void setPosition(double value) { ran.Add("position " + value); }
+            public override void setTiltPosition(double value) { ran.Add("tilt " + value); }
+            public override void setTiltOpen() { ran.Add("tilt open"); }
+            public override void setTiltClose() { ran.Add("tilt close"); }
+            public override void setFavorite() { ran.Add("favorite"); }
+            public override void saveFavorite() { ran.Add("save favorite"); }
+            public override void setJogOpen() { ran.Add("jog open"); }
+            public override void setJogClose() { ran.Add("jog close"); }
+        }
+
         static (DeviceChild, CPLLCSDKDeviceShade) shade(TestCover cover, bool position)
         {
             DeviceChild child = new DeviceChild(cover, (s) => { s.hasUi = false; s.promptTransition = cover.hasTransition; });
