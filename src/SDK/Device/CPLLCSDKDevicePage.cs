@@ -1,201 +1,282 @@
 /*
- * Common part of the device pages that show a device's state: the page (screen placement, PIN
- * entry, the device's controls and lines), the featured tile, the online state and a change event
- * pair that follows the device's on state. The host calls establishAttributes and
- * establishProperties first, Link once, and after each apply RetrieveAttributes, establishActions,
- * establishEvents and handleInitialization; update() redraws from the device. Nothing is drawn or
- * fired while the owner is in error, initializing or unlicensed.
+ * Common part of the device pages, the devices a paired child shows as a page of the host's UI.
+ * The child calls establishAttributes and establishProperties when it is built, Link when it is
+ * paired, and after each accepted apply RetrieveAttributes, establishActions, establishEvents and
+ * handleInitialization (applyPage). updateUIInitialize builds the page (header, PIN entry, the
+ * device's controls) and shows it; update publishes the device's state to the tile and the page's
+ * properties, but not while the owner is in error, initializing or unlicensed. Without hasUi there
+ * is no page or PIN, only the device's own properties, actions and events.
  */
 using System;
 using System.Collections.Generic;
-using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Extension;
+using SOLNOTEC.Support;
 
 namespace SOLNOTEC.SDK.Device
 {
-    public abstract class CPLLCSDKDevicePage : ICPLLCDevice, ICPLLCDeviceExtension, IDisposable
+    public abstract class CPLLCSDKDevicePage : CPLLCSDKDeviceBase, ICPLLCDevice, ICPLLCDeviceExtension
     {
-        protected readonly ICPLLCOwner owner;
-        protected readonly CPLLCSDKDeviceSettings settings;
-        private readonly SOLNOTECBaseDevice device;
-        private readonly string extensionName;
-        private readonly CPLLCSDKExtensionUIScreen screen;
-        private readonly CPLLCSDKExtensionUIPinCode pinCode;
-        private readonly CPLLCSDKExtensionUITextList lines;
-        private CPLLCSDKExtensionUIToggleSwitch toggle;
-        private SOLNOTECChangeEvent onOff;
-
-        public Action<string> onConsole { get; set; }
-        public Action<string, Exception> onException { get; set; }
-
-        protected CPLLCSDKDevicePage(ICPLLCOwner owner, SOLNOTECBaseDevice device, string extensionName)
+        protected CPLLCSDKDevicePage(ICPLLCOwner owner, SOLNOTECBaseDevice device, string name) : base(owner, device, name)
         {
-            this.owner = owner;
-            this.device = device;
-            this.extensionName = extensionName;
-            settings = owner.Settings;
-            screen = new CPLLCSDKExtensionUIScreen(owner, device, settings, 10);
-            pinCode = new CPLLCSDKExtensionUIPinCode(owner, device, settings, 20);
-            lines = new CPLLCSDKExtensionUITextList(owner, extensionName + " Lines", 100, 20, false, false);
+            if (settings.hasUi)
+                pinCode = new CPLLCSDKExtensionUIPinCode(owner, device, settings, 20);
         }
 
-        /// <summary>
-        /// The page's lines while the device is available.
-        /// </summary>
-        protected abstract List<string> composeLines();
-        protected abstract string tileText();
-        /// <summary>
-        /// Switches the device from the page's on/off toggle; null gives the page no toggle.
-        /// </summary>
-        protected virtual Action<bool> switchOn => null;
-        protected virtual string stateText(bool on) => on ? "On" : "Off";
-        /// <summary>
-        /// Declares the page's own controls; they send through command.
-        /// </summary>
-        protected virtual void addProperties() {}
-        protected virtual void showControls() {}
-        protected virtual string controlsUI(int indent) => string.Empty;
-
-        /// <summary>
-        /// Runs a command from the home unless the PIN is locked, which shows the PIN page instead.
-        /// </summary>
-        protected void command(Action send)
-        {
-            if (pinCode.isLocked) { pinCode.showPage(); return; }
-            device.commandArrived(owner);
-            send();
-        }
-
-        /// <summary>
-        /// A reading in the device's scale, shown in the user's to one decimal.
-        /// </summary>
-        protected string temperature(double value, bool deviceCelsius)
-        {
-            bool celsius = settings.isCelsius(deviceCelsius);
-            return $"{Math.Round(CPLLCSDKExtensionBase.convertTemperature(value, deviceCelsius, celsius), 1)}{(celsius ? "C" : "F")}";
-        }
-
-        public void establishAttributes(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
-        {
-            onConsole?.Invoke($"{extensionName}.establishAttributes() for {device.Name}");
-            owner.beginExtension();
-            screen.establishAttributes();
-            pinCode.establishAttributes();
-            owner.endExtension(func);
-        }
+        protected readonly CPLLCSDKExtensionUIPinCode pinCode;
+        private readonly List<CPLLCSDKExtensionUI> controls = new List<CPLLCSDKExtensionUI>();
+        private SOLNOTECTimer autoTimer;
 
         public void establishProperties()
         {
-            owner.Base.establishPropertiesUI();
-            owner.Base.establishPropertiesMain();
-            pinCode.establishProperties();
-            lines.establishProperties();
-            if (switchOn != null)
-                toggle = new CPLLCSDKExtensionUIToggleSwitch(owner, extensionName, 30);
-            addProperties();
+            try
+            {
+                onConsole?.Invoke($"{name}.establishProperties() for {baseDevice.Name} - UI {settings.hasUi}");
+                if (pinCode != null)
+                {
+                    owner.Base.establishPropertiesMain();
+                    owner.Base.establishPropertiesUI();
+                    pinCode.establishProperties();
+                }
+                else
+                    owner.Properties["Is Online"] = new SOLNOTECProperty<bool>(owner, "Is Online");
+                addProperties();
+            }
+            catch (Exception ex) { onException?.Invoke($"{baseDevice.Name}.{name}.establishProperties()", ex); }
         }
 
-        public void RetrieveAttributes()
+        protected virtual void addProperties() { }
+        protected virtual void addActions() { }
+        protected virtual void addEvents() { }
+        protected virtual void linkControls() { }
+        /// <summary>
+        /// Sets the controls from the settings the last apply left, before the page is built.
+        /// </summary>
+        protected virtual void initializeUI() { }
+        protected abstract string controlsUI(int indent);
+
+        #region ICPLLCDeviceExtension
+        /// <summary>
+        /// Reads navigation, tile, auto and feedback settings, and the PIN.
+        /// </summary>
+        public virtual void RetrieveAttributes()
         {
-            pinCode.retrieveAttributes();
-            settings.hasPin = pinCode.hasPinCode;
-            screen.retrieveAttributes();
-            onOff?.Reset();
-            update();
+            onConsole?.Invoke($"{name}.RetrieveAttributes() for {baseDevice.Name}");
+            owner.Base.initializeUISettings();
+            owner.Base.initializeFeedbackOnly();
+            pinCode?.retrieveAttributes();
+            settings.hasPin = pinCode?.hasPinCode == true;
         }
 
         public void establishActions()
         {
-            if (settings.hasActions)
-                pinCode.establishActions();
+            pinCode?.establishActions();
+            if (settings.hasActions) addActions();
         }
 
         public void establishEvents()
         {
-            pinCode.establishEvents();
-            SOLNOTECEvent.Remove(owner, extensionName + "On");
-            SOLNOTECEvent.Remove(owner, extensionName + "Off");
-            onOff = !settings.hasEvents ? null : SOLNOTECChangeEvent.create(owner, extensionName + "On", stateText(true),
-                extensionName + "Off", stateText(false), onConsole, onException);
+            pinCode?.establishEvents();
+            if (settings.hasEvents) addEvents();
         }
 
-        public void handleInitialization() => update();
+        public virtual void handleInitialization()
+        {
+            update();
+        }
+        #endregion
 
         public void Link()
         {
-            onConsole?.Invoke($"{extensionName}.Link() for {device.Name}");
-            CPLLCSDKExtensionBase.linkPinCode(owner, pinCode, settings, device, onConsole, onException, extensionName);
-            lines.onConsole = onConsole;
-            lines.onException = onException;
-            lines.Link(settings.isTesting);
-            if (toggle != null)
+            try
             {
-                toggle.onConsole = onConsole;
-                toggle.onException += onException;
-                toggle.onValueChanged += (on) => command(() => switchOn(on));
+                onConsole?.Invoke($"{name}.Link() for {baseDevice.Name} - {settings.isTesting}");
+                if (pinCode != null)
+                {
+                    CPLLCSDKExtensionBase.linkPinCode(owner, pinCode, settings, baseDevice, onConsoleMain, onException, name);
+                    // After an unlock the device's own page replaces the PIN page.
+                    pinCode.onPinUnLocked += showPage;
+                }
+                linkControls();
+                updateUIInitialize();
+                updateUI();
             }
-            updateUIInitialize();
-            updateUI();
+            catch (Exception ex) { onException?.Invoke($"{baseDevice.Name}.{name}.Link()", ex); }
         }
 
         public void updateUIInitialize()
         {
-            using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
+            onConsole?.Invoke($"{name}.updateUIInitialize() for {baseDevice.Name} - {settings.uiTitle}");
+            if ((pinCode != null) && owner.Properties.ContainsKey("UI Device Page"))
             {
-                ((SOLNOTECProperty<string>)owner.Properties[CPLLCSDKDevice.ioUIHeader]).Value = settings.uiTitle;
-                pinCode.initializeUI();
-                lines.initializeUI();
+                lock (mLock)
+                {
+                    using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
+                    {
+                        pinCode.initializeUI();
+                        initializeUI();
+                    }
+                    showPage();
+                }
             }
-            CPLLCSDKExtensionBase.showUI(owner, CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom, settings.hasClick, settings.hasTileOnly, settings.hasPin) +
-                CPLLCSDKUIX.uiPageBegin(extensionName) + pinCode.createUI(15) + toggleUI(12) + controlsUI(12) + lines.createUI(12) +
-                CPLLCSDKUIX.uiPageEnd() + CPLLCSDKUIX.uiFooter(string.Empty), true, onConsole);
             owner.isInitialized = true;
         }
 
-        private string toggleUI(int indent) => (toggle == null) ? string.Empty : CPLLCSDKUIX.uiControlGroupBegin(indent) +
-            CPLLCSDKUIX.uiBeginOfLine("ToggleSwitch", indent + 3) + CPLLCSDKUIX.uiId(extensionName + 30) + CPLLCSDKUIX.uiToggleValue(extensionName) +
-            CPLLCSDKUIX.uiEndofLine(true) + CPLLCSDKUIX.uiControlGroupEnd(indent);
-
-        private bool blocked => owner.Base._hasError || owner.initializing || !owner.isLicensed;
-
         public void updateUI()
         {
-            if (blocked)
-                return;
-            if (!owner.isInitialized)
-                updateUIInitialize();
-            pinCode.updateUI(true, true);
-            update();
+            try
+            {
+                if (owner.Base.doNotUpdate()) return;
+                if (!owner.isInitialized) updateUIInitialize();
+                if (pinCode != null)
+                    using (owner.Base.PropertyChangeTracker.StartBatchedUpdate()) { pinCode.updateUI(true, true); }
+                update();
+            }
+            catch (Exception ex) { onException?.Invoke($"{baseDevice.Name}.{name}.updateUI()", ex); }
         }
 
         public void update()
         {
-            if (blocked)
-                return;
-            try
-            {
-                using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
-                {
-                    ((SOLNOTECProperty<bool>)owner.Properties[CPLLCSDKDevice.ioLicensedState]).Value = device.isAvailable;
-                    lines.setLines(device.isAvailable ? composeLines() : new List<string>());
-                    toggle?.setValue(device.isOn);
-                    showControls();
-                }
-                CPLLCSDKExtensionBase.showTile(owner, device.isOn ? settings.iconOpen : settings.iconClose, settings.uiTitle,
-                    device.isAvailable ? tileText() : "No data", onConsole);
-                if (device.isAvailable)
-                    onOff?.Update(device.isOn);
-            }
-            catch (Exception ex) { onException?.Invoke($"{device.Name}.{extensionName}.update() has an exception!", ex); }
+            onConsole?.Invoke($"{name}.update() for {baseDevice.Name} - available {baseDevice.isAvailable}");
+            if (owner.Base.doNotUpdate()) return;
+            publish();
         }
 
-        public virtual void Dispose()
+        private void showPage()
         {
-            screen.Dispose();
-            pinCode.Dispose();
-            lines.Dispose();
-            toggle?.Dispose();
+            string page = CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom, settings.hasClick && !settings.eatClick, settings.hasTileOnly, settings.hasPin)
+                + CPLLCSDKUIX.uiPageBegin(name, true)
+                + pinCode.createUI(12)
+                + controlsUI(12)
+                + CPLLCSDKUIX.uiPageEnd()
+                + CPLLCSDKUIX.uiFooter(string.Empty);
+            CPLLCSDKExtensionBase.showUI(owner, page, true, onConsole);
+        }
+
+        /// <summary>
+        /// The device's state on its tile and in "Device State"; nothing without a page.
+        /// </summary>
+        protected void show(string icon, string text)
+        {
+            if (pinCode == null) return;
+            ((SOLNOTECProperty<string>)owner.Properties["Device State"]).Value = text;
+            CPLLCSDKExtensionBase.showTile(owner, icon, settings.uiTitle, text, onConsole);
+        }
+
+        #region Controls
+        /// <summary>
+        /// A page button (and the host command of its id), only with a page and when active.
+        /// </summary>
+        protected CPLLCSDKExtensionUIButton button(CPLLCSDKUIXButton value, string id)
+        {
+            if ((pinCode == null) || !value.active) return null;
+            value.id = id;
+            return control(new CPLLCSDKExtensionUIButton(owner, value));
+        }
+
+        protected T control<T>(T ui) where T : CPLLCSDKExtensionUI
+        {
+            lock (mLock) { controls.Add(ui); }
+            return ui;
+        }
+
+        /// <summary>
+        /// Brings a button's icon and texts up to date with the settings.
+        /// </summary>
+        protected static void refreshButton(CPLLCSDKExtensionUIButton button, CPLLCSDKUIXButton value)
+        {
+            if (button == null) return;
+            button.Value.icon = value.icon;
+            button.Value.text = value.text;
+            button.Value.uiText = value.uiText;
+            button.Value.uiFeedback = value.uiFeedback;
+        }
+
+        protected void linkButton(CPLLCSDKExtensionUIButton button, Action send)
+        {
+            if (button == null) return;
+            CPLLCSDKExtensionBase.linkButton(owner, settings, baseDevice, button, pinCode, () => command(button.Value.id, send), onConsoleMain, onException, name);
+        }
+
+        /// <summary>
+        /// A switch or slider the host sets: while the PIN is locked it shows the PIN page instead,
+        /// and afterwards the device's own value is shown again.
+        /// </summary>
+        protected void linkValue<T>(CPLLCSDKExtensionUIToggleSlider<T> ui, string id, Action<T> work)
+        {
+            ui.onConsole = onConsoleMain;
+            ui.onException += onException;
+            ui.onValueChanged += (v) =>
+            {
+                try
+                {
+                    if (pinCode?.isLocked == true) pinCode.showPage();
+                    else command(id, () => work(v));
+                }
+                finally { update(); }
+            };
+        }
+
+        protected static string buttonUI(CPLLCSDKExtensionUIButton button, int indent)
+        {
+            if (button == null) return string.Empty;
+            CPLLCSDKUIXButton b = button.Value;
+            return CPLLCSDKUIX.uiBeginOfLine("Button", indent) + CPLLCSDKUIX.uiId(b.id)
+                + CPLLCSDKUIX.uiAttribute(CPLLCSDKExtensionStrings.guixFormat014, b.icon)
+                + CPLLCSDKUIX.uiAttribute(CPLLCSDKExtensionStrings.guixFormat007, string.IsNullOrEmpty(b.uiText) ? CPLLCSDKUIX.fixedName(b.text) : CPLLCSDKUIX.translate(b.uiText))
+                + CPLLCSDKUIX.uiButtonAction(b.id) + CPLLCSDKUIX.uiEndofLine(true);
+        }
+
+        /// <summary>
+        /// One line of the page: element with its id and a bound attribute, e.g. a label bound to
+        /// "Device State".
+        /// </summary>
+        protected static string lineUI(string element, string id, string bound, int indent)
+        {
+            return CPLLCSDKUIX.uiBeginOfLine(element, indent) + CPLLCSDKUIX.uiId(id) + bound + CPLLCSDKUIX.uiEndofLine(true);
+        }
+
+        protected static string buttonsUI(int indent, params CPLLCSDKExtensionUIButton[] buttons)
+        {
+            string lines = string.Empty;
+            foreach (CPLLCSDKExtensionUIButton b in buttons) lines += buttonUI(b, indent + 3);
+            return lines.Length == 0 ? lines : CPLLCSDKUIX.uiButtonGroupBegin(indent) + lines + CPLLCSDKUIX.uiButtonGroupEnd(indent);
+        }
+        #endregion
+
+        #region Auto
+        /// <summary>
+        /// With "Use Auto" on and a delay in "Units" (seconds), runs close once after the delay.
+        /// </summary>
+        protected void armAuto(Action close)
+        {
+            lock (mLock)
+            {
+                autoTimer?.Dispose();
+                autoTimer = null;
+                if (!settings.hasAuto || (settings.units <= 0)) return;
+                autoTimer = new SOLNOTECTimer(() => command("auto", close), settings.units, false, false) { onException = onException };
+            }
+        }
+
+        protected void cancelAuto()
+        {
+            lock (mLock)
+            {
+                autoTimer?.Dispose();
+                autoTimer = null;
+            }
+        }
+        #endregion
+
+        public override void Dispose()
+        {
+            cancelAuto();
+            List<CPLLCSDKExtensionUI> c;
+            lock (mLock) { c = new List<CPLLCSDKExtensionUI>(controls); controls.Clear(); }
+            foreach (CPLLCSDKExtensionUI ui in c) ui.Dispose();
+            pinCode?.Dispose();
+            base.Dispose();
         }
     }
 }

@@ -8,7 +8,7 @@ using SOLNOTEC.BaseClass;
 
 namespace SOLNOTEC.SDK.Device
 {
-    public class CPLLCSDKDeviceSensorReadings : CPLLCSDKDevicePage
+    public class CPLLCSDKDeviceSensorReadings : CPLLCSDKDeviceLinesPage
     {
         private readonly SOLNOTECSensorDevice device;
 

@@ -10,7 +10,7 @@ using SOLNOTEC.SDK.Extension;
 
 namespace SOLNOTEC.SDK.Device
 {
-    public class CPLLCSDKDeviceShower : CPLLCSDKDevicePage
+    public class CPLLCSDKDeviceShower : CPLLCSDKDeviceLinesPage
     {
         private readonly SOLNOTECShowerDevice device;
         private CPLLCSDKExtensionUIToggleSlider<long> slider;

@@ -8,7 +8,7 @@ using SOLNOTEC.BaseClass;
 
 namespace SOLNOTEC.SDK.Device
 {
-    public class CPLLCSDKDeviceSnowMelt : CPLLCSDKDevicePage
+    public class CPLLCSDKDeviceSnowMelt : CPLLCSDKDeviceLinesPage
     {
         private readonly SOLNOTECSnowMeltDevice device;
 
