@@ -213,6 +213,7 @@ namespace SOLNOTEC.SDK
 		public void addTileOnly(bool value)			{ addBool("Tile Only", "Tile Only", "Show only the tile, without a device page", value); }
 		public void addFeedback()					{ addBool("Use Only Feedback", "Only Feedback", "Show the state the device reports, not the commands sent", false); }
 		public void addAsLight(bool value)			{ addBool("Dynamic", "Use as Light", "Show the outlet as a light", value); }
+		public void addDisconnectMonitor(bool value)	{ addBool("disconnectMonitor", "Ignore Presence", "The switch no longer follows presence", value); }
 
 		/// <summary>
 		/// Closing by itself: "Use Auto" (its default taken from the text, e.g. "true") and the delay

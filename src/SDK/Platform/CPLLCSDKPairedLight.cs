@@ -22,6 +22,42 @@ namespace SOLNOTEC.SDK.Platform
     {
         #region Constructors
 
+        public CPLLCSDKPairedLight(CPLLCSDKPlatform owner, SOLNOTECLightDevice light, bool testing = false) : this(owner, light, testing, null)
+        {
+        }
+
+        /// <summary>
+        /// A native light. refresh runs at the end of Link; a relay used as a light also gets the
+        /// "Use as Light" item, so the user can hand it back to the outlet (updateFromRelay).
+        /// </summary>
+        public CPLLCSDKPairedLight(CPLLCSDKPlatform owner, SOLNOTECLightDevice light, bool testing, Action<CPLLCSDKPairedLight> refresh) : base(owner, light.ID)
+        {
+            Device = light;
+            _light = light;
+            _refresh = refresh;
+
+            Base = this;
+            Entity = this;
+
+            disposeWrapper = () => _lightDevice?.Dispose();
+
+            _module = nameof(CPLLCSDKPairedLight);
+
+            isTesting = testing;
+
+            Settings.isTesting = testing;
+
+            UxCategory = DeviceUxCategory.Light;
+
+            nativeSettings();
+            Settings.promptPolling = light.hasPolling;
+
+            _lightDevice = new CPLLCSDKDeviceLight(Base, light);
+            if (light is SOLNOTECRelayAsLight)
+                _lightDevice.addAttributes = () => nd.addAsLight(true);
+            _lightDevice.establishAttributes(ApplyConfigurationItems);
+        }
+
         #endregion
 
         #region Private Properties
@@ -35,6 +71,7 @@ namespace SOLNOTEC.SDK.Platform
         /// Inner entity that does the real link and update work.
         /// </summary>
         private CPLLCSDKDeviceLight _lightDevice { get; set; }
+        private Action<CPLLCSDKPairedLight> _refresh;
 
         #endregion
 
@@ -89,6 +126,7 @@ namespace SOLNOTEC.SDK.Platform
                 _lightDevice.onConsole = toConsole;
                 _lightDevice.onException = onException;
                 _lightDevice.Link();
+                _refresh?.Invoke(this);
             }
             catch (Exception e)
             {
@@ -152,6 +190,28 @@ namespace SOLNOTEC.SDK.Platform
 
             if (eDict.Count == 0)
                 onApplied?.Invoke(this);
+        }
+
+        #endregion
+
+        #region Specific
+
+        /// <summary>
+        /// Shows the relay's state on a relay used as a light, and hands a "Use as Light" choice the
+        /// user applied to the platform's power relays (unchecked turns it back into an outlet).
+        /// </summary>
+        public void updateFromRelay()
+        {
+            SOLNOTECRelayAsLight relay = _light as SOLNOTECRelayAsLight;
+            onConsole?.Invoke($"CPLLCSDKPairedLight:{_light.Name} updateFromRelay: {relay != null}");
+
+            if (relay == null)
+                return;
+
+            if (nd != null && nd.wasReceived("Dynamic"))
+                Owner.setRelayAsPower(relay.Relay, nd.getBool("Dynamic"));
+
+            Update();
         }
 
         #endregion

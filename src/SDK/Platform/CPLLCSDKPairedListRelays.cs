@@ -28,6 +28,51 @@ namespace SOLNOTEC.SDK.Platform
     {
         #region Constructors
 
+        /// <summary>
+        /// A page of the relays set on it; with the platform's native power it has no page, only
+        /// the slots' switches, names and events, and counts as a power controller. A swap
+        /// rebuilds it for the current mode with the same slots (copyTo).
+        /// </summary>
+        public CPLLCSDKPairedListRelays(CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, bool testing = false) : base(owner, device.ID)
+        {
+            Device = device;
+            _device = device;
+
+            Base = this;
+            Entity = this;
+
+            disposeWrapper = () => _listrelaysDevice?.Dispose();
+
+            _module = nameof(CPLLCSDKPairedListRelays);
+
+            isTesting = testing;
+
+            Settings.isTesting = testing;
+
+            UxCategory = owner.useNativePower ? DeviceUxCategory.PowerController : DeviceUxCategory.Other;
+
+            remake = (t) =>
+            {
+                CPLLCSDKPairedListRelays next = new CPLLCSDKPairedListRelays(owner, _device, t);
+                copyTo(next);
+                return next;
+            };
+
+            Settings.uiTitle = device.Name;
+            Settings.eventItem = "Relay";
+            Settings.isDevice = true;
+
+            if (owner.useNativePower)
+                nativeSettings();
+            else
+                pageSettings();
+            Settings.hasEvents = true;
+
+            _listrelaysDevice = new CPLLCSDKDeviceListRelays(Base, device);
+            _listrelaysDevice.establishAttributes(ApplyConfigurationItems);
+            _listrelaysDevice.establishProperties();
+        }
+
         #endregion
 
         #region Private Properties

@@ -28,6 +28,37 @@ namespace SOLNOTEC.SDK.Platform
     {
         #region Constructors
 
+        /// <summary>
+        /// A device shown through a native model that model builds with this child as its owner;
+        /// a swap rebuilds it with the same model and category (remake).
+        /// </summary>
+        public CPLLCSDKPairedModel(CPLLCSDKPlatform owner, SOLNOTECBaseDevice device, bool testing, Func<ICPLLCOwner, ICPLLCDeviceModel> model, DeviceUxCategory ux = DeviceUxCategory.Other) : base(owner, device.ID)
+        {
+            Device = device;
+            _device = device;
+
+            Base = this;
+            Entity = this;
+
+            disposeWrapper = () => (_model as IDisposable)?.Dispose();
+
+            _module = nameof(CPLLCSDKPairedModel);
+
+            isTesting = testing;
+
+            Settings.isTesting = testing;
+
+            UxCategory = ux;
+
+            remake = (t) => new CPLLCSDKPairedModel(owner, device, t, model, ux);
+
+            nativeSettings();
+            Settings.promptPolling = device.hasPolling;
+
+            _model = model(this);
+            _model.establishAttributes(ApplyConfigurationItems);
+        }
+
         #endregion
 
         #region Private Properties

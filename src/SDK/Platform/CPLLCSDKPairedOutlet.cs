@@ -88,7 +88,7 @@ namespace SOLNOTEC.SDK.Platform
 
             // The hook must be assigned before establishAttributes, or the extra attributes are
             // never added.
-            if(owner.hasNetDynamics())
+            if(owner.useRelaysAsPower())
                 _relayDevice.addAttributes = addAttribs;
             
             _relayDevice.establishAttributes(ApplyConfigurationItems);
@@ -97,7 +97,7 @@ namespace SOLNOTEC.SDK.Platform
 
             // Left null when the owner has no net dynamics. Link, Update, dispose and
             // pairedApplied all tolerate that.
-            if(owner.hasNetDynamics())
+            if(owner.useRelaysAsPower())
                 _netDynamics = new NetDynamics(this, device);
         }
 

@@ -21,6 +21,66 @@ namespace SOLNOTEC.SDK.Platform
 	/// </summary>
 	public class CPLLCSDKPairedSwitch : CPLLCSDKPlatformExtension
     {
+		#region Constructors
+
+		/// <summary>
+		/// A plain switch: a relay the platform may also use as a light.
+		/// </summary>
+		public CPLLCSDKPairedSwitch(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false) : this(owner, device, testing, null)
+		{
+		}
+
+		/// <summary>
+		/// A switch whose relay follows the presence monitor, when one is given; its setup then
+		/// has the "disconnectMonitor" item. A swap rebuilds it with the same monitor.
+		/// </summary>
+		public CPLLCSDKPairedSwitch(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing, SOLNOTECPresenceMonitor presence) : base(owner, device.ID)
+		{
+			this.Device = device;
+			this._relayDevice = device;
+			this._presenceDevice = presence;
+			this._isPlain = presence == null;
+
+			this.Base = this;
+			this.Entity = this;
+
+			this.disposeWrapper = () => this._displayDevice?.Dispose();
+
+			this._module = nameof(CPLLCSDKPairedSwitch);
+
+			this.isTesting = testing;
+			this.Settings.isTesting = testing;
+
+			this.UxCategory = Definitions.DeviceUxCategory.Outlet;
+
+			this.remake = (t) => new CPLLCSDKPairedSwitch(owner, device, t, presence);
+
+			this.Settings.ui = "OnOff";
+			this.Settings.coverType = "Simple";
+			this.Settings.uiTitle = "Switch";
+			this.Settings.isDevice = true;
+			this.Settings.iconClose = "On";
+			this.Settings.textClose = "Toggle";
+			this.Settings.uiClose = "Toggle";
+			this.Settings.uiCloseFeedback = "On";
+			this.Settings.hasClose = true;
+			this.Settings.iconOpen = "Off";
+			this.Settings.textOpen = "Off";
+			this.Settings.uiOpen = "Off";
+			this.Settings.uiOpenFeedback = "Off";
+			this.Settings.hasOpen = true;
+			this.pageSettings();
+			this.Settings.promptPolling = device.hasPolling;
+
+			this._displayDevice = new CPLLCSDKDeviceRelay(this.Base, device);
+			if (presence != null)
+				this._displayDevice.addAttributes = () => this.nd.addDisconnectMonitor(false);
+			this._displayDevice.establishAttributes(this.ApplyConfigurationItems);
+			this._displayDevice.establishProperties();
+		}
+
+		#endregion
+
 		#region Properties
 
         private SOLNOTECRelayDevice _relayDevice { get; set; }
@@ -82,7 +142,7 @@ namespace SOLNOTEC.SDK.Platform
 
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
-            return this.applyPaired<SOLNOTECRelayDevice>(this.Relay, action, stepId, values, new Action(this.applyPage));
+            return this.applyPaired(this.Relay, action, stepId, values, new Action(this.applyPage));
         }
         
 		public override void Update()
@@ -124,8 +184,8 @@ namespace SOLNOTEC.SDK.Platform
 
             // The setting is forwarded only when this step carried disconnectMonitor, so other
             // steps leave the monitor as it was.
-            if (this._presenceDevice != null && ConfigValues.wasReceived("disconnectMonitor"))
-                this._presenceDevice.connectMonitor(ConfigValues.getBool("disconnectMonitor"));
+            if (this._presenceDevice != null && nd.wasReceived("disconnectMonitor"))
+                this._presenceDevice.connectMonitor(nd.getBool("disconnectMonitor"));
 
             this.showDisplay();
 

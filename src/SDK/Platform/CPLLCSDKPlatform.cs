@@ -900,11 +900,11 @@ namespace SOLNOTEC.SDK.Platform
                 paired.onExtensionException += onException;
 
                 CPLLCSDKPlatformExtension extension = paired as CPLLCSDKPlatformExtension;
-                // Children that report a remake are added to the late list through trackLate when
-                // paired reset is in use.
+                // Children that get their configuration (onPaired) are added to the late list
+                // through trackLate when paired reset is in use.
                 if ((extension != null) && usesPairedReset())
                 {
-                    extension.remade = trackLate;
+                    extension.onPaired = trackLate;
                 }
 
                 // State is pushed before Link; an unlicensed platform also sends an explicit
@@ -2074,7 +2074,7 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         protected virtual void serialReceived(object sender, Crestron.DeviceDrivers.SDK.Events.GenericEventArgs<string> e)
         {
-            onConsole?.Invoke(ap.mt(972344412) + SOLNOTEC.Support.SOLNOTECDump.Hex(string.Empty, e?.Data ?? string.Empty));
+            onConsole?.Invoke(ap.mt(972344412) + SOLNOTEC.Support.SOLNOTECCopy.ToHex(SOLNOTEC.Support.SOLNOTECCopy.StringToBytes(e?.Data ?? string.Empty), false, string.Empty));
         }
 
         protected void establishController()
@@ -2130,7 +2130,7 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         protected bool sendSerial(string payload)
         {
-            onConsole?.Invoke(ap.mt(972344576) + SOLNOTEC.Support.SOLNOTECDump.Hex(string.Empty, payload));
+            onConsole?.Invoke(ap.mt(972344576) + SOLNOTEC.Support.SOLNOTECCopy.ToHex(SOLNOTEC.Support.SOLNOTECCopy.StringToBytes(payload), false, string.Empty));
             if ((Transport == null) || (serialKey == string.Empty))
             {
                 onConsole?.Invoke(ap.mt(972344687));

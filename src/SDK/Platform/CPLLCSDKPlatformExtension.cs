@@ -71,7 +71,7 @@ namespace SOLNOTEC.SDK.Platform
     /// through onExtensionConsole. Failures during setup go to onException rather than being
     /// thrown.
     /// </summary>
-    protected CPLLCSDKPlatformExtension(CPLLCSDKPlatform owner, string id) : base(owner._logger, owner._memory, id)
+    protected CPLLCSDKPlatformExtension(CPLLCSDKPlatform owner, string id) : base(owner.ControllerArgs, owner.Resources, id)
     {
       try
       {

@@ -78,11 +78,11 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 
 			beginPlatform(true);
 
-			gaq().addString(CPLLCSDKPlatformStrings.addToken, CPLLCSDKPlatformStrings.desToken, CPLLCSDKPlatformStrings.promptToken, string.Empty, true, false);
-			gaq().errorsOn(CPLLCSDKPlatformStrings.eonInvalidToken, new string[] { CPLLCSDKPlatformStrings.addToken });
-			gaq().addString(CPLLCSDKPlatformStrings.addIP, CPLLCSDKPlatformStrings.desIP, CPLLCSDKPlatformStrings.promptIP, string.Empty, false, false);
-			gaq().errorsOn(CPLLCSDKPlatformStrings.eonInvalidIPAddress, new string[] { CPLLCSDKPlatformStrings.addIP });
-			gaq().addPolling(300, 30, 3600, false, CPLLCSDKPlatformStrings.hsmPolling, CPLLCSDKPlatformStrings.hsdPolling, null);
+			Integrator.addString(CPLLCSDKPlatformStrings.addToken, CPLLCSDKPlatformStrings.desToken, CPLLCSDKPlatformStrings.promptToken, string.Empty, true, false);
+			Integrator.errorsOn(CPLLCSDKPlatformStrings.eonInvalidToken, new string[] { CPLLCSDKPlatformStrings.addToken });
+			Integrator.addString(CPLLCSDKPlatformStrings.addIP, CPLLCSDKPlatformStrings.desIP, CPLLCSDKPlatformStrings.promptIP, string.Empty, false, false);
+			Integrator.errorsOn(CPLLCSDKPlatformStrings.eonInvalidIPAddress, new string[] { CPLLCSDKPlatformStrings.addIP });
+			Integrator.addPolling(300, 30, 3600, false, CPLLCSDKPlatformStrings.hsmPolling, CPLLCSDKPlatformStrings.hsdPolling, null);
 
 			endPlatform();
 		}
@@ -108,9 +108,9 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 
 				base.ApplyConfigurationItems(action, stepId, values);
 
-				// Linking starts only on the link step, and only when gar() is empty after base
+				// Linking starts only on the link step, and only when HandledInvalids is empty after base
 				// processing.
-				if (isLinkStep(action, stepId) && gar().Count == 0) {
+				if (isLinkStep(action, stepId) && HandledInvalids.Count == 0) {
 					link();
 				}
 			}
@@ -123,9 +123,9 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 		void link() {
 			onConsole?.Invoke(CPLLCSDKPlatformStrings.logLinker);
 
-			string xIP = (gaq().getString(CPLLCSDKPlatformStrings.addIP) ?? string.Empty).Trim();
-			string xKey = (gaq().getString(CPLLCSDKPlatformStrings.addToken) ?? string.Empty).Trim();
-			int polling = gaq().getPollingSeconds();
+			string xIP = (Integrator.getString(CPLLCSDKPlatformStrings.addIP) ?? string.Empty).Trim();
+			string xKey = (Integrator.getString(CPLLCSDKPlatformStrings.addToken) ?? string.Empty).Trim();
+			int polling = Integrator.getPollingSeconds();
 			if (SOLNOTECUdp.addressList(xIP).Any(ip => { return ip == null; })) {
 				invalidIPAddress();
 				return;
@@ -205,7 +205,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 				IPlatformExtension extension = null;
 				MotionBlind blind = device as MotionBlind;
 				if (blind != null) {
-					extension = new CPLLCSDKPairedShade(this, blind, gah(), true, blind.hasPosition);
+					extension = new CPLLCSDKPairedShade(this, blind, SOLNOTECDevelopmentMode, true, blind.hasPosition);
 				}
 
 				if (extension == null) { return; }
