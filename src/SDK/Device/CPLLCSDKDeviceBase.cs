@@ -100,6 +100,16 @@ namespace SOLNOTEC.SDK.Device
             }
         }
 
+        /// <summary>
+        /// A native model's licence: unlicensed it shows itself offline and refuses commands.
+        /// </summary>
+        public void licenseStateChanged(bool state)
+        {
+            onConsole?.Invoke($"{name}.licenseStateChanged() for {baseDevice.Name} - {state}");
+            licensed = state;
+            publish();
+        }
+
         protected SOLNOTECProperty<T> property<T>(string id)
         {
             SOLNOTECProperty<T> p = new SOLNOTECProperty<T>(owner, id);
@@ -133,6 +143,16 @@ namespace SOLNOTEC.SDK.Device
         {
             remember(events, id);
             return new SOLNOTECEvent(owner, id, title, true) { onConsole = onConsoleMain, onException = onException };
+        }
+
+        /// <summary>
+        /// A pair of events: id fires when a condition turns true, falseId when it turns false.
+        /// </summary>
+        protected SOLNOTECChangeEvent changeEvent(string id, string title, string falseId, string falseTitle)
+        {
+            remember(events, id);
+            remember(events, falseId);
+            return SOLNOTECChangeEvent.create(owner, id, title, falseId, falseTitle, onConsoleMain, onException);
         }
 
         protected void forget(string id)

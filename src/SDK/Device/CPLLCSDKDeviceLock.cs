@@ -48,8 +48,6 @@ namespace SOLNOTEC.SDK.Device
             foreach (string user in device.users) trigger(user, user);
         }
 
-        protected override string controlsUI(int indent) { return string.Empty; }
-
         protected override void refresh()
         {
             bool l = device.isLocked;

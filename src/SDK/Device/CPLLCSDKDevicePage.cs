@@ -5,10 +5,12 @@
  * handleInitialization (applyPage). updateUIInitialize builds the page (header, PIN entry, the
  * device's controls) and shows it; update publishes the device's state to the tile and the page's
  * properties, but not while the owner is in error, initializing or unlicensed. Without hasUi there
- * is no page or PIN, only the device's own properties, actions and events.
+ * is no page or PIN, only the device's own properties, actions and events. A page with lines shows
+ * an on/off device (showOnOff), optionally with a "Power" switch the host sets.
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.Support;
@@ -17,14 +19,23 @@ namespace SOLNOTEC.SDK.Device
 {
     public abstract class CPLLCSDKDevicePage : CPLLCSDKDeviceBase, ICPLLCDevice, ICPLLCDeviceExtension
     {
-        protected CPLLCSDKDevicePage(ICPLLCOwner owner, SOLNOTECBaseDevice device, string name) : base(owner, device, name)
+        protected CPLLCSDKDevicePage(ICPLLCOwner owner, SOLNOTECBaseDevice device, string name, bool hasLines = false, Action<bool> switchOn = null) : base(owner, device, name)
         {
             if (settings.hasUi)
                 pinCode = new CPLLCSDKExtensionUIPinCode(owner, device, settings, 20);
+            if (hasLines)
+                lines = control(new CPLLCSDKExtensionUITextList(owner, name + " Lines", 100, 20, false, false));
+            if (switchOn != null)
+                power = control(new CPLLCSDKExtensionUIToggleSwitch(owner, "Power"));
+            this.switchOn = switchOn;
         }
 
         protected readonly CPLLCSDKExtensionUIPinCode pinCode;
         private readonly List<CPLLCSDKExtensionUI> controls = new List<CPLLCSDKExtensionUI>();
+        private readonly CPLLCSDKExtensionUITextList lines;
+        private readonly CPLLCSDKExtensionUIToggleSwitch power;
+        private readonly Action<bool> switchOn;
+        private SOLNOTECChangeEvent onOff;
         private SOLNOTECTimer autoTimer;
 
         public void establishProperties()
@@ -40,6 +51,7 @@ namespace SOLNOTEC.SDK.Device
                 }
                 else
                     owner.Properties["Is Online"] = new SOLNOTECProperty<bool>(owner, "Is Online");
+                lines?.establishProperties();
                 addProperties();
             }
             catch (Exception ex) { onException?.Invoke($"{baseDevice.Name}.{name}.establishProperties()", ex); }
@@ -53,7 +65,7 @@ namespace SOLNOTEC.SDK.Device
         /// Sets the controls from the settings the last apply left, before the page is built.
         /// </summary>
         protected virtual void initializeUI() { }
-        protected abstract string controlsUI(int indent);
+        protected virtual string controlsUI(int indent) { return string.Empty; }
 
         #region ICPLLCDeviceExtension
         /// <summary>
@@ -77,6 +89,7 @@ namespace SOLNOTEC.SDK.Device
         public void establishEvents()
         {
             pinCode?.establishEvents();
+            onOff = ((lines == null) || !settings.hasEvents) ? null : changeEvent(name + "On", stateText(true), name + "Off", stateText(false));
             if (settings.hasEvents) addEvents();
         }
 
@@ -97,6 +110,12 @@ namespace SOLNOTEC.SDK.Device
                     // After an unlock the device's own page replaces the PIN page.
                     pinCode.onPinUnLocked += showPage;
                 }
+                if (lines != null)
+                {
+                    lines.onConsole = onConsoleMain;
+                    lines.Link(settings.isTesting);
+                }
+                if (power != null) linkValue(power, "Power", switchOn);
                 linkControls();
                 updateUIInitialize();
                 updateUI();
@@ -114,6 +133,7 @@ namespace SOLNOTEC.SDK.Device
                     using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
                     {
                         pinCode.initializeUI();
+                        lines?.initializeUI();
                         initializeUI();
                     }
                     showPage();
@@ -147,7 +167,9 @@ namespace SOLNOTEC.SDK.Device
             string page = CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom, settings.hasClick && !settings.eatClick, settings.hasTileOnly, settings.hasPin)
                 + CPLLCSDKUIX.uiPageBegin(name, true)
                 + pinCode.createUI(12)
+                + ((power == null) ? string.Empty : CPLLCSDKUIX.uiControlGroupBegin(12) + lineUI("ToggleSwitch", "Power", CPLLCSDKUIX.uiToggleValue("Power"), 15) + CPLLCSDKUIX.uiControlGroupEnd(12))
                 + controlsUI(12)
+                + (lines?.createUI(12) ?? string.Empty)
                 + CPLLCSDKUIX.uiPageEnd()
                 + CPLLCSDKUIX.uiFooter(string.Empty);
             CPLLCSDKExtensionBase.showUI(owner, page, true, onConsole);
@@ -162,6 +184,36 @@ namespace SOLNOTEC.SDK.Device
             ((SOLNOTECProperty<string>)owner.Properties["Device State"]).Value = text;
             CPLLCSDKExtensionBase.showTile(owner, icon, settings.uiTitle, text, onConsole);
         }
+
+        #region On/off
+        /// <summary>
+        /// The words of an on/off device's state: the first of its lines and its events' titles.
+        /// </summary>
+        protected virtual string stateText(bool on) { return on ? "On" : "Off"; }
+
+        /// <summary>
+        /// An on/off device: its switch, its state and readings as lines, its state and detail (if
+        /// any) as tile text with the open icon while on; while unavailable no lines and "No data".
+        /// While available, "{name}On" and "{name}Off" fire when it turns on or off.
+        /// </summary>
+        protected void showOnOff(string detail, IEnumerable<string> readings)
+        {
+            bool on = baseDevice.isOn, available = baseDevice.isAvailable;
+            power?.setValue(on);
+            lines?.setLines(available ? new[] { stateText(on) }.Concat(readings).ToList() : new List<string>());
+            show(on ? settings.iconOpen : settings.iconClose, !available ? "No data" : (detail == null) ? stateText(on) : $"{stateText(on)}, {detail}");
+            if (available) onOff?.Update(on);
+        }
+
+        /// <summary>
+        /// A temperature in the device's scale, in the user's to one decimal, e.g. "21.5C".
+        /// </summary>
+        protected string temperature(double value, bool deviceCelsius)
+        {
+            bool celsius = settings.isCelsius(deviceCelsius);
+            return $"{Math.Round(CPLLCSDKExtensionBase.convertTemperature(value, deviceCelsius, celsius), 1)}{(celsius ? "C" : "F")}";
+        }
+        #endregion
 
         #region Controls
         /// <summary>

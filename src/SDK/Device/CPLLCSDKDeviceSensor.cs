@@ -4,27 +4,17 @@
  * available). Its setup has a polling item when the settings prompt for one.
  */
 using System;
-using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 
 namespace SOLNOTEC.SDK.Device
 {
-    public class CPLLCSDKDeviceSensor : ICPLLCDeviceModel
+    public class CPLLCSDKDeviceSensor : CPLLCSDKDeviceBase, ICPLLCDeviceModel
     {
-        private readonly ICPLLCOwner owner;
-        private readonly SOLNOTECSensorDevice device;
         private readonly SOLNOTECSensorKind kind;
         private SOLNOTECProperty<bool> state;
-        private SOLNOTECProperty<bool> online;
-        private bool licensed = true;
 
-        public Action<string> onConsole { get; set; }
-        public Action<string, Exception> onException { get; set; }
-
-        public CPLLCSDKDeviceSensor(ICPLLCOwner owner, SOLNOTECSensorDevice device, SOLNOTECSensorKind kind)
+        public CPLLCSDKDeviceSensor(ICPLLCOwner owner, SOLNOTECSensorDevice device, SOLNOTECSensorKind kind) : base(owner, device, "Sensor")
         {
-            this.owner = owner;
-            this.device = device;
             this.kind = kind;
         }
 
@@ -51,49 +41,20 @@ namespace SOLNOTEC.SDK.Device
             onException = exception;
         }
 
-        public void establishAttributes(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+        protected override void established()
         {
-            owner.beginExtension();
-            if (owner.Settings.promptPolling)
-                owner.nd.addPolling(device);
-            owner.endExtension(func);
+            onConsole?.Invoke($"{name}.established() for {baseDevice.Name} - {kind}");
+            property<bool>(CPLLCSDKDevice.ioLicensedState);
+            state = property<bool>(stateId);
         }
 
-        public void Link()
-        {
-            onConsole?.Invoke($"Sensor.Link() for {device.Name} - {kind}");
-            handleInitialization();
-            Update();
-        }
+        public void Link() { publish(); }
+        public void handleInitialization() { publish(); }
+        public void Update() { publish(); }
 
-        /// <summary>
-        /// Declares the properties the host reads, once.
-        /// </summary>
-        public void handleInitialization()
+        protected override void refresh()
         {
-            if (state != null)
-                return;
-            owner.Properties[stateId] = state = new SOLNOTECProperty<bool>(owner, stateId);
-            owner.Properties[CPLLCSDKDevice.ioLicensedState] = online = new SOLNOTECProperty<bool>(owner, CPLLCSDKDevice.ioLicensedState);
-        }
-
-        public void licenseStateChanged(bool state)
-        {
-            onConsole?.Invoke($"Sensor.licenseStateChanged() for {device.Name} - {state}");
-            licensed = state;
-            Update();
-        }
-
-        public void Update()
-        {
-            try
-            {
-                if (state == null)
-                    return;
-                state.Value = device.isOn;
-                online.Value = licensed && device.isAvailable;
-            }
-            catch (Exception ex) { onException?.Invoke($"{device.Name}.Sensor.Update() has an exception!", ex); }
+            state.Value = baseDevice.isOn;
         }
     }
 }

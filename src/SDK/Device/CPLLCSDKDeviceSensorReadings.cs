@@ -2,17 +2,16 @@
  * The readings page of a sensor: its state in the words of the settings' open and close texts
  * ("On"/"Off" without them) as the first line and on the tile, then each reading as "name: value".
  */
-using System.Collections.Generic;
 using System.Linq;
 using SOLNOTEC.BaseClass;
 
 namespace SOLNOTEC.SDK.Device
 {
-    public class CPLLCSDKDeviceSensorReadings : CPLLCSDKDeviceLinesPage
+    public class CPLLCSDKDeviceSensorReadings : CPLLCSDKDevicePage
     {
         private readonly SOLNOTECSensorDevice device;
 
-        public CPLLCSDKDeviceSensorReadings(ICPLLCOwner owner, SOLNOTECSensorDevice device) : base(owner, device, "Sensor")
+        public CPLLCSDKDeviceSensorReadings(ICPLLCOwner owner, SOLNOTECSensorDevice device) : base(owner, device, "Sensor", true)
         {
             this.device = device;
         }
@@ -23,9 +22,9 @@ namespace SOLNOTEC.SDK.Device
             return string.IsNullOrEmpty(text) ? base.stateText(on) : text;
         }
 
-        protected override List<string> composeLines() =>
-            new[] { stateText(device.isOn) }.Concat(device.readings.Select(r => $"{r.Key}: {r.Value}")).ToList();
-
-        protected override string tileText() => stateText(device.isOn);
+        protected override void refresh()
+        {
+            showOnOff(null, device.readings.Select(r => $"{r.Key}: {r.Value}"));
+        }
     }
 }

@@ -70,13 +70,6 @@ namespace SOLNOTEC.SDK.Device
         public void handleInitialization() { publish(); }
         public void Update() { publish(); }
 
-        public void licenseStateChanged(bool state)
-        {
-            onConsole?.Invoke($"{name}.licenseStateChanged() for {device.Name} - {state}");
-            licensed = state;
-            publish();
-        }
-
         protected override void refresh()
         {
             moveState.Value = device.state.ToString();
