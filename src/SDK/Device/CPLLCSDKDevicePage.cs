@@ -69,12 +69,13 @@ namespace SOLNOTEC.SDK.Device
 
         #region ICPLLCDeviceExtension
         /// <summary>
-        /// Reads navigation, tile, auto and feedback settings, and the PIN.
+        /// Reads navigation, tile, auto (and its delay, "Units") and feedback settings, and the PIN.
         /// </summary>
         public virtual void RetrieveAttributes()
         {
             onConsole?.Invoke($"{name}.RetrieveAttributes() for {baseDevice.Name}");
             owner.Base.initializeUISettings();
+            settings.units = owner.nd.getLong("Units");
             owner.Base.initializeFeedbackOnly();
             pinCode?.retrieveAttributes();
             settings.hasPin = pinCode?.hasPinCode == true;

@@ -1323,8 +1323,8 @@ namespace SOLNOTEC.SDK.Platform
         }
 
         /// <summary>
-        /// Reads the saved '|'-separated list once, trimming entries and skipping empty ones; for
-        /// example " a|| b " gives {a, b}. When at least one ID is found, touchRelays is queued so
+        /// Reads the saved list once, split on the separator setRelayAsPower joins it with, trimming
+        /// entries and skipping empty ones. When at least one ID is found, touchRelays is queued so
         /// relays that are already paired are converted.
         /// </summary>
         private void loadPowerRelays()
@@ -1338,7 +1338,7 @@ namespace SOLNOTEC.SDK.Platform
                     return;
                 }
                 relaysLoaded = true;
-                foreach (string item in (Integrator.getSaved<string>(ap.mt(972422243), string.Empty) ?? string.Empty).Split(new char[] { '|' }))
+                foreach (string item in (Integrator.getSaved<string>(ap.mt(972422243), string.Empty) ?? string.Empty).Split(new string[] { ap.mt(972418552) }, StringSplitOptions.None))
                 {
                     if (item.Trim().Length > 0)
                     {

@@ -102,12 +102,21 @@ namespace MotionBlinds.Tests
     public sealed class HubHost : IDisposable
     {
         public readonly string dir = Directory.CreateTempSubdirectory("hub").FullName;
-        public readonly TestPlatform platform;
+        public TestPlatform platform { get; private set; }
         public readonly ConcurrentQueue<string> added = new ConcurrentQueue<string>(), removed = new ConcurrentQueue<string>();
+        readonly Func<TestPlatform> make;
 
         public HubHost(bool serial = false, bool hvacOverview = false, params string[] items)
         {
-            platform = new TestPlatform(dir, serial, hvacOverview, items);
+            make = () => new TestPlatform(dir, serial, hvacOverview, items);
+            restart();
+        }
+
+        /// <summary>Disposes the platform (if any) and starts a new one on the same data directory, as the host does on a restart.</summary>
+        public void restart()
+        {
+            platform?.Dispose();
+            platform = make();
             platform.SubControllersChanged += (s, e) =>
             {
                 foreach (ConfigurableDriverEntity c in e.Added) added.Enqueue(c.ControllerId);
