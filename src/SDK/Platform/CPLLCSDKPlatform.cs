@@ -1869,9 +1869,9 @@ namespace SOLNOTEC.SDK.Platform
                     {
                         uxByDevice.TryGetValue(swap.touchKey, out ux);
                     }
-                    // A security child can change its category when rebuilt, so its own category
-                    // replaces the stored one.
-                    if (swap.fresh is CPLLCSDKPairedSecurity)
+                    // A security or relay-list child can change its category when rebuilt, so its
+                    // own category replaces the stored one.
+                    if ((swap.fresh is CPLLCSDKPairedSecurity) || (swap.fresh is CPLLCSDKPairedListRelays))
                     {
                         ux = swap.fresh.UxCategory;
                     }

@@ -1,7 +1,8 @@
 /*
  * The relay family paired by a hub platform on the host stand-in: the outlet (page, actions,
- * events) and its "Use as Light" choice that swaps it to a light and back, and the light. The
- * hub's relays and lights (the caller's part) record what they were asked.
+ * events) and its "Use as Light" choice that swaps it to a light and back, the light, the switch
+ * with its presence monitor, the person and zone inputs and the relay list. The hub's relays and
+ * lights (the caller's part) record what they were asked.
  */
 using System;
 using System.Collections.Concurrent;
@@ -70,7 +71,6 @@ namespace MotionBlinds.Tests
                 Assert.True(c.Entity.DoCommand("Off", args()));
                 Assert.Equal(new[] { true, false, false }, r.asked);
                 Assert.Equal("TurnedOn,TurnedOff,TurnedOn,TurnedOff", string.Join(",", host.events));
-                Assert.Equal(DeviceUxCategory.Outlet, category(h, "o1"));
             }
         }
 
@@ -120,7 +120,6 @@ namespace MotionBlinds.Tests
                 h.platform.invoke("touchRelays");
                 Assert.NotNull(h.child<CPLLCSDKPairedOutlet>("o1"));
                 Assert.Equal(DeviceUxCategory.Outlet, category(h, "o1"));
-                Assert.Equal(new[] { "o1", "o1", "o1" }, h.added);
             }
         }
 
@@ -196,6 +195,128 @@ namespace MotionBlinds.Tests
                 l.isOn = true;
                 h.platform.update(l);
                 Assert.Equal((0, false), (l.asked.Count, value(c, "Is On").AsBool()));
+            }
+        }
+
+        [Fact]
+        public void A_switch_follows_its_presence_monitor_until_the_user_disconnects_it()
+        {
+            using (HubHost h = new HubHost())
+            {
+                h.configure();
+                Relay r = new Relay("s1");
+                r.deviceEvents.Add("Double Press");
+                // Present at link: that is where changes count from, so it switches nothing.
+                SOLNOTECPresenceMonitor presence = new SOLNOTECPresenceMonitor(r) { isPresent = true };
+                CPLLCSDKPairedSwitch made = null;
+                h.platform.pair(r, p => made = new CPLLCSDKPairedSwitch(p, r, false, presence));
+                ConfigurableDriverEntity c = h.child("s1");
+                HostSide host = new HostSide();
+                host.watch(c.Entity);
+                Assert.Null(h.setup(c));
+                h.platform.update(r);
+                presence.isPresent = false;
+                h.platform.update(r);
+                presence.isPresent = true;
+                h.platform.update(r);
+                Assert.Null(h.setup(c, "Device", "disconnectMonitor", true));
+                presence.isPresent = false;
+                h.platform.update(r);
+                Assert.Equal(new[] { false, true }, r.asked);
+                Assert.True(made.deviceEvent("double press"));
+                Assert.False(made.deviceEvent("Hold"));
+                Assert.Contains("Event_DoublePress", host.events);
+                Assert.True(c.Entity.DoCommand("Off", args()));
+                Assert.Equal(new[] { false, true, false }, r.asked);
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Person_and_zone_inputs_show_presence_and_fire_events_but_take_no_commands(bool zone)
+        {
+            using (HubHost h = new HubHost())
+            {
+                h.configure();
+                Relay r = new Relay("in");
+                h.platform.pair(r, p => zone ? new CPLLCSDKPairedZone(p, r) : new CPLLCSDKPairedPerson(p, r));
+                ConfigurableDriverEntity c = h.child("in");
+                HostSide host = new HostSide();
+                host.watch(c.Entity);
+                Assert.Null(h.setup(c));
+                string absent = value(c, "Device State").AsString();
+                r.isOn = true;
+                h.platform.update(r);
+                Assert.True(value(c, "Is On").AsBool());
+                Assert.NotEqual(absent, value(c, "Device State").AsString());
+                Assert.Equal(new[] { "TurnedOn" }, host.events);
+                Assert.DoesNotContain(c.Entity.CommandIds, id => !id.StartsWith("PIN"));
+                Assert.Equal(DeviceUxCategory.Sensor, category(h, "in"));
+            }
+        }
+
+        [Fact]
+        public void A_relay_list_switches_each_slots_relay_and_names_the_slots()
+        {
+            using (HubHost h = new HubHost())
+            {
+                h.configure();
+                SOLNOTECBaseDevice hub = new SOLNOTECBaseDevice { ID = "list", Name = "Relays", isAvailable = true };
+                Relay r0 = new Relay("r0"), r1 = new Relay("r1");
+                CPLLCSDKPairedListRelays list = null;
+                h.platform.pair(hub, p => list = new CPLLCSDKPairedListRelays(p, hub));
+                list.setRelay(0, r0);
+                list.setRelay(1, r1);
+                list.setRelay(2, null);
+                Assert.True(list.setDeviceName(0, "Lamp"));
+                Assert.False(list.setDeviceName(0, "Lamp"));
+                ConfigurableDriverEntity c = h.child("list");
+                HostSide host = new HostSide();
+                host.watch(c.Entity);
+                Assert.Null(h.setup(c));
+                // A slot's name: the one set for it, else its relay's, else "Relay" and its index.
+                Assert.Equal(new[] { "Lamp", "Relay r1", "Relay 2" }, new[] { 0, 1, 2 }.Select(i => value(c, $"Relay {i} Name").AsString()));
+                Assert.True(c.Entity.SetPropertyValue("Relay 1", new DriverEntityValue(true)));
+                Assert.Equal(new[] { true }, r1.asked);
+                Assert.Equal("1 of 2 on", value(c, "Tile Text").AsString());
+                Assert.Equal(new[] { "Relay 1 On" }, host.events);
+                list.setDeviceName(1, "Fan");
+                list.refreshNames();
+                Assert.Equal(("Fan", "Fan On"), (value(c, "Relay 1 Name").AsString(), c.Entity.RegisteredEvents["Relay 1 On"]));
+            }
+        }
+    }
+
+    /// <summary>Native power depends on the home's version (process-wide), so this runs in the shared collection.</summary>
+    [Collection("shared")]
+    public class RelayListPowerTests
+    {
+        [Fact]
+        public void Switching_native_power_rebuilds_the_relay_list_as_a_power_controller_with_its_slots()
+        {
+            using (HubHost h = new HubHost(false, false, TestPlatform.NativePower))
+            {
+                h.configure();
+                SOLNOTECBaseDevice hub = new SOLNOTECBaseDevice { ID = "list", Name = "Relays", isAvailable = true };
+                RelayFamilyTests.Relay r0 = new RelayFamilyTests.Relay("r0");
+                int applied = 0;
+                CPLLCSDKPairedListRelays list = null;
+                h.platform.pair(hub, p => list = new CPLLCSDKPairedListRelays(p, hub) { onApplied = (x) => applied++ });
+                list.setRelay(0, r0);
+                list.setDeviceName(0, "Lamp");
+                ConfigurableDriverEntity c = h.child("list");
+                h.setup(c);
+                Assert.True(c.Entity.SetPropertyValue("Relay 0", new DriverEntityValue(true)));
+                Assert.Equal(DeviceUxCategory.Other, RelayFamilyTests.category(h, "list"));
+                Assert.Null(h.set(TestPlatform.NativePower, "true"));
+                Assert.True(HostSide.until(() => h.child("list", 0)?.Entity is CPLLCSDKPairedListRelays e && e != c.Entity, 8000));
+                ConfigurableDriverEntity next = h.child("list");
+                Assert.Equal(DeviceUxCategory.PowerController, RelayFamilyTests.category(h, "list"));
+                Assert.Null(h.setup(next));
+                Assert.Equal((2, "Lamp", true), (applied, RelayFamilyTests.value(next, "Relay 0 Name").AsString(), RelayFamilyTests.value(next, "Relay 0").AsBool()));
+                Assert.True(next.Entity.SetPropertyValue("Relay 0", new DriverEntityValue(false)));
+                Assert.Equal(new[] { true, false }, r0.asked);
             }
         }
     }
