@@ -105,6 +105,7 @@ namespace SOLNOTEC.SDK
 	/// </summary>
 	public interface ICPLLCDevicePage : ICPLLCDevice, ICPLLCDeviceExtension
 		{
+		void establishProperties();
 		void Link();
 		void setOutput(Action<string> console, Action<string, Exception> exception);
 		void updateUI();

@@ -17,7 +17,7 @@ using SOLNOTEC.Support;
 
 namespace SOLNOTEC.SDK.Device
 {
-    public abstract class CPLLCSDKDevicePage : CPLLCSDKDeviceBase, ICPLLCDevice, ICPLLCDeviceExtension
+    public abstract class CPLLCSDKDevicePage : CPLLCSDKDeviceBase, ICPLLCDevicePage
     {
         protected CPLLCSDKDevicePage(ICPLLCOwner owner, SOLNOTECBaseDevice device, string name, bool hasLines = false, Action<bool> switchOn = null) : base(owner, device, name)
         {
@@ -37,6 +37,12 @@ namespace SOLNOTEC.SDK.Device
         private readonly Action<bool> switchOn;
         private SOLNOTECChangeEvent onOff;
         private SOLNOTECTimer autoTimer;
+
+        public void setOutput(Action<string> console, Action<string, Exception> exception)
+        {
+            onConsole = console;
+            onException = exception;
+        }
 
         public void establishProperties()
         {

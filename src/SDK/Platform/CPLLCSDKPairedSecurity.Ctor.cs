@@ -1,7 +1,8 @@
 /*
  * The constructor half of CPLLCSDKPairedSecurity: a native model when useNative is set and a model
- * factory is given, else the page the page factory builds, whose setup (screen, PIN, polling) this
- * child declares. A swap rebuilds it with the platform's mode at that time (remake).
+ * factory is given, else the page the page factory builds: this child declares its setup (screen,
+ * PIN, polling), the page its properties. A swap rebuilds it with the platform's mode at that time
+ * (remake).
  */
 using System;
 using SOLNOTEC.BaseClass;
@@ -31,7 +32,7 @@ namespace SOLNOTEC.SDK.Platform {
 			beginExtension(true);
 			standardPromptsExtension();
 			endExtension(ApplyConfigurationItems);
-			beginProperties();
+			Page.establishProperties();
 		}
 
 		void disposePaired() {
