@@ -922,6 +922,7 @@ namespace SOLNOTEC.SDK.Platform
                 Dictionary<string, string> existingNames = new Dictionary<string, string>();
                 bool ceased;
                 CPLLCSDKPairedHVACOverview currentOverview;
+                string hvacName;
 
                 lock (pairedLock)
                 {
@@ -956,6 +957,7 @@ namespace SOLNOTEC.SDK.Platform
                     }
 
                     currentOverview = hvacOverview;
+                    hvacNames.TryGetValue(device.ID, out hvacName);
                 }
 
                 if (ceased)
@@ -977,10 +979,15 @@ namespace SOLNOTEC.SDK.Platform
                 }
 
                 // Uses currentOverview, which may still be null, for example when useHVACOverview
-                // is off or creating it failed.
+                // is off or creating it failed. A name set before this device was paired goes
+                // with it, also when this device's pairing created the overview.
                 if (solnotecHVAC != null)
                 {
                     currentOverview?.addDevice(solnotecHVAC);
+                    if (hvacName != null)
+                    {
+                        currentOverview?.setName(solnotecHVAC, hvacName);
+                    }
                 }
             }
             catch (System.Exception)
