@@ -48,6 +48,7 @@ namespace MotionBlinds.Tests
             if (serial)
             {
                 establishSerial();
+                io.addStep(SerialStep);
                 io.addString(SerialChannel, "Channel", "Serial channel", string.Empty, false, false);
             }
             endPlatform();
