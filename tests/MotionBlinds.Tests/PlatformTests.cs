@@ -120,7 +120,7 @@ namespace MotionBlinds.Tests
         }
 
         [Fact]
-        public void Every_motor_becomes_a_managed_shade_and_the_reset_check_rebuilds_one_configured_before_but_not_now()
+        public void Every_motor_becomes_a_managed_shade_and_the_reset_check_rebuilds_those_configured_before_but_not_now()
         {
             using (Rig r = new Rig())
             {
@@ -133,22 +133,25 @@ namespace MotionBlinds.Tests
                 Assert.Equal(new[] { "Is Online", "Move State", "Position", "Status", "Tilt" }, r.shade(cRoller).PropertyValues.Keys.OrderBy(k => k));
                 Assert.DoesNotContain("Tilt", r.shade(cTop).PropertyValues.Keys);
 
-                // The roller's setup is applied in this run only; its id goes to the saved late list.
+                // The roller's and the one-way motor's setups are applied in this run only; their ids
+                // go to the saved late list.
                 Assert.Null(HostSide.defaults(r.children[cRoller].ConfigurationController));
+                Assert.Null(HostSide.defaults(r.children[cOneWay].ConfigurationController));
                 CPLLCIO io = (CPLLCIO)get(r.platform, "Integrator");
-                Until(() => io.getSaved(cLateList, string.Empty) == cRoller, "the late list");
+                Until(() => io.getSaved(cLateList, string.Empty).Contains(cRoller) && io.getSaved(cLateList, string.Empty).Contains(cOneWay), "the late list");
                 r.platform.Dispose();
 
-                // Next start: no child gets its setup, and the check rebuilds only the roller.
+                // Next start: no child gets its setup, and the check rebuilds only those two.
                 r.make();
                 r.linked(false);
                 ReflectedAttributeDriverEntity before = r.shade(cRoller), top2 = r.shade(cTop);
                 while (r.removed.TryDequeue(out _)) { }
                 call(r.platform, "checkReset");
-                Assert.Equal(new[] { cRoller }, r.removed);
+                Assert.Equal(new[] { cRoller, cOneWay }.OrderBy(k => k, StringComparer.Ordinal), r.removed.OrderBy(k => k, StringComparer.Ordinal));
                 Assert.NotSame(before, r.shade(cRoller));
                 Assert.True(before.IsDisposed);
                 Assert.Same(top2, r.shade(cTop));
+                Until(() => r.shade(cRoller).PropertyValues.ContainsKey("Move State"), "a native shade again");
                 Assert.Equal("Shade", ((IDictionary<string, DriverEntityValue>)((IDictionary<string, DriverEntityValue>)r.platform.PropertyValues[cManaged].Value)[cRoller].Value)["UxCategory"].AsString());
             }
         }

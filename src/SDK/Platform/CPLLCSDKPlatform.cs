@@ -116,8 +116,8 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         private Dictionary<string, string> hvacNames = new Dictionary<string, string>();
         /// <summary>
-        /// Controller ids reported through trackLate; stored as a '|'-separated string under the
-        /// reset key.
+        /// Controller ids reported through trackLate; stored joined with the same separator the
+        /// power relays use, under the reset key.
         /// </summary>
         private HashSet<string> lateControllerIds = new HashSet<string>(StringComparer.Ordinal);
         /// <summary>
@@ -1741,7 +1741,7 @@ namespace SOLNOTEC.SDK.Platform
 
                 resetListLoaded = true;
                 int original = lateControllerIds.Count;
-                foreach (string item in (Integrator.getSaved<string>(ap.mt(972345709), string.Empty) ?? string.Empty).Split(new char[] { '|' }))
+                foreach (string item in (Integrator.getSaved<string>(ap.mt(972345709), string.Empty) ?? string.Empty).Split(new string[] { ap.mt(972418552) }, StringSplitOptions.None))
                 {
                     if (item.Trim().Length > 0)
                     {

@@ -217,6 +217,14 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 			}
 		}
 
+		/// <summary>
+		/// Blinds are rebuilt as onAdd pairs them, as native shades.
+		/// </summary>
+		protected override IPlatformExtension pairAgain(IPlatformExtension old, SOLNOTECBaseDevice device) {
+			MotionBlind blind = device as MotionBlind;
+			return (blind != null) ? new CPLLCSDKPairedShade(this, blind, SOLNOTECDevelopmentMode, true, blind.hasPosition) : base.pairAgain(old, device);
+		}
+
 		void handleUpdate(SOLNOTECBaseDevice device) {
 			onConsole?.Invoke(CPLLCSDKPlatformStrings.gacFormat005 + device.ID);
 
