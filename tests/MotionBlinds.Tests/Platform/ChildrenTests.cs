@@ -277,14 +277,16 @@ namespace MotionBlinds.Tests
         static bool? native(object child) => (child as CPLLCSDKPairedSensor)?.isNative ?? (child as CPLLCSDKPairedSecurity)?.isNative;
 
         /// <summary>Children follow the setting they were paired under (a leak sensor, the panel, a power
-        /// model); changing it rebuilds that kind alone.</summary>
+        /// model, a cover, a fan); changing it rebuilds that kind alone.</summary>
         [Theory]
         [InlineData(TestPlatform.NativeSensors, false, "leak", "Leak")]
         [InlineData(TestPlatform.NativeSecurity, true, "panel", "Device State")]
         [InlineData(TestPlatform.NativePower, false, "meter", "State")]
+        [InlineData(TestPlatform.NativeShades, false, "cover", "Move State")]
+        [InlineData(TestPlatform.NativeFans, true, "fan", "UI Device Page")]
         public void ChangingANativeSettingSwapsThatKindOfChild(string flag, bool start, string swapped, string shows)
         {
-            using HubHost host = new HubHost(false, false, TestPlatform.NativeSensors, TestPlatform.NativeSecurity, TestPlatform.NativePower);
+            using HubHost host = new HubHost(false, false, TestPlatform.NativeSensors, TestPlatform.NativeSecurity, TestPlatform.NativePower, TestPlatform.NativeShades, TestPlatform.NativeFans);
             SOLNOTECSensorDevice leak = new SOLNOTECSensorDevice { ID = "leak", Name = "Leak" }, meter = new SOLNOTECSensorDevice { ID = "meter", Name = "Meter" };
             ChildrenTests.Panel panel = new ChildrenTests.Panel();
             // The first apply carries the setting, so it is the baseline and queues no swap.
@@ -292,13 +294,17 @@ namespace MotionBlinds.Tests
             host.platform.pair(leak, p => new CPLLCSDKPairedSensor(p, leak, false, SOLNOTECSensorKind.water));
             host.platform.pair(panel, p => new CPLLCSDKPairedSecurity(p, panel, (o) => new ChildrenTests.PanelModel(o, panel), (o) => new ChildrenTests.PanelPage(o, panel)));
             host.platform.pair(meter, p => new CPLLCSDKPairedModel(p, meter, false, (o) => new CPLLCSDKDeviceSensor(o, meter, SOLNOTECSensorKind.none), DeviceUxCategory.PowerController));
-            Dictionary<string, object> before = new[] { "leak", "panel", "meter" }.ToDictionary(id => id, id => (object)host.child(id).Entity);
-            if (swapped != "meter") Assert.Equal(start, native(before[swapped]));
+            DeviceModelTests.TestCover cover = new DeviceModelTests.TestCover();
+            RelayFamilyTests.Relay fan = new RelayFamilyTests.Relay("fan");
+            host.platform.pair(cover, p => new CPLLCSDKPairedCover(p, cover));
+            host.platform.pair(fan, p => new CPLLCSDKPairedFan(p, fan));
+            Dictionary<string, object> before = new[] { "leak", "panel", "meter", "cover", "fan" }.ToDictionary(id => id, id => (object)host.child(id).Entity);
+            if (native(before[swapped]) is bool was) Assert.Equal(start, was);
 
             Assert.Null(host.set(flag, start ? "false" : "true"));
             Assert.True(HostSide.until(() => host.platform.SubControllers.TryGetValue(swapped, out ConfigurableDriverEntity c) && c.Entity != before[swapped], 8000));
             ConfigurableDriverEntity fresh = host.child(swapped);
-            if (swapped != "meter") Assert.Equal(!start, native(fresh.Entity));
+            if (native(fresh.Entity) is bool now) Assert.Equal(!start, now);
             Assert.Null(host.setup(fresh));
             Assert.Contains(shows, fresh.Entity.PropertyValues.Keys);
             Assert.All(before.Where(b => b.Key != swapped), b => Assert.Same(b.Value, host.child(b.Key).Entity));

@@ -66,7 +66,7 @@ namespace MotionBlinds.Tests
             }
         }
 
-        class TestCover : SOLNOTECCoverDevice
+        internal class TestCover : SOLNOTECCoverDevice
         {
             public readonly List<string> ran = new List<string>();
 
