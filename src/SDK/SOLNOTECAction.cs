@@ -12,22 +12,15 @@ namespace SOLNOTEC.SDK
 	{
 	public class SOLNOTECAction
 		{
-		private SOLNOTECAction(string id, string name)
-			{
-			ID						= id;
-			Name					= name;
-			}
-
-		public string ID									{ get; }
-		public string Name									{ get; }
 		public Action<string, IDictionary<string, DriverEntityValue>>	onExecuted;
 
 		/// <summary>
-		/// Creates the action and registers it, replacing any action of the same id.
+		/// Creates the action and registers it, replacing any action of the same id. The host's
+		/// command takes no title, so name is not kept.
 		/// </summary>
 		public static SOLNOTECAction SQ(ICPLLCOwner owner, string id, string name)
 			{
-			SOLNOTECAction			a	= new SOLNOTECAction(id, name);
+			SOLNOTECAction			a	= new SOLNOTECAction();
 			Remove(owner, id);
 			owner.Actions[id]		= a;
 			owner.Entity?.RegisterCommand(id, new DelegateCommandInstance((i, args) => a.onExecuted?.Invoke(i, args)));
