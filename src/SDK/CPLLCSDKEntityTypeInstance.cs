@@ -1,6 +1,6 @@
 /*
- * A data type a driver registers with the host: the host's type instance, also holding the CLR
- * type the definition was made from (null when none was given).
+ * A data type a driver registers with the host: the host's type instance. The CLR type the
+ * definition was made from is not kept; nothing reads it back.
  */
 using System;
 
@@ -9,10 +9,7 @@ using Crestron.DeviceDrivers.EntityModel.Data;
 
 namespace SOLNOTEC.SDK {
   public class CPLLCSDKEntityTypeInstance : EntityTypeInstance {
-    public Type ClrType { get; }
-
     public CPLLCSDKEntityTypeInstance(DriverEntityTypeDefinition definition, Type type) : base(definition) {
-      ClrType = type;
     }
   }
 }
