@@ -270,18 +270,17 @@ namespace SOLNOTEC.SDK
 
 		public void addControlsTitle(string title)	{ addDisplay("Controls", title, "Controls", title); }
 
-		public void addControlsClose(string icon, string text, string ui, string feedback)
-			{
-			addString("UI Icon Close", $"{text} Icon", "Icon of the button", icon, false, false);
-			addString("UI Text Close", $"{text} Text", "Text of the button", ui, false, false);
-			addString("UI Text Close Feedback", $"{text} Feedback", "Text when the device reports it", feedback, false, false);
-			}
+		public void addControlsClose(string icon, string text, string ui, string feedback)	{ addControls("Close", icon, text, ui, feedback); }
+		public void addControlsOpen(string icon, string text, string ui, string feedback)	{ addControls("Open", icon, text, ui, feedback); }
 
-		public void addControlsOpen(string icon, string text, string ui, string feedback)
+		/// <summary>
+		/// A button's icon, text and feedback text items, e.g. "UI Icon Open" for the open button.
+		/// </summary>
+		private void addControls(string button, string icon, string text, string ui, string feedback)
 			{
-			addString("UI Icon Open", $"{text} Icon", "Icon of the button", icon, false, false);
-			addString("UI Text Open", $"{text} Text", "Text of the button", ui, false, false);
-			addString("UI Text Open Feedback", $"{text} Feedback", "Text when the device reports it", feedback, false, false);
+			addString($"UI Icon {button}", $"{text} Icon", "Icon of the button", icon, false, false);
+			addString($"UI Text {button}", $"{text} Text", "Text of the button", ui, false, false);
+			addString($"UI Text {button} Feedback", $"{text} Feedback", "Text when the device reports it", feedback, false, false);
 			}
 
 		/// <summary>
