@@ -311,8 +311,7 @@ namespace SOLNOTEC.SDK.Device
         {
             lock (mLock)
             {
-                autoTimer?.Dispose();
-                autoTimer = null;
+                cancelAuto();
                 if (!settings.hasAuto || (settings.units <= 0)) return;
                 autoTimer = new SOLNOTECTimer(() => command("auto", close), settings.units, false, false) { onException = onException };
             }
