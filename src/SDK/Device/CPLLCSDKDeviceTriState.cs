@@ -83,7 +83,11 @@ namespace SOLNOTEC.SDK.Device
             move(SOLNOTECMoveState.closing, SOLNOTECMoveState.closed, device.transitionClose, device.setClose);
         }
 
-        private void move(SOLNOTECMoveState moving, SOLNOTECMoveState end, long ms, Action send)
+        /// <summary>
+        /// Sends the command and, unless only feedback is shown, shows moving until the device reports
+        /// another state, and end (if any) once the ms of travel have passed.
+        /// </summary>
+        private void move(SOLNOTECMoveState moving, SOLNOTECMoveState? end, long ms, Action send)
         {
             send();
             lock (mLock)
@@ -94,7 +98,7 @@ namespace SOLNOTEC.SDK.Device
                 {
                     commanded = moving;
                     reported = device.state;
-                    travel = new SOLNOTECTimer(() => arrived(end), Math.Max(ms, 0), false, true) { onException = onException };
+                    if (end.HasValue) travel = new SOLNOTECTimer(() => arrived(end.Value), Math.Max(ms, 0), false, true) { onException = onException };
                 }
             }
             update();
@@ -113,18 +117,7 @@ namespace SOLNOTEC.SDK.Device
         private void halt()
         {
             cancelAuto();
-            device.setStop();
-            lock (mLock)
-            {
-                travel?.Dispose();
-                travel = null;
-                if (!settings.useOnlyFeedback)
-                {
-                    commanded = SOLNOTECMoveState.stopped;
-                    reported = device.state;
-                }
-            }
-            update();
+            move(SOLNOTECMoveState.stopped, null, 0, device.setStop);
         }
 
         protected override void refresh()
