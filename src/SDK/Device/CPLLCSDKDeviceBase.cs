@@ -166,7 +166,15 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected static double fraction(IDictionary<string, DriverEntityValue> args, string key)
         {
-            return Math.Min(Math.Max(argument(args, key).AsDouble(), 0), 100) / 100.0;
+            return fraction(argument(args, key).AsDouble());
+        }
+
+        /// <summary>
+        /// Percent as a fraction clamped to 0..1: 40 gives 0.4.
+        /// </summary>
+        protected static double fraction(double percent)
+        {
+            return Math.Min(Math.Max(percent, 0), 100) / 100.0;
         }
 
         protected static DriverEntityValue argument(IDictionary<string, DriverEntityValue> args, string key)

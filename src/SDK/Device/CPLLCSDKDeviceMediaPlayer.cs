@@ -59,7 +59,7 @@ namespace SOLNOTEC.SDK.Device
             linkButton(next, device.next);
             linkValue(power, "Power", device.setPower);
             linkValue(mute, "Mute", device.setMute);
-            linkValue(volume, "Volume", (v) => device.setVolume(Math.Min(Math.Max(v, 0), 100) / 100.0));
+            linkValue(volume, "Volume", (v) => device.setVolume(fraction(v)));
         }
 
         protected override string controlsUI(int indent)
