@@ -200,13 +200,7 @@ namespace SOLNOTEC.SDK.Device
                 p = new List<string>(properties); a = new List<string>(actions); e = new List<string>(events);
                 properties.Clear(); actions.Clear(); events.Clear();
             }
-            foreach (string id in p)
-            {
-                ICPLLCProperty x;
-                if (owner.Properties.TryGetValue(id, out x)) { x.Remove(); owner.Properties.Remove(id); }
-            }
-            foreach (string id in a) { SOLNOTECAction.Remove(owner, id); }
-            foreach (string id in e) { SOLNOTECEvent.Remove(owner, id); }
+            CPLLCSDKExtensionUI.withdraw(owner, p, a, e);
         }
 
         private void remember(List<string> list, string id)

@@ -61,12 +61,20 @@ namespace SOLNOTEC.SDK.Extension
 
 		public virtual void Dispose()
 			{
-			foreach (string id in _properties)	{ if (owner.Properties.TryGetValue(id, out ICPLLCProperty p)) { p.Remove(); owner.Properties.Remove(id); } }
-			foreach (string id in _actions)		{ SOLNOTECAction.Remove(owner, id); }
-			foreach (string id in _events)		{ SOLNOTECEvent.Remove(owner, id); }
+			withdraw(owner, _properties, _actions, _events);
 			_properties.Clear();
 			_actions.Clear();
 			_events.Clear();
+			}
+
+		/// <summary>
+		/// Withdraws the properties, actions and events of these ids from the owner and the host.
+		/// </summary>
+		internal static void withdraw(ICPLLCOwner owner, IEnumerable<string> properties, IEnumerable<string> actions, IEnumerable<string> events)
+			{
+			foreach (string id in properties)	{ if (owner.Properties.TryGetValue(id, out ICPLLCProperty p)) { p.Remove(); owner.Properties.Remove(id); } }
+			foreach (string id in actions)		{ SOLNOTECAction.Remove(owner, id); }
+			foreach (string id in events)		{ SOLNOTECEvent.Remove(owner, id); }
 			}
 
 		private readonly List<string>	_properties			= new List<string>();
