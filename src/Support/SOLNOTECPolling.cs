@@ -1,9 +1,10 @@
 /*
  * Calls onTimedout every interval on its own background thread, one call at a time, the first one
  * interval after Start. Failed doubles the interval up to backoffMaximum (never below the started
- * interval) and Succeeded returns to the started interval; either one restarts the wait. Each
- * poller belongs to a scope, by default the ambient one at creation, and release(scope) disposes
- * every live poller of that scope. Dispose never waits for the thread, so it is safe in onTimedout.
+ * interval) and Succeeded returns to the started interval; either one that changes the interval
+ * restarts the wait. Each poller belongs to a scope, by default the ambient one at creation, and
+ * release(scope) disposes every live poller of that scope. Dispose never waits for the thread, so
+ * it is safe in onTimedout.
  */
 using System;
 using System.Collections.Generic;
