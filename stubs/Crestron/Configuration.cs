@@ -69,19 +69,17 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     {
         public string ControllerId { get; }
         public string DataDirectory { get; }
-        public IComponentLogger Logger { get; }
         public DriverDefinition Definition { get; } = new DriverDefinition();
 
-        private DataDrivenConfigurationControllerArgs(string controllerId, string dataDirectory, IComponentLogger logger)
+        private DataDrivenConfigurationControllerArgs(string controllerId, string dataDirectory)
         {
             ControllerId = controllerId;
             DataDirectory = dataDirectory;
-            Logger = logger;
         }
 
         public static DataDrivenConfigurationControllerArgs FromResources(DriverControllerCreationArgs args, DriverImplementationResources resources, string controllerId)
         {
-            return new DataDrivenConfigurationControllerArgs(controllerId, args?.DriverDataDirectoryPath, resources?.Logger);
+            return new DataDrivenConfigurationControllerArgs(controllerId, args?.DriverDataDirectoryPath);
         }
     }
 
