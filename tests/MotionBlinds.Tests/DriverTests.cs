@@ -6,12 +6,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
+using SOLNOTEC.Tests.Support;
 using Stubs.Bridge;
 using Xunit;
 
@@ -37,7 +36,7 @@ namespace MotionBlinds.Tests
             public Rig()
             {
                 Environment.SetEnvironmentVariable("MOTION_BROADCAST", "127.0.0.1");
-                bridge.travelMs = 200; bridge.heartbeatMs = 600000; bridge.pushPort = FreePort();
+                bridge.travelMs = 200; bridge.heartbeatMs = 600000; bridge.pushPort = Ports.FreeUdp();
                 bridge.Start();
                 driver.port = bridge.endpoint.Port; driver.pushPort = bridge.pushPort;
                 driver.onError = e => { lock (errors) errors.Add(e); };
@@ -49,13 +48,7 @@ namespace MotionBlinds.Tests
             public void Dispose() { driver.Dispose(); bridge.Dispose(); }
         }
 
-        static int FreePort() { using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) return ((IPEndPoint)u.Client.LocalEndPoint).Port; }
-
-        static void Until(Func<bool> done, string what, int ms = 5000)
-        {
-            DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
-            while (!done()) { Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what); Thread.Sleep(20); }
-        }
+        static void Until(Func<bool> done, string what, int ms = 5000) { Assert.True(HostSide.until(done, ms), "timed out waiting for " + what); }
 
         [Fact]
         public void Link_registers_each_motor_and_splits_a_top_down_bottom_up_motor_into_rails()

@@ -35,12 +35,6 @@ namespace MotionBlinds.Tests
             Directory.Delete(_folder, true);
         }
 
-        static bool waitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 60 && !done(); i++) Thread.Sleep(50);
-            return done();
-        }
-
         [Fact]
         public void A_licence_holds_for_its_trial_then_expires_once_and_accepts_no_key()
         {
@@ -51,7 +45,7 @@ namespace MotionBlinds.Tests
                 key.onLicensed = () => Interlocked.Increment(ref raised);
                 key.applyKey(true, true, "0123456789ABCDEF");
                 Assert.True(key.isLicensed);
-                Assert.True(waitFor(() => raised > 0));
+                Assert.True(HostSide.until(() => raised > 0));
                 key.applyKey(true, true, "FEDCBA9876543210");
                 Thread.Sleep(300);
                 Assert.Equal((false, 1), (key.isLicensed, raised));
@@ -74,13 +68,13 @@ namespace MotionBlinds.Tests
                 debug.Start();
                 Assert.False(debug.isOn);
                 File.WriteAllText(named, ""); File.WriteAllText(zero, "");
-                Assert.True(waitFor(() => debug.isOn));
+                Assert.True(HostSide.until(() => debug.isOn));
                 debug.Log("first line");
                 File.Delete(named);
                 Thread.Sleep(1500);
                 Assert.True(debug.isOn);
                 File.Delete(zero);
-                Assert.True(waitFor(() => !debug.isOn));
+                Assert.True(HostSide.until(() => !debug.isOn));
                 Thread.Sleep(300);
             }
             Assert.Equal(new[] { true, false }, changes);

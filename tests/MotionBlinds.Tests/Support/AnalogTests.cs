@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using MotionBlinds.Tests;
 using SOLNOTEC.Support;
 using Xunit;
 
@@ -20,15 +21,6 @@ public class AnalogTests
         var analog = new SOLNOTECAnalog { uShortValue = level, startTimer = 60, incrementTimer = 20 };
         analog.onAnalog += _events.Enqueue;
         return analog;
-    }
-
-    static bool waitFor(Func<bool> condition, int milliseconds = 3000)
-    {
-        for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < milliseconds; Thread.Sleep(10))
-        {
-            if (condition()) { return true; }
-        }
-        return condition();
     }
 
     [Fact]
@@ -52,7 +44,7 @@ public class AnalogTests
 
         press(true);
         Assert.Equal(first, level.uShortValue);
-        Assert.True(waitFor(() => Math.Abs(level.uShortValue - from) >= 5), $"held level stayed at {level.uShortValue}");
+        Assert.True(HostSide.until(() => Math.Abs(level.uShortValue - from) >= 5), $"held level stayed at {level.uShortValue}");
 
         press(false);
         var released = level.uShortValue;
@@ -84,7 +76,7 @@ public class AnalogTests
 
         (raise ? (Action<bool>)level.Raise : level.Lower)(true);
 
-        Assert.True(waitFor(() => level.uShortValue == bound));
+        Assert.True(HostSide.until(() => level.uShortValue == bound));
         var count = _events.Count;
         Thread.Sleep(200);
         Assert.Equal(bound, level.uShortValue);
@@ -102,7 +94,7 @@ public class AnalogTests
 
         level.Ramp(to);
 
-        Assert.True(waitFor(() => level.uShortValue == to, 5000));
+        Assert.True(HostSide.until(() => level.uShortValue == to, 5000));
         Assert.InRange(clock.ElapsedMilliseconds, 900, 5000);
         Thread.Sleep(300);
         Assert.Equal(steps, _events);
