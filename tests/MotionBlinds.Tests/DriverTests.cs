@@ -16,9 +16,6 @@ using Xunit;
 
 namespace MotionBlinds.Tests
 {
-    [CollectionDefinition("shared", DisableParallelization = true)]
-    public class SharedCollection {}
-
     [Collection("shared")]
     public class DriverTests
     {

@@ -1,6 +1,7 @@
 /*
- * Tests that bind sockets share this collection, so they never run alongside each other, and pick
- * their ports here: ports the operating system reports free on loopback at that moment.
+ * Tests that bind sockets or change process-wide state (environment, console) share this one
+ * collection, so they never run alongside each other, and pick their ports here: ports the
+ * operating system reports free on loopback at that moment.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -11,7 +12,7 @@ namespace SOLNOTEC.Tests.Support;
 [CollectionDefinition(Name, DisableParallelization = true)]
 public class Ports
 {
-    public const string Name = "Ports";
+    public const string Name = "shared";
 
     public static int FreeTcp()
     {
