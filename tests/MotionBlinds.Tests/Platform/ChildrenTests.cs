@@ -81,16 +81,6 @@ namespace MotionBlinds.Tests
             protected override void refresh() { showOnOff(null, new string[0]); }
         }
 
-        public sealed class Hvac : CPLLCHVACDevice
-        {
-            public Hvac(string id, string name, double temp) { ID = id; Name = name; currentMode = "Heat"; hasCurrentTemp = true; isCentigrade = true; currentTemp = temp; }
-            public override void sendModeCommand(string mode) { } public override void sendFanCommand(string command) { }
-            public override void sendSwingCommand(string command) { } public override void sendSmartCommand(string command) { }
-            public override void setHeatTemp(double temp) { } public override void setCoolTemp(double temp) { }
-            public override void setAutoTemp(double temp) { } public override void setSlabTemp(double temp) { }
-            public override void setSlabOn(bool on) { } public override void setFanSpeed(int speed) { } public override void sync() { }
-        }
-
         sealed class Port : IDriverEntityTransport
         {
             public readonly List<string> sent = new List<string>();
@@ -212,7 +202,8 @@ namespace MotionBlinds.Tests
         {
             using HubHost host = new HubHost(false, true);
             host.configure();
-            Hvac hall = new Hvac("hall", "Hall", 20.04), bed = new Hvac("bed", "Bed", 18);
+            Thermostat hall = new Thermostat { ID = "hall", Name = "Hall", currentMode = "Heat", hasCurrentTemp = true, isCentigrade = true, currentTemp = 20.04 },
+                bed = new Thermostat { ID = "bed", Name = "Bed", currentMode = "Heat", hasCurrentTemp = true, isCentigrade = true, currentTemp = 18 };
             host.platform.invoke("setHVACName", hall, "Upstairs");
             host.platform.pair(hall, p => new CPLLCSDKPairedAppliance(p, hall));
             host.platform.pair(bed, p => new CPLLCSDKPairedAppliance(p, bed));
