@@ -26,11 +26,6 @@ namespace SOLNOTEC.SDK.Definitions {
 namespace SOLNOTEC.SDK.Definitions {
     public enum LockEventType {
         Locked,
-        Unlocked,
-        LockedByKeypad,
-        UnlockedByKeypad,
-        LockFailed,
-        UnlockFailed,
-        Jammed
+        Unlocked
     }
 }
