@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
@@ -202,13 +201,12 @@ namespace MotionBlinds.Tests
                 r.bridge.silent = true;
                 // CheckLive probes a bridge only after cSilentSeconds without news, and takes it
                 // offline at the second miss; the bridge's last news is moved back instead of waiting.
-                MethodInfo checkLive = typeof(SOLNOTECMotionBlinds).GetMethod("CheckLive", BindingFlags.NonPublic | BindingFlags.Instance);
-                IDictionary bridges = (IDictionary)typeof(SOLNOTECMotionBlinds).GetField("_bridges", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(r.driver);
+                IDictionary bridges = (IDictionary)Reflect.get(r.driver, "_bridges");
                 for (int i = 0; i < 2; i++)
                 {
                     foreach (object b in bridges.Values) b.GetType().GetField("last").SetValue(b, DateTime.UtcNow.AddHours(-1));
                     Assert.True(r.driver.blinds.All(d => d.isAvailable), "offline after one miss");
-                    checkLive.Invoke(r.driver, null);
+                    Reflect.call(r.driver, "CheckLive");
                 }
                 Assert.True(r.driver.blinds.All(d => !d.isAvailable));
 

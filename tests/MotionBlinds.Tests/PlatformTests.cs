@@ -24,6 +24,7 @@ using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.Support;
 using Stubs.Bridge;
 using Xunit;
+using static MotionBlinds.Tests.Reflect;
 
 namespace MotionBlinds.Tests
 {
@@ -32,15 +33,6 @@ namespace MotionBlinds.Tests
     {
         const string cRoller = "f0c77f1a2b3c0001", cRails = "f0c77f1a2b3c0002", cTop = "f0c77f1a2b3c0002#rtop", cBottom = "f0c77f1a2b3c0002#rbottom", cOneWay = "f0c77f1a2b3c0003";
         const string cLinkStep = "972411980", cManaged = "972345611", cLateList = "972345709";
-        const BindingFlags cAny = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-        static T member<T>(Type t, Func<Type, T> find) where T : MemberInfo { for (; t != null; t = t.BaseType) { T m = find(t); if (m != null) return m; } return null; }
-        static object get(object o, string name)
-        {
-            FieldInfo f = member(o.GetType(), t => t.GetField(name, cAny | BindingFlags.DeclaredOnly));
-            return f != null ? f.GetValue(o) : member(o.GetType(), t => t.GetProperty(name, cAny | BindingFlags.DeclaredOnly)).GetValue(o);
-        }
-        static object call(object o, string name, params object[] args) { return member(o.GetType(), t => t.GetMethod(name, cAny | BindingFlags.DeclaredOnly)).Invoke(o, args); }
 
         static void Until(Func<bool> done, string what, int ms = 8000) { Assert.True(HostSide.until(done, ms), "timed out waiting for " + what); }
 

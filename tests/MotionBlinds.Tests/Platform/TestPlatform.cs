@@ -29,7 +29,6 @@ namespace MotionBlinds.Tests
         /// <summary>Ids of the platform's optional items (as the code names them) and its link step.</summary>
         public const string NativeShades = "972422217", NativeFans = "972422679", NativeSensors = "972421343", NativePower = "972421968",
             NativeSecurity = "972420378", PowerRelays = "972422243", SerialChannel = "972396412", SerialStep = "972396395", LinkStep = "972411980";
-        const BindingFlags cAny = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
         public readonly ConcurrentQueue<string> received = new ConcurrentQueue<string>();
 
@@ -55,10 +54,10 @@ namespace MotionBlinds.Tests
         }
 
         /// <summary>The platform's item store (internal to the driver, so reached as the driver reaches it).</summary>
-        public CPLLCIO io => (CPLLCIO)typeof(CPLLCSDKPlatform).GetProperty("Integrator", cAny).GetValue(this);
+        public CPLLCIO io => (CPLLCIO)Reflect.get(this, "Integrator");
 
         /// <summary>Runs one of the platform's private or internal members, e.g. a debounce timer's target.</summary>
-        public object invoke(string method, params object[] args) => typeof(CPLLCSDKPlatform).GetMethod(method, cAny).Invoke(this, args);
+        public object invoke(string method, params object[] args) => Reflect.call(this, method, args);
 
         public void pair(SOLNOTECBaseDevice device, Func<CPLLCSDKPlatform, IPlatformExtension> make) => pairDevice(device, () => make(this));
 
@@ -79,7 +78,7 @@ namespace MotionBlinds.Tests
         /// <summary>Restarts the licence with a trial of the given seconds (0: unlicensed from now on).</summary>
         public void trial(int seconds)
         {
-            PropertyInfo key = typeof(CPLLCSDKPlatform).GetProperty("PlatformKey", cAny);
+            PropertyInfo key = typeof(CPLLCSDKPlatform).GetProperty("PlatformKey", Reflect.cAny);
             ((LicenseKey)key.GetValue(this))?.Dispose();
             key.SetValue(this, new LicenseKey(typeof(CPLLCSDKPlatform).Assembly, seconds));
             establishLicense();

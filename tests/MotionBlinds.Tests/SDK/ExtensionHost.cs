@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Attributes;
@@ -81,6 +82,22 @@ namespace MotionBlinds.Tests
             setOnline(this, Device, isLicensed, toConsole, "gate");
             isInitialized = true;
         }
+    }
+
+    /// <summary>
+    /// Reaches a private field, property or method of an object, declared by its type or a base type.
+    /// </summary>
+    public static class Reflect
+    {
+        public const BindingFlags cAny = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        static T member<T>(Type t, Func<Type, T> find) where T : MemberInfo { for (; t != null; t = t.BaseType) { T m = find(t); if (m != null) return m; } return null; }
+        public static object get(object o, string name)
+        {
+            FieldInfo f = member(o.GetType(), t => t.GetField(name, cAny | BindingFlags.DeclaredOnly));
+            return f != null ? f.GetValue(o) : member(o.GetType(), t => t.GetProperty(name, cAny | BindingFlags.DeclaredOnly)).GetValue(o);
+        }
+        public static object call(object o, string name, params object[] args) { return member(o.GetType(), t => t.GetMethod(name, cAny | BindingFlags.DeclaredOnly)).Invoke(o, args); }
     }
 
     /// <summary>

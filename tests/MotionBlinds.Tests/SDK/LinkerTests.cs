@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Threading;
 using SOLNOTEC.SDK;
 using SOLNOTEC.Support;
@@ -15,12 +14,7 @@ namespace MotionBlinds.Tests
     [Collection("shared")]
     public class LinkerTests
     {
-        static T field<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
-
-        static SOLNOTECPolling poller(CPLLCSDKLinker linker) { return field<SOLNOTECPolling>(linker, "_linkPolling"); }
+        static SOLNOTECPolling poller(CPLLCSDKLinker linker) { return (SOLNOTECPolling)Reflect.get(linker, "_linkPolling"); }
 
         [Fact]
         public void LinkInBackground_runs_the_latest_key_on_its_queue_and_skips_replaced_ones()
@@ -51,7 +45,7 @@ namespace MotionBlinds.Tests
                 SOLNOTECPolling p = poller(linker);
                 for (int i = 0; i < 5; i++)
                 {
-                    intervals.Add(field<int>(p, "_interval"));
+                    intervals.Add((int)Reflect.get(p, "_interval"));
                     linker.linkAgain(() => second++);
                 }
                 Assert.Same(p, poller(linker));
