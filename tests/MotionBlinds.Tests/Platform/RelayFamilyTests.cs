@@ -14,6 +14,7 @@ using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Platform;
 using Xunit;
+using static MotionBlinds.Tests.HostSide;
 
 namespace MotionBlinds.Tests
 {
@@ -35,13 +36,6 @@ namespace MotionBlinds.Tests
             public override void setLevel(double value) { asked.Enqueue("level " + value); }
             public override void setColor(string rgb) { asked.Enqueue("color " + rgb); }
             public override void setColorTemperature(long kelvin) { asked.Enqueue("kelvin " + kelvin); }
-        }
-
-        internal static Dictionary<string, DriverEntityValue> args(params object[] kv)
-        {
-            Dictionary<string, DriverEntityValue> d = new Dictionary<string, DriverEntityValue>();
-            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = DriverEntityValue.From(kv[i + 1]);
-            return d;
         }
 
         internal static DriverEntityValue value(ConfigurableDriverEntity c, string id) => c.Entity.PropertyValues[id];

@@ -58,12 +58,7 @@ namespace MotionBlinds.Tests
             public override void onUpdate() { if (page == null) base.onUpdate(); else page.updateUI(); }
             public override void onInitialize() { page?.updateUIInitialize(); }
 
-            public bool Run(string command, params object[] nameValue)
-            {
-                Dictionary<string, DriverEntityValue> args = new Dictionary<string, DriverEntityValue>();
-                for (int i = 0; i < nameValue.Length; i += 2) args[(string)nameValue[i]] = DriverEntityValue.From(nameValue[i + 1]);
-                return DoCommand(command, args);
-            }
+            public bool Run(string command, params object[] nameValue) => DoCommand(command, HostSide.args(nameValue));
         }
 
         internal class TestCover : SOLNOTECCoverDevice

@@ -130,6 +130,14 @@ namespace MotionBlinds.Tests
             return c.ApplyConfigurationItemValues(DataDrivenConfigurationController.ApplyConfigurationAction.UpdateValue, step, values);
         }
 
+        /// <summary>A command's arguments from name/value pairs.</summary>
+        public static Dictionary<string, DriverEntityValue> args(params object[] nameValue)
+        {
+            Dictionary<string, DriverEntityValue> d = new Dictionary<string, DriverEntityValue>();
+            for (int i = 0; i < nameValue.Length; i += 2) d[(string)nameValue[i]] = DriverEntityValue.From(nameValue[i + 1]);
+            return d;
+        }
+
         public List<DriverEntityValue> values(string id)
         {
             return published.Where(p => p.Key == id).Select(p => p.Value).ToList();
