@@ -1,7 +1,8 @@
 /*
  * The host's part for extension tests: a gate device and an extension driver for it, written as a
  * hub's driver would write one on CPLLCSDKExtensionBase, and the host side that applies its
- * configuration and records what it publishes.
+ * configuration and records what it publishes. HostSide and Reflect also hold the helpers every
+ * test shares: waiting, command arguments, reaching private members.
  */
 using System;
 using System.Collections.Concurrent;
