@@ -241,6 +241,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
         public string ControllerId { get; }
 
+        public event EventHandler DefinitionChanged;
         public event EventHandler<SubControllersChangedEventArgs> SubControllersChanged;
         /// <summary>Host side: a declared event fired.</summary>
         public event EventHandler<DriverEventRaisedEventArgs> EventRaised;
@@ -347,9 +348,9 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             return DriverEntityValue.From(entries?.ToDictionary(e => e.Key, e => e.Value));
         }
 
-        /// <summary>The stand-in host reads an entity's definition when it needs it, so a change tells it nothing.</summary>
         protected void RaiseDefinitionChangedEvent()
         {
+            DefinitionChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public IReadOnlyDictionary<string, ConfigurableDriverEntity> SubControllers
