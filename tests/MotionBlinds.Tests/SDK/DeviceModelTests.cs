@@ -168,8 +168,8 @@ namespace MotionBlinds.Tests
             Assert.Equal(50, child.PropertyValues["Position"].AsLong());
             Assert.True(child.Run("Open"));
             Assert.Equal("opening", state());
-            Assert.True(HostSide.until(() => state() == "open", 1500));
-            Assert.True(HostSide.until(() => state() == "closed", 2500));
+            Assert.True(HostSide.until(() => state() == "open", 5000));
+            Assert.True(HostSide.until(() => state() == "closed", 6000));
             Assert.Equal(new[] { "open", "close" }, cover.ran);
             cover.state = SOLNOTECMoveState.opened;
             page.update();

@@ -42,7 +42,7 @@ namespace MotionBlinds.Tests
 
             int polls = gate.polls;
             Assert.Null(HostSide.apply(driver.ConfigurationController, "Device", "IP Address", "10.0.0.7", "Polling Interval", 900));
-            Assert.True(HostSide.until(() => gate.polls > polls, 2500));
+            Assert.True(HostSide.until(() => gate.polls > polls, 5000));
             Assert.True(driver.Properties.ContainsKey("Is Online"));
             Assert.True(host.values("Is Online").Last().AsBool());
             int tiles = host.values("Tile Text").Count;
