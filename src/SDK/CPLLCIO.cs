@@ -173,12 +173,14 @@ namespace SOLNOTEC.SDK
 			}
 
 		/// <summary>
-		/// The serial line is fixed by the driver, so its settings are only shown.
+		/// The serial line is fixed by the driver, so its settings are only shown; the host picks
+		/// the channel in the step the platform's isSerialStep names.
 		/// </summary>
 		public void establishSerial(long baud, long dataBits, long stopBits, string parity)
 			{
-			addStep(ioSerial);
+			addStep(ap.mt(972396395));
 			addDisplay(ioSerial, "Serial line", ioSerial, $"{baud} baud, {dataBits} data bits, {stopBits} stop bits, {parity}");
+			addString(ap.mt(972396412), "Channel", "Serial channel", string.Empty, false, false);
 			}
 
 		public void addPolling(SOLNOTECBaseDevice device)						{ addPolling(device, device.pollingMin); }

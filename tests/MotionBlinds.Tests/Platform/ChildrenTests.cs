@@ -228,12 +228,13 @@ namespace MotionBlinds.Tests
             host.platform.ConfigurationController.SetTransport(port);
             Assert.False(host.platform.send("early"));
             Assert.Null(host.configure());
+            Assert.False(host.platform.send("blank"));
             ConfigurationItem channel = host.platform.ConfigurationController.Args.Definition.Items.Single(i => i.Id == TestPlatform.SerialChannel);
-            Assert.Null(HostSide.apply(host.platform.ConfigurationController, channel.StepId, channel.Id, "COM2"));
+            Assert.Null(HostSide.apply(host.platform.ConfigurationController, channel.StepId, channel.Id, "COM3"));
 
             Assert.True(host.platform.send("hello"));
             port.receive("world");
-            Assert.Equal(new[] { "COM2:hello" }, port.sent);
+            Assert.Equal(new[] { "COM3:hello" }, port.sent);
             Assert.Equal(new[] { "world" }, host.platform.received);
 
             host.platform.ConfigurationController.UnsetTransport(port);

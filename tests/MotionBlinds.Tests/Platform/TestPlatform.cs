@@ -28,7 +28,7 @@ namespace MotionBlinds.Tests
     {
         /// <summary>Ids of the platform's optional items (as the code names them) and its link step.</summary>
         public const string NativeShades = "972422217", NativeFans = "972422679", NativeSensors = "972421343", NativePower = "972421968",
-            NativeSecurity = "972420378", PowerRelays = "972422243", SerialChannel = "972396412", SerialStep = "972396395", LinkStep = "972411980";
+            NativeSecurity = "972420378", PowerRelays = "972422243", SerialChannel = "972396412", LinkStep = "972411980";
 
         public readonly ConcurrentQueue<string> received = new ConcurrentQueue<string>();
 
@@ -44,12 +44,7 @@ namespace MotionBlinds.Tests
                 if (id == PowerRelays) io.addSaved<string>(id, string.Empty);
                 else io.addList(id, id, id, "false", new[] { "false", "true" }, false);
             }
-            if (serial)
-            {
-                establishSerial();
-                io.addStep(SerialStep);
-                io.addString(SerialChannel, "Channel", "Serial channel", string.Empty, false, false);
-            }
+            if (serial) establishSerial();
             endPlatform();
         }
 
