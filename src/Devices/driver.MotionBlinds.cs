@@ -209,8 +209,8 @@ namespace SOLNOTEC.Devices
                 // Invalid entries are dropped silently here, unlike in ParseEndpoints.
                 List<IPEndPoint> endpoints = SOLNOTECUdp.addressList(addresses).Where(L => SOLNOTECUdp.isAddress(L)).Select(ParseEndpoint).ToList();
                 cDeviceInfo d = Scan(endpoints).FirstOrDefault(L => L != null); if (d == null) return null;
-                // With no device behind the bridge the key can't be tested, so it is accepted.
-                cDeviceProbe f = d.probes.FirstOrDefault(L => L != null); if (f == null) return true;
+                // With no motor behind the bridge the key can't be tested, so it is accepted.
+                cDeviceProbe f = d.probes.FirstOrDefault(L => L != null && MotionProtocol.isMotor(L.deviceType)); if (f == null) return true;
                 string bridgeToken = MotionProtocol.accessToken(d.key, key);
                 JObject result = Request(d.endpoint, MotionProtocol.writeDevice(f.mac, f.deviceType, bridgeToken, new JObject { { "getStatus", 5 } }), "WriteDevice", f.mac, 3);
                 // Any reply that carries an error field counts as a rejected key.

@@ -115,10 +115,9 @@ namespace Stubs.Bridge
             string sub = (string)m["mac"];
             JsonObject answer = new JsonObject { ["msgType"] = reply, ["mac"] = sub, ["deviceType"] = (string)m["deviceType"], ["msgID"] = Id() };
             Motor d; lock (_lock) d = motors.FirstOrDefault(x => x.mac == sub);
-            string error = (string)m["AccessToken"] != accessToken(token, key) ? "AccessToken is wrong" : d == null && sub != mac ? "no such device" : null;
+            // Only motors take device writes; the bridge's own entry in its list is no motor.
+            string error = (string)m["AccessToken"] != accessToken(token, key) ? "AccessToken is wrong" : d == null ? "no such device" : null;
             if (error != null) { answer["error"] = error; answer["token"] = token; Send(from, answer); return; }
-            // The bridge answers for itself too (the driver's checkLogin asks the first listed device).
-            if (d == null) { answer["data"] = new JsonObject { ["currentState"] = 2, ["numberOfDevices"] = motors.Count, ["RSSI"] = -60 }; Send(from, answer); return; }
             if (m["data"] is JsonObject data) lock (_lock) Command(d, data);
             lock (_lock) answer["data"] = Status(d);
             Send(from, answer);
