@@ -797,21 +797,21 @@ namespace SOLNOTEC.SDK.Device
 
     private string pressure()
     {
-      // The units text is trimmed and compared ignoring case. Only "inHg" or "inches" take the
-      // converted, fixed-decimal branches.
+      // The units text is trimmed and compared ignoring case. Only millibars ("mb" or "hPa") take
+      // the converted, fixed-decimal branches.
       string units = (device.pressureUnits ?? string.Empty).Trim();
-      bool inHg = units.Equals("inHg", StringComparison.OrdinalIgnoreCase)
-        || units.Equals("inches", StringComparison.OrdinalIgnoreCase);
+      bool millibars = units.Equals("mb", StringComparison.OrdinalIgnoreCase)
+        || units.Equals("hPa", StringComparison.OrdinalIgnoreCase);
       double value = device.pressure;
       double? elevation = elevationMeters();
       // The sea-level reduction applies only to station-level readings with a known elevation,
       // from the user or from the device.
-      if (inHg && device.isStationPressure && elevation.HasValue)
+      if (device.isStationPressure && elevation.HasValue)
         value = seaLevel(value, elevation.Value);
       // For example, 1013.25 times 0.02953 gives "29.92". The number is printed without a unit.
-      if (inHg && !usesSAEU())
+      if (millibars && !usesSAEU())
         return string.Format("{0:F2}", value * 0.02953); // miliBars to inches of Mercury
-      if (inHg)
+      if (millibars)
         return string.Format("{0:F1}", value);
       // Any other units print the value followed by the units text; Trim drops the trailing space
       // when units are empty.

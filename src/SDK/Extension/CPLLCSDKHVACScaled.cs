@@ -94,9 +94,9 @@ namespace SOLNOTEC.SDK.Extension
 			cool = copyRange(Device.cool);
 			auto = copyRange(Device.auto);
 			slab = copyRange(Device.slab);
-			// The auto setpoint is clamped into the shown heat range rather than its own, so with
-			// heat 16 to 30 a shown auto value of 31 becomes 30.
-			auto.value = Math.Min(Math.Max(auto.value, heat.min), heat.max);
+			// The auto setpoint stays in its own shown range, where copyRange has put it, even
+			// where that range goes beyond the heat range.
+			auto.value = Math.Min(Math.Max(auto.value, auto.min), auto.max);
 		}
 
 		public double toShown(double value) {

@@ -173,20 +173,29 @@ namespace MotionBlinds.Tests
             d.Dispose();
         }
 
+        /// <summary>
+        /// The barometer is 900 mb at the station, 1000 m up: reduced to sea level at the station's
+        /// temperature, then shown in millibars, or in inches of mercury in Fahrenheit.
+        /// </summary>
         [Theory]
-        [InlineData("Celsius", false, "Cloudy, 20C, 40%, 14.4km/hr E", "Rain today 12.7mm")]
-        [InlineData("Fahrenheit", false, "Cloudy, 68F, 40%, 8.94776mph E", "Rain today 0.50in")]
-        [InlineData("Device", true, "Cloudy, 68C, 40%, 14.4km/hr E", "Rain today 12.7mm")]
-        public void WeatherUnitsFollowTheScaleSetting(string scale, bool deviceCelsius, string tile, string rain)
+        [InlineData("Celsius", false, "Cloudy, 20C, 40%, 14.4km/hr E", "Rain today 12.7mm", "1010.0")]
+        [InlineData("Fahrenheit", false, "Cloudy, 68F, 40%, 8.94776mph E", "Rain today 0.50in", "29.82")]
+        [InlineData("Device", true, "Cloudy, 68C, 40%, 14.4km/hr E", "Rain today 12.7mm", "993.9")]
+        public void WeatherUnitsFollowTheScaleSetting(string scale, bool deviceCelsius, string tile, string rain, string barometer)
         {
             using HostSide host = new HostSide();
             SOLNOTECWeatherDevice ws = station();
             ws.isCelsius = deviceCelsius;
             ws.rainToday = 12.7;
+            ws.hasPressure = ws.isStationPressure = ws.hasElevation = true;
+            ws.pressure = 900;
+            ws.pressureUnits = "mb";
+            ws.elevation = 1000;
             WeatherDriver d = host.watch(new WeatherDriver(host.dir, "units", ws));
             HostSide.apply(d.ConfigurationController, "Settings", "Temperature Scale", scale);
             Assert.Equal(tile, d.PropertyValues["Tile Text"].AsString());
             Assert.Contains(rain, d.lines("Forecast"));
+            Assert.Contains("Barometer at the elevation set { in settings } at " + barometer, d.lines("Forecast"));
             ws.isAvailable = false;
             d.page.update();
             Assert.Equal("No data", d.PropertyValues["Tile Text"].AsString());
@@ -278,7 +287,7 @@ namespace MotionBlinds.Tests
             Assert.Equal(70, d.PropertyValues["Heat Setpoint"].AsDouble());
             Assert.Equal(new[] { 62.0, 86.0, 1.0 }, new[] { d.shown.heat.min, d.shown.heat.max, d.shown.heat.step });
             Assert.Equal(70.3, d.shown.currentTemp);
-            Assert.Equal(86, d.shown.auto.value);
+            Assert.Equal(91, d.shown.auto.value);
             Assert.True(d.SetPropertyValue("Heat Setpoint", new DriverEntityValue(75.0)));
             Assert.True(d.SetPropertyValue("Mode", new DriverEntityValue("cool")));
             Assert.Equal(new[] { "heat:24", "mode:cool" }, t.sent);
