@@ -340,7 +340,7 @@ namespace SOLNOTEC.Support
 
             const SslProtocols tls13 = (SslProtocols)12288;
             SslProtocols wanted = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
-            if (typeof(object).Assembly.GetName().Name == "mscorlib") wanted |= tls13;
+            if (typeof(object).Assembly.GetName().Name != "mscorlib") wanted |= tls13;
 
             secure.AuthenticateAsClient(host.Trim(), null, wanted, false);
 

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -67,12 +68,13 @@ sealed class MailServer : IDisposable
     readonly CancellationTokenSource _stop = new();
     readonly Task _running;
 
-    public MailServer(X509Certificate2 certificate = null, bool implicitTls = false, bool plainLogin = true)
+    public MailServer(X509Certificate2 certificate = null, bool implicitTls = false, bool plainLogin = true, SslProtocols tls = SslProtocols.None)
     {
         var options = new SmtpServerOptionsBuilder().ServerName("localhost").Endpoint(b =>
         {
             b.Endpoint(new IPEndPoint(IPAddress.Loopback, Port)).IsSecure(implicitTls).AllowUnsecureAuthentication(plainLogin);
             if (certificate != null) { b.Certificate(certificate); }
+            if (tls != SslProtocols.None) { b.SupportedSslProtocols(tls); }
         }).Build();
         var services = new ServiceProvider();
         services.Add(new DelegatingUserAuthenticator((user, password) =>
@@ -117,12 +119,13 @@ sealed class MailServer : IDisposable
 public class SmtpTests(SmtpCertificates certificates) : IClassFixture<SmtpCertificates>
 {
     [Theory]
-    [InlineData(SOLNOTECSmtpSecurity.None, false)]
-    [InlineData(SOLNOTECSmtpSecurity.StartTls, false)]
-    [InlineData(SOLNOTECSmtpSecurity.Tls, true)]
-    public void Send_LogsInAndDelivers(SOLNOTECSmtpSecurity security, bool implicitTls)
+    [InlineData(SOLNOTECSmtpSecurity.None, false, SslProtocols.None)]
+    [InlineData(SOLNOTECSmtpSecurity.StartTls, false, SslProtocols.None)]
+    [InlineData(SOLNOTECSmtpSecurity.Tls, true, SslProtocols.None)]
+    [InlineData(SOLNOTECSmtpSecurity.Tls, true, SslProtocols.Tls13)]
+    public void Send_LogsInAndDelivers(SOLNOTECSmtpSecurity security, bool implicitTls, SslProtocols serverTls)
     {
-        using var server = new MailServer(certificates.Trusted, implicitTls);
+        using var server = new MailServer(certificates.Trusted, implicitTls, tls: serverTls);
         using var smtp = client(server, security, MailServer.Password);
 
         Assert.True(smtp.Send(message("Level report", "Shade 3 is at 40%.\nShade 4 is closed.", "ops@example.com")), smtp.lastError);
