@@ -160,12 +160,14 @@ namespace SOLNOTEC.SDK {
                 _retryThreadCounter = retryId;
             }
             // The link runs outside _sync, so threads calling linkDone or linkAgain are not
-            // blocked by it. The finally clears _retryThread even when link throws.
+            // blocked by it. The finally clears _retryThread, while it is still this thread's, even
+            // when link throws.
             try {
                 link?.Invoke();
             } finally {
                 lock (_sync)
-                    _retryThread    = null;
+                    if (_retryThread == Thread.CurrentThread)
+                        _retryThread    = null;
             }
         }
 

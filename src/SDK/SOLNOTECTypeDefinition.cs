@@ -267,9 +267,9 @@ namespace SOLNOTEC.SDK {
       onConsole?.Invoke("Type-" + Name + "/Create");
       // Empty lists are passed as null rather than as empty collections. ToDictionary throws if
       // two properties share a name.
-      Dictionary<string, DriverEntityPropertyDefinition>        properties      = _properties.Count == 0 ? null : 
+      Dictionary<string, DriverEntityPropertyDefinition>        properties      = _properties?.Count == 0 ? null : 
                                                                                     _properties?.ToDictionary(b => b.Key, b => b.Value);
-      List<DriverEntityAvailableValue> availableValues = _availableValues.Count == 0 ? null : 
+      List<DriverEntityAvailableValue> availableValues = _availableValues?.Count == 0 ? null : 
                                                                                     _availableValues?.ToList();
       // The base value type comes from T, not from _type. FromType uses string for enums and
       // object for objects.

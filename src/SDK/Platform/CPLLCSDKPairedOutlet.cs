@@ -56,7 +56,7 @@ namespace SOLNOTEC.SDK.Platform
             Settings.uiCloseFeedback = "Toggle";
             Settings.hasClose = true;
             Settings.iconOpen = "Off";
-            Settings.textOpen = "Toggle";
+            Settings.textOpen = "Off";
             Settings.uiOpen = "Off";
             Settings.uiOpenFeedback = "Off";
             Settings.hasOpen = true;
