@@ -25,17 +25,17 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 		/// Set once Dispose starts. onLink, onAdd and handleUpdate check it and return, so
 		/// callbacks arriving during or after teardown do nothing.
 		/// </summary>
-		volatile bool pressedX;
+		volatile bool disposing;
 		/// <summary>
 		/// Set when the gateway rejects the key or refuses the link. While it is true, link does
 		/// not skip a retry with unchanged settings.
 		/// </summary>
-		volatile bool paired;
+		volatile bool refused;
 		/// <summary>
 		/// True when the last login got no answer. In that case handleEnd only finishes linking
 		/// once at least one blind has been found.
 		/// </summary>
-		volatile bool blips;
+		volatile bool loginUnanswered;
 		readonly SOLNOTECMotionBlinds motion = new SOLNOTECMotionBlinds();
 
 		static SOLNOTECBaseDevice gateway = new SOLNOTECBaseDevice {Name = "Motion Blinds Gateway", URL = "www.MotionBlinds.com"};
@@ -56,7 +56,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 
 			// Raised before the base and gateway teardown so that callbacks fired during Dispose
 			// are ignored.
-			pressedX = true;
+			disposing = true;
 
 			base.Dispose();
 
@@ -136,8 +136,8 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 			}
 			string linking = string.Format(CPLLCSDKPlatformStrings.format001, xIP, xKey, polling);
 			// If IP, key and polling match linkedKey, nothing has changed and link stops, unless
-			// an earlier rejection set paired.
-			if (linking == linkedKey && !paired) {
+			// an earlier rejection set refused.
+			if (linking == linkedKey && !refused) {
 				return;
 			}
 			bool? online = motion.checkLogin(xIP, xKey);
@@ -147,12 +147,12 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 			// background link. No answer also reports a problem on the IP field and schedules link
 			// to run again.
 			if (online.HasValue && !online.Value) {
-				paired = true;
+				refused = true;
 				invalidToken();
 				return;
 			}
-			paired = false;
-			blips = !online.HasValue;
+			refused = false;
+			loginUnanswered = !online.HasValue;
 			linkInBackground(linking, () => { onLink(xIP, xKey, polling); });
 			if (!online.HasValue) {
 				noAnswer(CPLLCSDKPlatformStrings.addIP, CPLLCSDKPlatformStrings.gacFormat038);
@@ -164,7 +164,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format003, CPLLCSDKPlatformStrings.social, ip, polling));
 
 			try {
-				if (pressedX) { return; }
+				if (disposing) { return; }
 
 				motion.pollingSeconds = polling;
 				motion.Link(ip, key);
@@ -175,13 +175,13 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 		}
 
 		void handleEnd() {
-			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format005, CPLLCSDKPlatformStrings.social, blips));
+			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format005, CPLLCSDKPlatformStrings.social, loginUnanswered));
 
 			try {
 				// A link that began without an answer counts as done only once a blind has
 				// arrived. onEnd runs in every case.
-				if ((!blips) || (motion.blinds.Count > 0)) {
-					blips = false;
+				if ((!loginUnanswered) || (motion.blinds.Count > 0)) {
+					loginUnanswered = false;
 					linkDone();
 				}
 				onEnd();
@@ -195,7 +195,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 			onConsole?.Invoke(CPLLCSDKPlatformStrings.gacFormat030 + device.ID + CPLLCSDKPlatformStrings.gacFormat061 + device.Name);
 
 			try {
-				if (pressedX) { return; }
+				if (disposing) { return; }
 
 				// Only MotionBlind devices become shades, and each passes on whether the blind
 				// reports a position. Other devices, and any that filterPairedDevice rejects, are
@@ -229,7 +229,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 			onConsole?.Invoke(CPLLCSDKPlatformStrings.gacFormat005 + device.ID);
 
 			try {
-				if (pressedX) { return; }
+				if (disposing) { return; }
 
 				onUpdate(device);
 			}
@@ -241,7 +241,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 		void onRefused() {
 			onConsole?.Invoke(CPLLCSDKPlatformStrings.logRefused);
 
-			paired = true;
+			refused = true;
 		}
 	}
 }
