@@ -123,24 +123,24 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 		void link() {
 			onConsole?.Invoke(CPLLCSDKPlatformStrings.logLinker);
 
-			string xIP = (Integrator.getString(CPLLCSDKPlatformStrings.addIP) ?? string.Empty).Trim();
-			string xKey = (Integrator.getString(CPLLCSDKPlatformStrings.addToken) ?? string.Empty).Trim();
+			string addresses = (Integrator.getString(CPLLCSDKPlatformStrings.addIP) ?? string.Empty).Trim();
+			string key = (Integrator.getString(CPLLCSDKPlatformStrings.addToken) ?? string.Empty).Trim();
 			int polling = Integrator.getPollingSeconds();
-			if (SOLNOTECUdp.addressList(xIP).Any(ip => { return ip == null; })) {
+			if (SOLNOTECUdp.addressList(addresses).Any(ip => { return ip == null; })) {
 				invalidIPAddress();
 				return;
 			}
-			if (!MotionProtocol.isKey(xKey)) {
+			if (!MotionProtocol.isKey(key)) {
 				invalidToken();
 				return;
 			}
-			string linking = string.Format(CPLLCSDKPlatformStrings.format001, xIP, xKey, polling);
+			string linking = string.Format(CPLLCSDKPlatformStrings.format001, addresses, key, polling);
 			// If IP, key and polling match linkedKey, nothing has changed and link stops, unless
 			// an earlier rejection set refused.
 			if (linking == linkedKey && !refused) {
 				return;
 			}
-			bool? online = motion.checkLogin(xIP, xKey);
+			bool? online = motion.checkLogin(addresses, key);
 			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format002, CPLLCSDKPlatformStrings.social, online));
 			// checkLogin has three outcomes: false means the key was rejected and linking stops
 			// here, null means no answer, and true means success. Both null and true start the
@@ -153,7 +153,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 			}
 			refused = false;
 			loginUnanswered = !online.HasValue;
-			linkInBackground(linking, () => { onLink(xIP, xKey, polling); });
+			linkInBackground(linking, () => { onLink(addresses, key, polling); });
 			if (!online.HasValue) {
 				noAnswer(CPLLCSDKPlatformStrings.addIP, CPLLCSDKPlatformStrings.gacFormat038);
 				linkAgain(() => { link(); });
