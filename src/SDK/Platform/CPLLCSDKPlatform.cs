@@ -1374,9 +1374,9 @@ namespace SOLNOTEC.SDK.Platform
         /// did not change. Otherwise it saves the sorted list and restarts the 5000 timer, so
         /// several changes in a row cause one touchRelays run.
         /// </summary>
-        internal void setRelayAsPower(SOLNOTEC.BaseClass.SOLNOTECRelayDevice relay, bool yep)
+        internal void setRelayAsPower(SOLNOTEC.BaseClass.SOLNOTECRelayDevice relay, bool asPower)
         {
-            onConsole?.Invoke(string.Format(ap.mt(972345544), relay?.ID, yep));
+            onConsole?.Invoke(string.Format(ap.mt(972345544), relay?.ID, asPower));
             if ((relay == null) || string.IsNullOrEmpty(relay.ID) || !useRelaysAsPower())
             {
                 return;
@@ -1385,7 +1385,7 @@ namespace SOLNOTEC.SDK.Platform
             {
                 lock (PowerRelays)
                 {
-                    if (!(yep ? PowerRelays.Add(relay.ID) : PowerRelays.Remove(relay.ID)))
+                    if (!(asPower ? PowerRelays.Add(relay.ID) : PowerRelays.Remove(relay.ID)))
                     {
                         return;
                     }
