@@ -1311,10 +1311,10 @@ namespace SOLNOTEC.SDK.Platform
 
             // Prefers the child's own remake factory and falls back to a new outlet built for the
             // relay.
-            System.Func<bool, SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension> itMakes = (paired as CPLLCSDKPlatformExtension)?.remake ?? ((development) => new CPLLCSDKPairedOutlet(this, relay, development));
+            System.Func<bool, SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension> maker = (paired as CPLLCSDKPlatformExtension)?.remake ?? ((development) => new CPLLCSDKPairedOutlet(this, relay, development));
             lock (relayMakers)
             {
-                relayMakers[relay.ID] = itMakes;
+                relayMakers[relay.ID] = maker;
             }
         }
 
@@ -1502,14 +1502,14 @@ namespace SOLNOTEC.SDK.Platform
                 }
                 else
                 {
-                    System.Func<bool, SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension> x;
+                    System.Func<bool, SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension> maker;
                     lock (relayMakers)
                     {
                         // With no remembered factory, a new outlet is used below.
-                        relayMakers.TryGetValue(key, out x);
+                        relayMakers.TryGetValue(key, out maker);
                     }
 
-                    next = ((x == null) ? new CPLLCSDKPairedOutlet(this, relay, SOLNOTECDevelopmentMode) : x(SOLNOTECDevelopmentMode));
+                    next = ((maker == null) ? new CPLLCSDKPairedOutlet(this, relay, SOLNOTECDevelopmentMode) : maker(SOLNOTECDevelopmentMode));
                     device = relay;
                     ux = SOLNOTEC.SDK.Definitions.DeviceUxCategory.Outlet;
                 }
