@@ -1279,7 +1279,7 @@ namespace SOLNOTEC.SDK.Platform
 
                                 if (next != null)
                                 {
-                                    swaps.Add(new Replacement() { touchKey = pair.Key, paired = replace, fresh = next });
+                                    swaps.Add(new Replacement() { key = pair.Key, paired = replace, fresh = next });
                                     // A rebuilt child starts fresh, so its controller id leaves
                                     // the late-reset list.
                                     untrackLate(replace.ControllerId);
@@ -1712,7 +1712,7 @@ namespace SOLNOTEC.SDK.Platform
                         onConsole?.Invoke(ap.mt(972346006) + pair.Value.ControllerId + ap.mt(972346096) + ((fresh != null) ? ap.mt(972347236) : ap.mt(972347193)));
                         if (fresh != null)
                         {
-                            swapped.Add(new Replacement() { touchKey = pair.Key, paired = pair.Value, fresh = fresh });
+                            swapped.Add(new Replacement() { key = pair.Key, paired = pair.Value, fresh = fresh });
                         }
                     }
 
@@ -1856,7 +1856,7 @@ namespace SOLNOTEC.SDK.Platform
 
             foreach (Replacement swap in swaps)
             {
-                unpair(swap.paired, swap.touchKey);
+                unpair(swap.paired, swap.key);
             }
 
             onEnd();
@@ -1874,7 +1874,7 @@ namespace SOLNOTEC.SDK.Platform
                     SOLNOTEC.SDK.Definitions.DeviceUxCategory ux;
                     lock (entityLock)
                     {
-                        uxByDevice.TryGetValue(swap.touchKey, out ux);
+                        uxByDevice.TryGetValue(swap.key, out ux);
                     }
                     // A security or relay-list child can change its category when rebuilt, so its
                     // own category replaces the stored one.
@@ -1894,7 +1894,7 @@ namespace SOLNOTEC.SDK.Platform
                 {
                     lock (pairedLock)
                     {
-                        unpairedDevices.Remove(swap.touchKey);
+                        unpairedDevices.Remove(swap.key);
                     }
 
                     disposeExtension(swap.paired);
@@ -2588,7 +2588,7 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         private sealed class Replacement
         {
-            public string touchKey;
+            public string key;
             public CPLLCSDKPlatformExtension paired;
             public SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension fresh;
         }
