@@ -832,7 +832,7 @@ namespace SOLNOTEC.SDK.Platform
                 return;
             }
 
-            bool finished = false;
+            bool subscribed = false;
             ConfigurableDriverEntity driver = null;
             string controllerKey = null;
             try
@@ -874,12 +874,12 @@ namespace SOLNOTEC.SDK.Platform
                         }
                     }
                 }
-                // finished marks that these subscriptions exist, so the catch knows it must remove
+                // subscribed marks that these subscriptions exist, so the catch knows it must remove
                 // them.
                 onPlatformLicense += paired.onLicenseStateChanged;
                 onPlatformDebug += paired.onDebuggingStateChange;
                 onPlatformDisconnect += paired.onPlatformDisconnect;
-                finished = true;
+                subscribed = true;
                 // A child that is not both a ReflectedAttributeDriverEntity and an IPlatformDevice
                 // throws here, and the catch rolls back.
                 ReflectedAttributeDriverEntity entity = (ReflectedAttributeDriverEntity)paired;
@@ -1003,7 +1003,7 @@ namespace SOLNOTEC.SDK.Platform
                     }
                 }
 
-                if (finished)
+                if (subscribed)
                 {
                     onPlatformLicense -= paired.onLicenseStateChanged;
                     onPlatformDebug -= paired.onDebuggingStateChange;
