@@ -1656,7 +1656,7 @@ namespace SOLNOTEC.SDK.Platform
                     }
 
                     System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, CPLLCSDKPlatformExtension>> changed = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, CPLLCSDKPlatformExtension>>();
-                    System.Collections.Generic.List<string> layoff = new System.Collections.Generic.List<string>();
+                    System.Collections.Generic.List<string> dropped = new System.Collections.Generic.List<string>();
                     System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension>> extensions;
 
                     lock (pairedLock)
@@ -1687,7 +1687,7 @@ namespace SOLNOTEC.SDK.Platform
                                         resetCounts.TryGetValue(extension.ControllerId, out count);
                                         if (count >= 3)
                                         {
-                                            layoff.Add(extension.ControllerId);
+                                            dropped.Add(extension.ControllerId);
                                         }
                                         else
                                         {
@@ -1700,7 +1700,7 @@ namespace SOLNOTEC.SDK.Platform
                         }
                     }
 
-                    foreach (string id in layoff)
+                    foreach (string id in dropped)
                     {
                         untrackLate(id);
                     }
