@@ -1271,7 +1271,7 @@ namespace SOLNOTEC.SDK.Platform
                         {
                             // Shades also cover cover children; power covers relay-list children
                             // and model children whose category is PowerController.
-                            bool swap = (choice == 4) ? (replace is CPLLCSDKPairedSecurity) : ((choice == 3) ? (replace is CPLLCSDKPairedSensor) : ((choice == 1) ? (replace is CPLLCSDKPairedFan) : ((choice == 0) ? ((replace is CPLLCSDKPairedShade) || (replace is CPLLCSDKPairedCover)) : ((replace is CPLLCSDKPairedListRelays) || ((replace is CPLLCSDKPairedModel) && (((CPLLCSDKPairedModel)replace).UxCategory == SOLNOTEC.SDK.Definitions.DeviceUxCategory.PowerController))))));
+                            bool swap = (choice == 4) ? (replace is CPLLCSDKPairedSecurity) : ((choice == 3) ? (replace is CPLLCSDKPairedSensor) : ((choice == 1) ? (replace is CPLLCSDKPairedFan) : ((choice == 0) ? ((replace is CPLLCSDKPairedShade) || (replace is CPLLCSDKPairedCover)) : ((replace is CPLLCSDKPairedListRelays) || ((replace is CPLLCSDKPairedModel) && (replace.UxCategory == SOLNOTEC.SDK.Definitions.DeviceUxCategory.PowerController))))));
                             if (swap)
                             {
                                 SOLNOTEC.SDK.Platform.Interfaces.IPlatformExtension next = pairAgain(replace, replace.Device);
@@ -1323,9 +1323,9 @@ namespace SOLNOTEC.SDK.Platform
             onConsole?.Invoke(ap.mt(972345472) + light.ID);
             // The same refresh, updateFromRelay, is given both to the constructor and to
             // onApplied.
-            return new CPLLCSDKPairedLight(this, light, SOLNOTECDevelopmentMode, (t) => (t as CPLLCSDKPairedLight).updateFromRelay())
+            return new CPLLCSDKPairedLight(this, light, SOLNOTECDevelopmentMode, (t) => t.updateFromRelay())
             {
-                onApplied = (t) => (t as CPLLCSDKPairedLight).updateFromRelay(),
+                onApplied = (t) => t.updateFromRelay(),
             };
         }
 
