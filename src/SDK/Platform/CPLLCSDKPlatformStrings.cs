@@ -7,7 +7,7 @@ namespace SOLNOTEC.SDK.Platform
 {
     public static class CPLLCSDKPlatformStrings
     {
-        public const string social = "MotionBlinds";
+        public const string moduleName = "MotionBlinds";
         public const string linkIPAddress = "Bridge Link";
         public const string program = "Program";
 

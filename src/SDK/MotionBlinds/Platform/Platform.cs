@@ -41,7 +41,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 		static SOLNOTECBaseDevice gateway = new SOLNOTECBaseDevice {Name = "Motion Blinds Gateway", URL = "www.MotionBlinds.com"};
 
 		public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources)
-			: base(args, resources, gateway, CPLLCSDKPlatformStrings.social, CPLLCSDKPlatformStrings.linkIPAddress) {
+			: base(args, resources, gateway, CPLLCSDKPlatformStrings.moduleName, CPLLCSDKPlatformStrings.linkIPAddress) {
 			try {
 				createSteps();
 				hookEvents();
@@ -100,7 +100,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 		}
 
 		protected override Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors ApplyConfigurationItems(Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, System.Collections.Generic.IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values) {
-			onConsole?.Invoke(string.Format(CPLLCSDKExtensionStrings.gacFormat014, CPLLCSDKPlatformStrings.social, action, stepId));
+			onConsole?.Invoke(string.Format(CPLLCSDKExtensionStrings.gacFormat014, CPLLCSDKPlatformStrings.moduleName, action, stepId));
 			try {
 				// The program step returns null at once, skipping both base processing and the
 				// link attempt.
@@ -141,7 +141,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 				return;
 			}
 			bool? online = motion.checkLogin(addresses, key);
-			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format002, CPLLCSDKPlatformStrings.social, online));
+			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format002, CPLLCSDKPlatformStrings.moduleName, online));
 			// checkLogin has three outcomes: false means the key was rejected and linking stops
 			// here, null means no answer, and true means success. Both null and true start the
 			// background link. No answer also reports a problem on the IP field and schedules link
@@ -161,7 +161,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 		}
 
 		void onLink(string ip, string key, int polling) {
-			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format003, CPLLCSDKPlatformStrings.social, ip, polling));
+			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format003, CPLLCSDKPlatformStrings.moduleName, ip, polling));
 
 			try {
 				if (disposing) { return; }
@@ -175,7 +175,7 @@ namespace SOLNOTEC.SDK.MotionBlinds.Platform
 		}
 
 		void handleEnd() {
-			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format005, CPLLCSDKPlatformStrings.social, loginUnanswered));
+			onConsole?.Invoke(string.Format(CPLLCSDKPlatformStrings.format005, CPLLCSDKPlatformStrings.moduleName, loginUnanswered));
 
 			try {
 				// A link that began without an answer counts as done only once a blind has
