@@ -602,10 +602,10 @@ namespace SOLNOTEC.SDK.Extension
 				// Enabled" attribute counts as enabled.
 				if (Attributes.ContainsKey("Polling Interval"))
 					{
-					bool		h	= true;
-					if (Attributes.ContainsKey("Polling Enabled")) { h = nd.getBool("Polling Enabled"); }
+					bool		enabled	= true;
+					if (Attributes.ContainsKey("Polling Enabled")) { enabled = nd.getBool("Polling Enabled"); }
 					this._pollingSeconds			= (int) nd.getLong("Polling Interval");
-					this._hasPolling				= h && (this._pollingSeconds > 0);
+					this._hasPolling				= enabled && (this._pollingSeconds > 0);
 
 					if (this._hasPolling)
 						{
@@ -668,19 +668,19 @@ namespace SOLNOTEC.SDK.Extension
 			)
 			{
 			onConsole?.Invoke($"     <DeviceDriver> handleApplyConfigurationItems : {action.ToString()} : {stepId}");
-			Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors		eDict			= null;
+			Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors		result			= null;
 			_applying							= true;
 			try
 				{
-				eDict							= func(action, stepId, values);
+				result							= func(action, stepId, values);
 				}
 			finally
 				{
 				_applying						= false;
-				if (eDict == null)					{ scheduleResend(); }
+				if (result == null)					{ scheduleResend(); }
 				else								{ scheduleRelease(); }
 				}
-			return eDict;
+			return result;
 			}
 
 		/// <summary>
