@@ -1071,8 +1071,7 @@ namespace SOLNOTEC.SDK.Extension
 			console?.Invoke($"     <DeviceDriver> setOnline : {item} : {device.Name} : {licensed} : {device.isAvailable}");
 			if (!owner.Properties.ContainsKey("Is Online"))			{ return; }
 			SOLNOTECProperty<bool>					p	= (SOLNOTECProperty<bool>) owner.Properties["Is Online"];
-			bool								h	= (licensed) && (device.isAvailable);
-			p.Value									= h;
+			p.Value									= (licensed) && (device.isAvailable);
 			}
 		/// <summary>
 		/// Concatenates header, an empty "Disabled" page and an empty footer; only hasHome and
@@ -1106,11 +1105,10 @@ namespace SOLNOTEC.SDK.Extension
 			)
 			{
 			console?.Invoke($"     <DeviceDriver> showUI : {enabled}");
-			string								status		= (enabled) ? string.Empty : string.Empty;
 			using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())				// This sets the Property Change wrapper
 				{
 				((SOLNOTECProperty<string>) owner.Properties["UI Device Page"]).Value  = ui;
-				((SOLNOTECProperty<string>) owner.Properties["Device State"]  ).Value  = status;
+				((SOLNOTECProperty<string>) owner.Properties["Device State"]  ).Value  = string.Empty;
 				}
 			}
 		/// <summary>
@@ -1127,11 +1125,10 @@ namespace SOLNOTEC.SDK.Extension
 			)
 			{
 			console?.Invoke($"     <DeviceDriver> showUI : {enabled} : {status}");
-			string								state		= (enabled) ? string.Empty : string.Empty;
 			using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())				// This sets the Property Change wrapper
 				{
 				((SOLNOTECProperty<string>) owner.Properties["UI Device Page"]).Value  = ui;
-				((SOLNOTECProperty<string>) owner.Properties["Device State"]  ).Value  = state;
+				((SOLNOTECProperty<string>) owner.Properties["Device State"]  ).Value  = string.Empty;
 				((SOLNOTECProperty<string>) owner.Properties["Help Message"]  ).Value  = status;
 				((SOLNOTECProperty<string>) owner.Properties["Tile Text"]     ).Value  = status;
 				}
