@@ -21,9 +21,9 @@ namespace SOLNOTEC.SDK.Extension
 		{
 			// Device and isCentigrade must both be set before refresh, because every conversion it
 			// makes reads Device.isCentigrade and this shown unit.
-			onOwner(owner);
+			setOwner(owner);
 
-			onDevice(device);
+			setDevice(device);
 			isCentigrade = celsius;
 			ID = device.ID;
 			Name = device.Name;
@@ -39,17 +39,17 @@ namespace SOLNOTEC.SDK.Extension
 
 		public CPLLCHVACDevice Device { get { return hvac; } }
 
-		void onDevice (CPLLCHVACDevice value)
+		void setDevice (CPLLCHVACDevice value)
 		{
 			hvac = value;
 		}
 
-		ICPLLCOwner onOwner()
+		ICPLLCOwner getOwner()
 		{
 			return owner;
 		}
 
-		void onOwner(ICPLLCOwner value)
+		void setOwner(ICPLLCOwner value)
 		{
 			owner = value;
 		}
@@ -59,7 +59,7 @@ namespace SOLNOTEC.SDK.Extension
 			// With no owner, or with an owner in testing mode, debug text goes to onConsole.
 			// Otherwise null is returned and the ?.Invoke callers skip the whole call, including
 			// building the message.
-			if (onOwner()?.isTesting ?? true) { return onConsole; } else { return null; }
+			if (getOwner()?.isTesting ?? true) { return onConsole; } else { return null; }
 		}
 
 		double setpointIncrement() {
