@@ -139,8 +139,7 @@ namespace SOLNOTEC.SDK.Extension
 			double cmax =	Math.Floor(toShown(from.max) / setpointIncrement() + 0.000001) * setpointIncrement();
 			cmax = Math.Max(cmin, cmax);
 			double cvalue = Math.Min(Math.Max(toShownSetpoint(from.value), cmin), cmax);
-			SOLNOTECRange to = new SOLNOTECRange {min = cmin, max = cmax, step = setpointIncrement(), value = cvalue};
-			return to;
+			return new SOLNOTECRange {min = cmin, max = cmax, step = setpointIncrement(), value = cvalue};
 		}
 
 		static double checkStep(double input, double scale) {
