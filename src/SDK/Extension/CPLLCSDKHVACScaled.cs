@@ -125,8 +125,8 @@ namespace SOLNOTEC.SDK.Extension
 			// A null range returns only the snapped value. Otherwise copyRange first converts the
 			// device-unit range so the clamp compares shown units.
 			if (range == null) { return input; }
-			SOLNOTECRange temp = copyRange(range);
-			return Math.Min(Math.Max(input, temp.min), temp.max);
+			SOLNOTECRange shown = copyRange(range);
+			return Math.Min(Math.Max(input, shown.min), shown.max);
 		}
 
 		SOLNOTECRange copyRange(SOLNOTECRange from) {
