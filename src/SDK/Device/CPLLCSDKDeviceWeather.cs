@@ -129,7 +129,7 @@ namespace SOLNOTEC.SDK.Device
     // setting
     private long mLightningDistance;       // set by user (miles or kilometers)
     /// <summary>
-    /// In mph or km/h, following usesSAEU. Zero turns the wind event off.
+    /// In mph or km/h, following usesMetric. Zero turns the wind event off.
     /// </summary>
     private long mWindLimit;               // set by user
     /// <summary>
@@ -392,7 +392,7 @@ namespace SOLNOTEC.SDK.Device
           ? CPLLCSDKDeviceWeather.rawValue(owner.nd.getString(ioElevation)) : null;
         // A non-metric entry is taken as feet. For example, 1000 becomes 304.8 meters, while a
         // metric entry is kept as meters.
-        mElevation = pressure.HasValue ? (usesSAEU() ? pressure.Value : (pressure.Value * 0.3048)) : (double?)null;
+        mElevation = pressure.HasValue ? (usesMetric() ? pressure.Value : (pressure.Value * 0.3048)) : (double?)null;
 
         onConsole?.Invoke($"{extensionName}.SOLNOTECDevice.RetrieveAttributes() for {device.Name} - {settings.tempScale}, {mLightningDistance}, {mWindLimit}, {mHighTempLimit}, {mLowTempLimit}");
 
@@ -717,13 +717,13 @@ namespace SOLNOTEC.SDK.Device
     /// One choice drives every unit: when the user's setting resolves to Celsius, wind, rain,
     /// lightning and elevation are metric as well.
     /// </summary>
-    private bool usesSAEU() => settings.isCelsius(device.isCelsius);
+    private bool usesMetric() => settings.isCelsius(device.isCelsius);
 
     private string temperature(double fahr)
     {
       // Converts from the device's scale to the user's and appends C or F. The number is printed
       // unrounded.
-      bool toCelsius = usesSAEU();
+      bool toCelsius = usesMetric();
       fahr = CPLLCSDKExtensionBase.convertTemperature(fahr, device.isCelsius, toCelsius);
       return string.Format("{0}{1}",
         fahr, toCelsius ? "C" : "F");
@@ -734,7 +734,7 @@ namespace SOLNOTEC.SDK.Device
     /// limits.
     /// </summary>
     private double tempValue(double fahr) =>
-      CPLLCSDKExtensionBase.convertTemperature(fahr, device.isCelsius, usesSAEU());
+      CPLLCSDKExtensionBase.convertTemperature(fahr, device.isCelsius, usesMetric());
 
     /// <summary>
     /// Station wind speeds are treated as meters per second. For example, 10 gives 22.3694 mph or
@@ -743,7 +743,7 @@ namespace SOLNOTEC.SDK.Device
     private double windValue(double speed)
     {
       // convert meters per second to miles per hour
-      if (!usesSAEU())
+      if (!usesMetric())
         return speed * 2.23694;
       return speed * 3.6;  // metric ms to kmh
     }
@@ -751,7 +751,7 @@ namespace SOLNOTEC.SDK.Device
     private string windSpeed(double speed)
     {
       return string.Format("{0}{1}",
-        windValue(speed), usesSAEU() ? "km/hr" : "mph");
+        windValue(speed), usesMetric() ? "km/hr" : "mph");
     }
 
     /// <summary>
@@ -760,7 +760,7 @@ namespace SOLNOTEC.SDK.Device
     /// </summary>
     private double rainValue(double rate)
     {
-      if (!usesSAEU())
+      if (!usesMetric())
         return Math.Round(rate / 25.4, 2);
       return Math.Round(rate, 1);
     }
@@ -771,7 +771,7 @@ namespace SOLNOTEC.SDK.Device
     /// </summary>
     private string rainRate(double rate)
     {
-      if (!usesSAEU())
+      if (!usesMetric())
         return string.Format("{0:F2}in", rate / 25.4);
       return string.Format("{0}mm", rate);
     }
@@ -783,7 +783,7 @@ namespace SOLNOTEC.SDK.Device
     private double lightningValue(long distance)
     {
       // convert kilometers to miles
-      if (!usesSAEU())
+      if (!usesMetric())
         return distance * 0.621371;
       return distance;
     }
@@ -792,7 +792,7 @@ namespace SOLNOTEC.SDK.Device
     {
       return string.Format("{0}{1}",
         lightningValue(kilometers),
-        usesSAEU() ? "km" : "mi");
+        usesMetric() ? "km" : "mi");
     }
 
     private string pressure()
@@ -809,7 +809,7 @@ namespace SOLNOTEC.SDK.Device
       if (device.isStationPressure && elevation.HasValue)
         value = seaLevel(value, elevation.Value);
       // For example, 1013.25 times 0.02953 gives "29.92". The number is printed without a unit.
-      if (millibars && !usesSAEU())
+      if (millibars && !usesMetric())
         return string.Format("{0:F2}", value * 0.02953); // miliBars to inches of Mercury
       if (millibars)
         return string.Format("{0:F1}", value);
