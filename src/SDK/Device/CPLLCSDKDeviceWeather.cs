@@ -388,11 +388,11 @@ namespace SOLNOTEC.SDK.Device
         mWindLimit = device.hasWind ? owner.nd.getLong(ioWindLimit) : 0;
         mHighTempLimit = device.hasTemperature ? CPLLCSDKDeviceWeather.rawValue(owner.nd.getString(ioTempHigh)) : null;
         mLowTempLimit = device.hasTemperature ? CPLLCSDKDeviceWeather.rawValue(owner.nd.getString(ioTempLow)) : null;
-        double? pressure = device.isStationPressure
+        double? elevation = device.isStationPressure
           ? CPLLCSDKDeviceWeather.rawValue(owner.nd.getString(ioElevation)) : null;
         // A non-metric entry is taken as feet. For example, 1000 becomes 304.8 meters, while a
         // metric entry is kept as meters.
-        mElevation = pressure.HasValue ? (usesMetric() ? pressure.Value : (pressure.Value * 0.3048)) : (double?)null;
+        mElevation = elevation.HasValue ? (usesMetric() ? elevation.Value : (elevation.Value * 0.3048)) : (double?)null;
 
         onConsole?.Invoke($"{extensionName}.SOLNOTECDevice.RetrieveAttributes() for {device.Name} - {settings.tempScale}, {mLightningDistance}, {mWindLimit}, {mHighTempLimit}, {mLowTempLimit}");
 
@@ -444,7 +444,7 @@ namespace SOLNOTEC.SDK.Device
 
       // Unit text shown in the rain descriptions; the rain values themselves come through
       // rainValue in the user's units.
-      string uk = "in or mm";
+      string rainUnits = "in or mm";
 
       mUITextList = new List<UIText>
       {
@@ -481,10 +481,10 @@ namespace SOLNOTEC.SDK.Device
           aboveEventName = "ceUVAboveHigh", belowEventId = "UVBelowHigh", belowEventName = "ceUVBelowHigh" },
         // Rain
         new UIText { attributeName = "rainHourHigh", label = "Rain/Hour", isSupported = rainHourSupported,
-          value = rainHourly, description = "Rain per hour above this limit (" + uk + ")", aboveEventId = "RainHourAbove",
+          value = rainHourly, description = "Rain per hour above this limit (" + rainUnits + ")", aboveEventId = "RainHourAbove",
           aboveEventName = "ceRainHourAbove", belowEventId = "RainHourBelow", belowEventName = "ceRainHourBelow" },
         new UIText { attributeName = "rainDayHigh", label = "Rain/Day", isSupported = rainDaySupported,
-          value = rainDaily, description = "Rain per day above this limit (" + uk + ")", aboveEventId = "RainDayAbove",
+          value = rainDaily, description = "Rain per day above this limit (" + rainUnits + ")", aboveEventId = "RainDayAbove",
           aboveEventName = "ceRainDayAbove", belowEventId = "RainDayBelow", belowEventName = "ceRainDayBelow" }
       };
       // Later calls return this same list.
@@ -604,11 +604,11 @@ namespace SOLNOTEC.SDK.Device
             // One pair per default name plus each selected name that is not an AlertEvents key.
             // Ids come from SOLNOTECEvent.id with an "Alert_" prefix, and the ended event adds
             // "_ended".
-            foreach (var lz in DefaultAlertEvents.Concat(mSelectedAlerts.Where(e => !AlertEvents.ContainsKey(e))))
+            foreach (var alertName in DefaultAlertEvents.Concat(mSelectedAlerts.Where(e => !AlertEvents.ContainsKey(e))))
             {
-              string id = SOLNOTECEvent.id("Alert_", lz);
-              mAlertsMap[lz] = createChangeEvent(id, $"{lz} issued",
-                $"{id}_ended", $"{lz} ended");
+              string id = SOLNOTECEvent.id("Alert_", alertName);
+              mAlertsMap[alertName] = createChangeEvent(id, $"{alertName} issued",
+                $"{id}_ended", $"{alertName} ended");
               mTriggerEntities.Add(id);
               mTriggerEntities.Add($"{id}_ended");
             }
@@ -646,12 +646,12 @@ namespace SOLNOTEC.SDK.Device
     }
 
     private SOLNOTECChangeEvent createChangeEvent(string id,
-      string lzTrue, string falseId, string lzFalse)
+      string name, string falseId, string falseName)
     {
       // Every change event gets the raw logger and exception handler, so the events log through
       // onConsoleMain without the testing check.
       return SOLNOTECChangeEvent.create(owner, id,
-          lzTrue, falseId, lzFalse, onConsoleMain, onException);
+          name, falseId, falseName, onConsoleMain, onException);
     }
 
     public void handleInitialization()
