@@ -719,22 +719,22 @@ namespace SOLNOTEC.SDK.Device
     /// </summary>
     private bool usesMetric() => settings.isCelsius(device.isCelsius);
 
-    private string temperature(double fahr)
+    private string temperature(double degrees)
     {
       // Converts from the device's scale to the user's and appends C or F. The number is printed
       // unrounded.
       bool toCelsius = usesMetric();
-      fahr = CPLLCSDKExtensionBase.convertTemperature(fahr, device.isCelsius, toCelsius);
+      degrees = CPLLCSDKExtensionBase.convertTemperature(degrees, device.isCelsius, toCelsius);
       return string.Format("{0}{1}",
-        fahr, toCelsius ? "C" : "F");
+        degrees, toCelsius ? "C" : "F");
     }
 
     /// <summary>
     /// The same conversion without the unit letter, so it can be compared with the temperature
     /// limits.
     /// </summary>
-    private double tempValue(double fahr) =>
-      CPLLCSDKExtensionBase.convertTemperature(fahr, device.isCelsius, usesMetric());
+    private double tempValue(double degrees) =>
+      CPLLCSDKExtensionBase.convertTemperature(degrees, device.isCelsius, usesMetric());
 
     /// <summary>
     /// Station wind speeds are treated as meters per second. For example, 10 gives 22.3694 mph or
@@ -1037,11 +1037,11 @@ namespace SOLNOTEC.SDK.Device
       if (device.hasTemperature)
       {
         // Converted into the user's scale, the same scale the limits were entered in.
-        double fahr = tempValue(device.temperature);
+        double temp = tempValue(device.temperature);
         if (mHighTempLimit.HasValue)
-          tempAboveLimit?.Update(fahr > mHighTempLimit.Value);
+          tempAboveLimit?.Update(temp > mHighTempLimit.Value);
         if (mLowTempLimit.HasValue)
-          tempBelowLimit?.Update(fahr < mLowTempLimit.Value);
+          tempBelowLimit?.Update(temp < mLowTempLimit.Value);
       }
       Utility.updateHumidity(humidityDefs(), onConsole);
 
