@@ -866,7 +866,7 @@ namespace SOLNOTEC.SDK.Device
         {
           // Property changes inside this block are batched, so the license state, conditions text
           // and page lines go out together.
-          using (((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate())
+          using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
           {
             ((SOLNOTECProperty<bool>)owner.Properties[CPLLCSDKDevice.ioLicensedState]).Value = device.isAvailable;
 
@@ -1157,7 +1157,7 @@ namespace SOLNOTEC.SDK.Device
       onConsole?.Invoke($"{extensionName}.SOLNOTECDevice.updateUIInitialize() for {device.Name} - {settings.uiTitle}");
 
       // Sets the page title and initializes every UI extension in one batched update.
-      using (((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate())
+      using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
       {
         // set title
         ((SOLNOTECProperty<string>)owner.Properties[CPLLCSDKDevice.ioUIHeader]).Value = settings.uiTitle;
@@ -1190,7 +1190,7 @@ namespace SOLNOTEC.SDK.Device
         if (!owner.isInitialized)
           updateUIInitialize();
 
-        using (((BaseDriverEntity)owner.Base).PropertyChangeTracker.StartBatchedUpdate())
+        using (owner.Base.PropertyChangeTracker.StartBatchedUpdate())
         {
           extensionUIPinCode?.updateUI(true, true);
         }
