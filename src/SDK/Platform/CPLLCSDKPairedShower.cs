@@ -72,7 +72,7 @@ namespace SOLNOTEC.SDK.Platform {
 		}
 		
 		protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values) => 
-			applyPaired(Device, action, stepId, values, Page_Page);
+			applyPaired(Device, action, stepId, values, PreparePage);
 
 		public override void Update() {
 			Page.update();
@@ -91,7 +91,7 @@ namespace SOLNOTEC.SDK.Platform {
 			Page?.Dispose();
 		}
 
-		void Page_Page() { 
+		void PreparePage() { 
 			// After a configuration apply, the page is applied with null passed as its device
 			// argument.
 			applyPage<CPLLCSDKDeviceShower>(Page, null);

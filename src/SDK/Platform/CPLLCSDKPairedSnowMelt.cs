@@ -1,7 +1,7 @@
 /*
  * Wraps a snow-melt device as a page-only adapter. The constructor fills Settings and
  * pageSettings, builds a snow-melt page and registers ApplyConfigurationItems, so configuration
- * values flow through applyPaired into Page_Page. Licence handling is left to the base class, and
+ * values flow through applyPaired into PreparePage. Licence handling is left to the base class, and
  * each refresh call forwards straight to the page.
  */
 using System.Collections.Generic;
@@ -72,7 +72,7 @@ namespace SOLNOTEC.SDK.Platform {
 		}
 	
 		protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values) => 
-			applyPaired(Device, action, stepId, values, Page_Page);
+			applyPaired(Device, action, stepId, values, PreparePage);
 
 		public override void Update() { 
 			Page.update();
@@ -91,7 +91,7 @@ namespace SOLNOTEC.SDK.Platform {
 			Page?.Dispose();
 		}
 
-		void Page_Page() { 
+		void PreparePage() { 
 			// The page is applied with null as its device argument.
 			applyPage<CPLLCSDKDeviceSnowMelt>(Page, null);
 		}
