@@ -41,8 +41,8 @@ namespace SOLNOTEC.SDK.Platform
             Base = this;
             Entity = this;
 
-            // Set before _lockDevice exists, which is why disposeUnhandled guards against null.
-            disposeWrapper = disposeUnhandled;
+            // Set before _lockDevice exists, which is why disposePaired guards against null.
+            disposeWrapper = disposePaired;
 
             _module = nameof(CPLLCSDKPairedLock);
 
@@ -128,7 +128,7 @@ namespace SOLNOTEC.SDK.Platform
             return applyPaired(_device, action, stepId, values, pairedApplied);
         }
 
-        void disposeUnhandled()
+        void disposePaired()
         {
             _lockDevice?.Dispose();
         }

@@ -40,7 +40,7 @@ namespace SOLNOTEC.SDK.Platform
             Base = this;
             Entity = this;
 
-            disposeWrapper = disposeUnhandled;
+            disposeWrapper = disposePaired;
 
             _module = nameof(CPLLCSDKPairedMediaPlayer);
 
@@ -134,7 +134,7 @@ namespace SOLNOTEC.SDK.Platform
         /// The null check covers disposal during construction, because disposeWrapper is set before
         /// the inner player exists.
         /// </summary>
-        void disposeUnhandled()
+        void disposePaired()
         {
             _mediaPlayerDevice?.Dispose();
         }

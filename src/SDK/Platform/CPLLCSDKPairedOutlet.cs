@@ -34,7 +34,7 @@ namespace SOLNOTEC.SDK.Platform
             Base = this;
             Entity = this;
 
-            disposeWrapper = disposeUnhandled;
+            disposeWrapper = disposePaired;
 
             _module = nameof(CPLLCSDKPairedOutlet);
 
@@ -166,7 +166,7 @@ namespace SOLNOTEC.SDK.Platform
             _relayDevice.updateUI();
         }
 
-        void disposeUnhandled()
+        void disposePaired()
         {
             _relayDevice?.Dispose();
             _netDynamics?.Dispose();

@@ -61,7 +61,7 @@ namespace SOLNOTEC.SDK.Platform
             Base = this;
             Entity = this;
 
-            disposeWrapper = disposeUnhandled;
+            disposeWrapper = disposePaired;
 
             _module = paired;
 
@@ -195,7 +195,7 @@ namespace SOLNOTEC.SDK.Platform
         /// <summary>
         /// Null-conditional because disposeWrapper is assigned before _relayDevice is created.
         /// </summary>
-        void disposeUnhandled()
+        void disposePaired()
         {
             _relayDevice?.Dispose();
         }
