@@ -50,10 +50,10 @@ namespace SOLNOTEC.SDK.Platform
         #region Constructors
 
         /// <summary>
-        /// The paired argument becomes _module, and through _paired it prefixes every log and
+        /// The module argument becomes _module, and through _paired it prefixes every log and
         /// ToString.
         /// </summary>
-        protected CPLLCSDKPairedPresence(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing, string paired, string type, string title, string textOn, string uiOn, string textOff, string uiOff) : base(owner, device.ID)
+        protected CPLLCSDKPairedPresence(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing, string module, string type, string title, string textOn, string uiOn, string textOff, string uiOff) : base(owner, device.ID)
         {
             Device = device;
             _device = device;
@@ -63,7 +63,7 @@ namespace SOLNOTEC.SDK.Platform
 
             disposeWrapper = disposePaired;
 
-            _module = paired;
+            _module = module;
 
             isTesting = testing;
 
