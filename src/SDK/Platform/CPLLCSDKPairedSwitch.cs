@@ -2,7 +2,7 @@
  * Wraps a relay device for the platform: the relay supplies the name, and a display-side relay
  * object and an optional presence monitor are linked, refreshed and driven with it. Link should
  * run before Update or the UI handlers, because it attaches the display's console and exception
- * handlers and links the monitor. Configuration steps go to applyPaired with applyPage passed as a
+ * handlers and links the monitor. Configuration steps go to applyPaired with pairedApplied passed as a
  * callback. That callback applies the page to the display, forwards the monitor setting if one
  * arrived, shows the display and then raises onApplied.
  */
@@ -96,7 +96,7 @@ namespace SOLNOTEC.SDK.Platform
 		public SOLNOTECRelayDevice Relay => this._relayDevice;
         
         /// <summary>
-        /// Raised with this switch at the very end of applyPage; when null, nothing is raised.
+        /// Raised with this switch at the very end of pairedApplied; when null, nothing is raised.
         /// </summary>
         public Action<CPLLCSDKPairedSwitch> onApplied;
 
@@ -142,7 +142,7 @@ namespace SOLNOTEC.SDK.Platform
 
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
-            return this.applyPaired(this.Relay, action, stepId, values, new Action(this.applyPage));
+            return this.applyPaired(this.Relay, action, stepId, values, new Action(this.pairedApplied));
         }
         
 		public override void Update()
@@ -178,7 +178,7 @@ namespace SOLNOTEC.SDK.Platform
 
         #region Helpers
 
-        private void applyPage()
+        private void pairedApplied()
         {
             this.applyPage<CPLLCSDKDeviceRelay>(this._displayDevice, this.Relay, true);
 
