@@ -132,17 +132,17 @@ namespace SOLNOTEC.SDK.Platform
             // Handlers are attached before the display's Link so that its own linking can already
             // log and report errors.
             this._displayDevice.onConsole = toConsole;
-            this._displayDevice.onException = new Action<string, Exception>(this.onException);
+            this._displayDevice.onException = this.onException;
             this._displayDevice.Link();
 
             // The presence monitor is optional; without it only the display is linked.
             if (this._presenceDevice != null)
-                this._presenceDevice.Link(toConsole, new Action<string, Exception>(this.onException));
+                this._presenceDevice.Link(toConsole, this.onException);
         }
 
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
-            return this.applyPaired(this.Relay, action, stepId, values, new Action(this.pairedApplied));
+            return this.applyPaired(this.Relay, action, stepId, values, this.pairedApplied);
         }
         
 		public override void Update()
