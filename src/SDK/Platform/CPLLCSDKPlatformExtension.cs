@@ -62,7 +62,7 @@ namespace SOLNOTEC.SDK.Platform
     /// Each entry is {live id, title, value}. Ids run Display1, Display2 and so on by position in
     /// establishDisplay's input, and setDisplay edits index 2 in place.
     /// </summary>
-    private readonly List<string[]> displayDict = new List<string[]>();
+    private readonly List<string[]> displayEntries = new List<string[]>();
     #endregion
 
     #region protected vars/props
@@ -281,7 +281,7 @@ namespace SOLNOTEC.SDK.Platform
       var temp = (display ?? Enumerable.Empty<KeyValuePair<string, string>>()).ToList();
 
       for (var i = 0; i < temp.Count; i++)
-        displayDict.Add(new[] { $"Display{i + 1}", temp[i].Key, (temp[i].Value ?? string.Empty) });
+        displayEntries.Add(new[] { $"Display{i + 1}", temp[i].Key, (temp[i].Value ?? string.Empty) });
     }
 
     /// <summary>
@@ -290,23 +290,23 @@ namespace SOLNOTEC.SDK.Platform
     /// </summary>
     protected void addDisplayLines()
     {
-      onConsole?.Invoke($"[{_module}.addDisplayLines] - [Lines={displayDict.Count}]");
+      onConsole?.Invoke($"[{_module}.addDisplayLines] - [Lines={displayEntries.Count}]");
 
-      foreach (var val in displayDict)
+      foreach (var val in displayEntries)
       {
         nd.addDisplay(val[0], val[1], "Display", val[2]);
       }
     }
 
     /// <summary>
-    /// Returns a fresh list of title/value pairs in stored order, so changing it leaves displayDict
+    /// Returns a fresh list of title/value pairs in stored order, so changing it leaves displayEntries
     /// untouched.
     /// </summary>
     protected List<KeyValuePair<string, string>> displayLines()
     {
-      onConsole?.Invoke($"[{_module}.displayLines] - [Lines={displayDict.Count}]");
+      onConsole?.Invoke($"[{_module}.displayLines] - [Lines={displayEntries.Count}]");
 
-      return displayDict.Select(x => new KeyValuePair<string, string>(x[1], x[2])).ToList();
+      return displayEntries.Select(x => new KeyValuePair<string, string>(x[1], x[2])).ToList();
     }
 
     /// <summary>
@@ -322,7 +322,7 @@ namespace SOLNOTEC.SDK.Platform
     {
       onConsole?.Invoke($"{_module}.{Device?.Name}.setDisplay - [Title={title}] [Value={text}]");
 
-      var temp = displayDict.FirstOrDefault(x => x[1] == title);
+      var temp = displayEntries.FirstOrDefault(x => x[1] == title);
       if (temp == null)
         return;
       
@@ -336,9 +336,9 @@ namespace SOLNOTEC.SDK.Platform
     /// </summary>
     protected void showDisplay()
     {
-      onConsole?.Invoke($"[{_module}.{Device?.Name}.showDisplay] - [Lines={displayDict.Count}]");
+      onConsole?.Invoke($"[{_module}.{Device?.Name}.showDisplay] - [Lines={displayEntries.Count}]");
 
-      foreach (var val in displayDict)
+      foreach (var val in displayEntries)
       {
         nd?.setLive(val[0], val[2]);
       }
