@@ -175,16 +175,16 @@ namespace SOLNOTEC.Devices
                     lock (_lock) { foreach (cCoverBridge b in _bridges.Values) b.token = MotionProtocol.accessToken(b.key, _key); }
                     // The queue is created once and reused across Link calls; each dequeued item
                     // is simply invoked.
-                    if (_queue == null) { PCQueue<Action> q = new PCQueue<Action>("MotionBlindsDriver", System.Threading.ThreadPriority.Normal, 100); q.onConsole = onConsole; q.onException = onException; q.onDequeued = A => A(); _queue = q; }
+                    if (_queue == null) { PCQueue<Action> queue = new PCQueue<Action>("MotionBlindsDriver", System.Threading.ThreadPriority.Normal, 100); queue.onConsole = onConsole; queue.onException = onException; queue.onDequeued = A => A(); _queue = queue; }
                     // Sockets must be running before RegisterDevices, because scan and status
                     // replies only arrive through OnData. Registration runs inline, so Link blocks
                     // for the scan and the per-device status requests.
                     StartSockets(); RegisterDevices();
-                    SOLNOTECPolling f = new SOLNOTECPolling(); f.onTimedout = CheckLive; _livePolling = f; f.Start(cLiveSeconds);
-                    SOLNOTECPolling P = new SOLNOTECPolling(); P.onTimedout = PollStatus; _statusPolling = P; P.Start(pollingSeconds);
+                    SOLNOTECPolling livePolling = new SOLNOTECPolling(); livePolling.onTimedout = CheckLive; _livePolling = livePolling; livePolling.Start(cLiveSeconds);
+                    SOLNOTECPolling statusPolling = new SOLNOTECPolling(); statusPolling.onTimedout = PollStatus; _statusPolling = statusPolling; statusPolling.Start(pollingSeconds);
                     // Dispose may have run while Link was scanning; in that case the pollers just
                     // started are stopped again and the sockets closed.
-                    if (_disposed) { f.Dispose(); P.Dispose(); _livePolling = null; _statusPolling = null; StopSockets(); }
+                    if (_disposed) { livePolling.Dispose(); statusPolling.Dispose(); _livePolling = null; _statusPolling = null; StopSockets(); }
                 }
                 catch (Exception er) { onException?.Invoke("Link", er); }
                 onEnd?.Invoke();
@@ -210,9 +210,9 @@ namespace SOLNOTEC.Devices
                 List<IPEndPoint> endpoints = SOLNOTECUdp.addressList(addresses).Where(L => SOLNOTECUdp.isAddress(L)).Select(ParseEndpoint).ToList();
                 cDeviceInfo d = Scan(endpoints).FirstOrDefault(L => L != null); if (d == null) return null;
                 // With no motor behind the bridge the key can't be tested, so it is accepted.
-                cDeviceProbe f = d.probes.FirstOrDefault(L => L != null && MotionProtocol.isMotor(L.deviceType)); if (f == null) return true;
+                cDeviceProbe motor = d.probes.FirstOrDefault(L => L != null && MotionProtocol.isMotor(L.deviceType)); if (motor == null) return true;
                 string bridgeToken = MotionProtocol.accessToken(d.key, key);
-                JObject result = Request(d.endpoint, MotionProtocol.writeDevice(f.mac, f.deviceType, bridgeToken, new JObject { { "getStatus", 5 } }), "WriteDevice", f.mac, 3);
+                JObject result = Request(d.endpoint, MotionProtocol.writeDevice(motor.mac, motor.deviceType, bridgeToken, new JObject { { "getStatus", 5 } }), "WriteDevice", motor.mac, 3);
                 // Any reply that carries an error field counts as a rejected key.
                 if (result == null) return null; bool ok = result["error"] == null;
                 onConsole?.Invoke(string.Format("checkLogin: reply from {0} keyOk={1}", d.endpoint, ok));
@@ -248,7 +248,7 @@ namespace SOLNOTEC.Devices
         /// The queue reference is copied once so a concurrent StopSockets can't null it between the
         /// check and the enqueue; when the queue is full, the command is dropped and only logged.
         /// </summary>
-        internal void Send(MotionBlind blind, JObject message) { onConsole?.Invoke("Send: blind=" + blind.ID + " message=" + message.ToString(Newtonsoft.Json.Formatting.None)); PCQueue<Action> x = _queue; if (x == null) return; if (!x.TryEnqueue(() => SendNow(blind, message))) onConsole?.Invoke("Send: blind=" + blind.ID + " queue full, discarded"); }
+        internal void Send(MotionBlind blind, JObject message) { onConsole?.Invoke("Send: blind=" + blind.ID + " message=" + message.ToString(Newtonsoft.Json.Formatting.None)); PCQueue<Action> queue = _queue; if (queue == null) return; if (!queue.TryEnqueue(() => SendNow(blind, message))) onConsole?.Invoke("Send: blind=" + blind.ID + " queue full, discarded"); }
 
         /// <summary>
         /// Tries the command at most twice. A refusal carrying a bridge key different from the
@@ -389,11 +389,11 @@ namespace SOLNOTEC.Devices
             lock (_lock)
             {
                 if (_listener != null && _listener.IsRunning && _sender != null && _sender.IsRunning) return;
-                SOLNOTECUdp O = _listener, U = _sender;
-                SOLNOTECUdp L = new SOLNOTECUdp("255.255.255.255", pushPort, true, false, false, true); L.multicastAllInterfaces = true; L.traceRx = false; L.onConsole = onConsole; L.onException = onException; L.onDataString = OnData;
-                SOLNOTECUdp S = new SOLNOTECUdp("255.255.255.255", port, false, false, false, false); S.localPort = 0; S.traceRx = false; S.onConsole = onConsole; S.onException = onException; S.onDataString = OnData;
-                _listener = L; _sender = S;
-                O?.Dispose(); U?.Dispose();
+                SOLNOTECUdp oldListener = _listener, oldSender = _sender;
+                SOLNOTECUdp listener = new SOLNOTECUdp("255.255.255.255", pushPort, true, false, false, true); listener.multicastAllInterfaces = true; listener.traceRx = false; listener.onConsole = onConsole; listener.onException = onException; listener.onDataString = OnData;
+                SOLNOTECUdp sender = new SOLNOTECUdp("255.255.255.255", port, false, false, false, false); sender.localPort = 0; sender.traceRx = false; sender.onConsole = onConsole; sender.onException = onException; sender.onDataString = OnData;
+                _listener = listener; _sender = sender;
+                oldListener?.Dispose(); oldSender?.Dispose();
             }
             _listener?.Start(); _sender?.Start();
         }
@@ -405,8 +405,8 @@ namespace SOLNOTEC.Devices
         private void StopSockets()
         {
             onConsole?.Invoke("StopSockets");
-            SOLNOTECUdp O, U; lock (_lock) { O = _listener; U = _sender; _listener = null; _sender = null; }
-            O?.Dispose(); U?.Dispose(); _queue?.Dispose(); _queue = null;
+            SOLNOTECUdp listener, sender; lock (_lock) { listener = _listener; sender = _sender; _listener = null; _sender = null; }
+            listener?.Dispose(); sender?.Dispose(); _queue?.Dispose(); _queue = null;
         }
 
         /// <summary>
