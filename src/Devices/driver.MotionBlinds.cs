@@ -103,7 +103,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Requests and scans are sent to port; the listener socket is created on pushPort.
         /// </summary>
-        private int _port = 32100; private int _pushPort = 32101;
+        private int _port = MotionProtocol.cPort; private int _pushPort = MotionProtocol.cPushPort;
 
         #endregion
 
@@ -212,7 +212,7 @@ namespace SOLNOTEC.Devices
                 // With no motor behind the bridge the key can't be tested, so it is accepted.
                 cDeviceProbe motor = d.probes.FirstOrDefault(L => L != null && MotionProtocol.isMotor(L.deviceType)); if (motor == null) return true;
                 string bridgeToken = MotionProtocol.accessToken(d.key, key);
-                JObject result = Request(d.endpoint, MotionProtocol.writeDevice(motor.mac, motor.deviceType, bridgeToken, new JObject { { "getStatus", 5 } }), "WriteDevice", motor.mac, 3);
+                JObject result = Request(d.endpoint, MotionProtocol.writeDevice(motor.mac, motor.deviceType, bridgeToken, new JObject { { "getStatus", 5 } }), "WriteDevice", motor.mac, cTries);
                 // Any reply that carries an error field counts as a rejected key.
                 if (result == null) return null; bool ok = result["error"] == null;
                 onConsole?.Invoke(string.Format("checkLogin: reply from {0} keyOk={1}", d.endpoint, ok));
@@ -262,7 +262,7 @@ namespace SOLNOTEC.Devices
             cCoverBridge b = FindBridge(blind); if (b == null) return;
             for (int i = 0; i < 2; i++)
             {
-                JObject r = Request(b.endpoint, MotionProtocol.writeDevice(blind.mac, blind.deviceType, b.token, message), "WriteDevice", blind.mac, 3);
+                JObject r = Request(b.endpoint, MotionProtocol.writeDevice(blind.mac, blind.deviceType, b.token, message), "WriteDevice", blind.mac, cTries);
                 // No reply after three tries ends the command with only this log line.
                 if (r == null) { onConsole?.Invoke("SendNow: blind=" + blind.ID + " bridge not replying"); return; }
                 if (r["error"] == null) return;
@@ -327,7 +327,7 @@ namespace SOLNOTEC.Devices
                     // sends the message as given; each retry gets a fresh msgID. Each wait lasts
                     // three seconds, so three unanswered tries block about nine seconds before
                     // null is returned.
-                    try { for (int attempt = 0; attempt < Math.Max(tries, 1) && !_disposed; attempt++) { Transmit(attempt == 0 ? message : RenewMessageId(message), ep); if (evt.WaitOne(3000)) break; } }
+                    try { for (int attempt = 0; attempt < Math.Max(tries, 1) && !_disposed; attempt++) { Transmit(attempt == 0 ? message : RenewMessageId(message), ep); if (evt.WaitOne(cReplyMs)) break; } }
                     finally { lock (_lock) _pending = null; }
                     if (p.response != null) onConsole?.Invoke(string.Format("Request: endpoint={0} reply={1}", ep, p.response.ToString(Newtonsoft.Json.Formatting.None)));
                     return p.response;
@@ -485,7 +485,7 @@ namespace SOLNOTEC.Devices
         private bool? AddBlind(cCoverBridge bridge, cDeviceProbe probe)
         {
             onConsole?.Invoke("AddBlind: mac=" + probe.mac + " type=" + probe.deviceType);
-            JObject r = Request(bridge.endpoint, MotionProtocol.writeDevice(probe.mac, probe.deviceType, bridge.token, new JObject { { "getStatus", 5 } }), "WriteDevice", probe.mac, 3);
+            JObject r = Request(bridge.endpoint, MotionProtocol.writeDevice(probe.mac, probe.deviceType, bridge.token, new JObject { { "getStatus", 5 } }), "WriteDevice", probe.mac, cTries);
             if (r == null) return null;
             if (IsRefused(bridge, r)) return false;
             JObject data = r["data"] as JObject;
@@ -674,7 +674,7 @@ namespace SOLNOTEC.Devices
                 if (_disposed) return;
                 if ((DateTime.UtcNow - b.last).TotalSeconds < cSilentSeconds) { some = true; continue; }
                 if (Request(b.endpoint, MotionProtocol.getDeviceList(), "GetDeviceListAck", b.mac, 1) != null) { some = true; continue; }
-                bool flag; lock (_lock) { flag = ++b.misses >= 2 && b.live; if (flag) b.live = false; }
+                bool flag; lock (_lock) { flag = ++b.misses >= cMisses && b.live; if (flag) b.live = false; }
                 if (flag) { onConsole?.Invoke(string.Format("CheckLive: bridge={0} not replying at {1}", b.mac, b.endpoint)); OnLive(b, false); }
             }
             if (some) _livePolling?.Succeeded(); else _livePolling?.Failed();
