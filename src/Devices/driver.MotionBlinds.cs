@@ -531,7 +531,7 @@ namespace SOLNOTEC.Devices
                 IPEndPoint broadcast = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("MOTION_BROADCAST") ?? "255.255.255.255"), port);
                 for (int pass = 0; pass < 2; pass++)
                 {
-                    string message = MotionProtocol.getDeviceList(); Transmit(message, broadcast); foreach (IPEndPoint ep in endpoints) Transmit(MotionProtocol.getDeviceList(), ep); Thread.Sleep(pass == 0 ? 1000 : 2000);
+                    Transmit(MotionProtocol.getDeviceList(), broadcast); foreach (IPEndPoint ep in endpoints) Transmit(MotionProtocol.getDeviceList(), ep); Thread.Sleep(pass == 0 ? 1000 : 2000);
                 }
             }
             catch (Exception er) { onException?.Invoke("Scan", er); }
