@@ -232,9 +232,8 @@ namespace SOLNOTEC.Devices
 
         public static bool isCurtain(int type, string deviceType)
         {
-            // Blind types 12, 13 and 14, or the WiFi curtain device type, count as curtains; type
-            // 12 is matched through cGoFavorite, which holds that value.
-            return type == MotionProtocol.cGoFavorite || type == 13 || type == 14
+            // Blind types 12, 13 and 14, or the WiFi curtain device type, count as curtains.
+            return type == 12 || type == 13 || type == 14
                 || deviceType == MotionProtocol.cWiFiCurtain;
         }
 
