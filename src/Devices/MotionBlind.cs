@@ -335,7 +335,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("moving blind up: " + ID);
             if (rail != MotionRail.none) { moveRail(0); return; }
-            moveWhole(1.0, new JObject { { "operation", 1 } });
+            moveWhole(1.0, new JObject { { "operation", MotionProtocol.cOpen } });
         }
 
         /// <summary>
@@ -346,7 +346,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("moving blind down: " + ID);
             if (rail != MotionRail.none) { moveRail(100); return; }
-            moveWhole(0.0, new JObject { { "operation", 0 } });
+            moveWhole(0.0, new JObject { { "operation", MotionProtocol.cClose } });
         }
 
         public override void setStop()
@@ -354,7 +354,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("stopping blind: " + ID);
             // The stop code 2 goes under the rail's key, or under operation for a whole motor.
             string op = rail == MotionRail.top ? "Right" : rail == MotionRail.bottom ? "Left" : "operation";
-            mBridge.Send(this, new JObject { { op, 2 } });
+            mBridge.Send(this, new JObject { { op, MotionProtocol.cStop } });
             lock (mLock)
             {
                 mCommandedPosition = null;
@@ -406,7 +406,7 @@ namespace SOLNOTEC.Devices
             if (!hasFavorite) { return; }
             // Sends the go-favorite code 12. The target isn't known locally, so the pending
             // command is cleared and the cover is marked stopped until a report sets its position.
-            mBridge.Send(this, new JObject { { "operation", 12 } });
+            mBridge.Send(this, new JObject { { "operation", MotionProtocol.cGoFavorite } });
             lock (mLock)
             {
                 mCommandedPosition = null;
@@ -422,21 +422,21 @@ namespace SOLNOTEC.Devices
             if (!hasSaveFavorite) { return; }
             // Save-favorite (11) and jog (7, 8) only send their code and leave local state to
             // later reports.
-            mBridge.Send(this, new JObject { { "operation", 11 } });
+            mBridge.Send(this, new JObject { { "operation", MotionProtocol.cSaveFavorite } });
         }
 
         public override void setJogOpen()
         {
             onConsole?.Invoke("jogging blind up: " + ID);
             if (!hasJog) { return; }
-            mBridge.Send(this, new JObject { { "operation", 7 } });
+            mBridge.Send(this, new JObject { { "operation", MotionProtocol.cJogUp } });
         }
 
         public override void setJogClose()
         {
             onConsole?.Invoke("jogging blind down: " + ID);
             if (!hasJog) { return; }
-            mBridge.Send(this, new JObject { { "operation", 8 } });
+            mBridge.Send(this, new JObject { { "operation", MotionProtocol.cJogDown } });
         }
 
         /// <summary>
@@ -461,7 +461,7 @@ namespace SOLNOTEC.Devices
                 // commanded 1.0, and anything else sends close code 0 with commanded 0.0.
                 string railKey = rail == MotionRail.top ? "Right" : "Left";
                 double c = own <= 0 ? 1 : 0;
-                moveWhole(c, new JObject { { railKey, own <= 0 ? 1 : 0 } });
+                moveWhole(c, new JObject { { railKey, own <= 0 ? MotionProtocol.cOpen : MotionProtocol.cClose } });
                 return;
             }
             int value;
