@@ -1,6 +1,6 @@
 /*
  * Models one motorized cover driven through a bridge. User commands build JSON operations that are
- * sent with mBridge.Send, and bridge reports arrive in applyState, where they update
+ * sent with mDriver.Send, and bridge reports arrive in applyState, where they update
  * position, tilt, battery and signal. Positions are kept as cover fractions from 0 (closed) to 1
  * (open), which is the reverse of the device's 0 to 100 scale. Every move arms a watchdog timer,
  * and if no final report arrives the timer calls confirmStop itself. One-way motors (wirelessMode
@@ -24,7 +24,7 @@ namespace SOLNOTEC.Devices
         /// Raised after each state change, outside mLock.
         /// </summary>
         public Action<MotionBlind> onChanged;
-        private readonly SOLNOTECMotionBlinds mBridge;
+        private readonly SOLNOTECMotionBlinds mDriver;
         private readonly object mLock = new object();
         private SOLNOTECTimer mMoveTimer;
         /// <summary>
@@ -56,10 +56,10 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private int mDevicePos2 = -1;
 
-        internal MotionBlind(SOLNOTECMotionBlinds bridge, string mac, string deviceType,
+        internal MotionBlind(SOLNOTECMotionBlinds driver, string mac, string deviceType,
                              string bridgeMac, MotionRail rail, JObject d)
         {
-            mBridge = bridge;
+            mDriver = driver;
             setMac(mac);
             setDeviceType(deviceType);
             setBridgeMac(bridgeMac);
@@ -354,7 +354,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("stopping blind: " + ID);
             // The stop code 2 goes under the rail's key, or under operation for a whole motor.
             string op = rail == MotionRail.top ? "Right" : rail == MotionRail.bottom ? "Left" : "operation";
-            mBridge.Send(this, new JObject { { op, MotionProtocol.cStop } });
+            mDriver.Send(this, new JObject { { op, MotionProtocol.cStop } });
             lock (mLock)
             {
                 mCommandedPosition = null;
@@ -391,7 +391,7 @@ namespace SOLNOTEC.Devices
             value = System.Math.Min(System.Math.Max(value, 0.0), 1.0);
             // Tilt is sent as a share of maxAngle, so 0.5 with maxAngle 90 sends 45. The local
             // tilt is updated without waiting for a report.
-            mBridge.Send(this, new JObject { { "targetAngle", (int)System.Math.Round(value * maxAngle) } });
+            mDriver.Send(this, new JObject { { "targetAngle", (int)System.Math.Round(value * maxAngle) } });
             lock (mLock) { tilt = value; }
             onChanged?.Invoke(this);
         }
@@ -406,7 +406,7 @@ namespace SOLNOTEC.Devices
             if (!hasFavorite) { return; }
             // Sends the go-favorite code 12. The target isn't known locally, so the pending
             // command is cleared and the cover is marked stopped until a report sets its position.
-            mBridge.Send(this, new JObject { { "operation", MotionProtocol.cGoFavorite } });
+            mDriver.Send(this, new JObject { { "operation", MotionProtocol.cGoFavorite } });
             lock (mLock)
             {
                 mCommandedPosition = null;
@@ -422,21 +422,21 @@ namespace SOLNOTEC.Devices
             if (!hasSaveFavorite) { return; }
             // Save-favorite (11) and jog (7, 8) only send their code and leave local state to
             // later reports.
-            mBridge.Send(this, new JObject { { "operation", MotionProtocol.cSaveFavorite } });
+            mDriver.Send(this, new JObject { { "operation", MotionProtocol.cSaveFavorite } });
         }
 
         public override void setJogOpen()
         {
             onConsole?.Invoke("jogging blind up: " + ID);
             if (!hasJog) { return; }
-            mBridge.Send(this, new JObject { { "operation", MotionProtocol.cJogUp } });
+            mDriver.Send(this, new JObject { { "operation", MotionProtocol.cJogUp } });
         }
 
         public override void setJogClose()
         {
             onConsole?.Invoke("jogging blind down: " + ID);
             if (!hasJog) { return; }
-            mBridge.Send(this, new JObject { { "operation", MotionProtocol.cJogDown } });
+            mDriver.Send(this, new JObject { { "operation", MotionProtocol.cJogDown } });
         }
 
         /// <summary>
@@ -445,7 +445,7 @@ namespace SOLNOTEC.Devices
         private void moveWhole(double commanded, JObject op)
         {
             onConsole?.Invoke(string.Format(@"({0}) moving whole blind - commanded: {1}", ID, commanded));
-            mBridge.Send(this, op);
+            mDriver.Send(this, op);
             beginMove(commanded);
         }
 
