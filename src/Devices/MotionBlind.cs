@@ -54,7 +54,7 @@ namespace SOLNOTEC.Devices
         /// Last reported device position (0 to 100) of the other rail on the same motor, or -1
         /// until a report arrives; moveRail limits this rail's moves against it.
         /// </summary>
-        private int mDevicePos2 = -1;
+        private int mOtherRailPosition = -1;
 
         internal MotionBlind(SOLNOTECMotionBlinds driver, string mac, string deviceType,
                              string bridgeMac, MotionRail rail, JObject d)
@@ -193,7 +193,7 @@ namespace SOLNOTEC.Devices
                 // For example, a top rail reads currentAngleRight and targetPositionRight and
                 // caches currentAngleLeft as the other rail's position.
                 string own = rail == MotionRail.top ? "Right" : rail == MotionRail.bottom ? "Left" : string.Empty;
-                string group = rail == MotionRail.top ? "Left" : "Right";
+                string otherRail = rail == MotionRail.top ? "Left" : "Right";
 
                 int? mode = MotionProtocol.number(d["wirelessMode"]);
                 if (mode.HasValue) { setWirelessMode(mode.Value); }
@@ -208,8 +208,8 @@ namespace SOLNOTEC.Devices
                 // Cached position of the other rail of the same motor.
                 if (rail != MotionRail.none)
                 {
-                    int? other = MotionProtocol.number(d["currentAngle" + group]);
-                    if (other.HasValue) { mDevicePos2 = clampDevice(other.Value); }
+                    int? other = MotionProtocol.number(d["currentAngle" + otherRail]);
+                    if (other.HasValue) { mOtherRailPosition = clampDevice(other.Value); }
                 }
 
                 if (hasTilt)
@@ -471,11 +471,11 @@ namespace SOLNOTEC.Devices
                 // Limits the move against the other rail's last known position. A top rail asking
                 // for 80 while the other rail reports 60 sends 60, and a bottom rail asking for 40
                 // also sends 60. With no report yet (-1), own is sent unchanged.
-                if (mDevicePos2 >= 0)
+                if (mOtherRailPosition >= 0)
                 {
                     value = rail == MotionRail.top
-                        ? System.Math.Min(own, mDevicePos2)
-                        : System.Math.Max(own, mDevicePos2);
+                        ? System.Math.Min(own, mOtherRailPosition)
+                        : System.Math.Max(own, mOtherRailPosition);
                 }
             }
             onConsole?.Invoke(string.Format(@"({0}) calculated again (adjusted value) - value: {1}", ID, value));
