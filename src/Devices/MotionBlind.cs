@@ -460,8 +460,7 @@ namespace SOLNOTEC.Devices
                 // On a one-way rail, a device position of 0 or below sends open code 1 with
                 // commanded 1.0, and anything else sends close code 0 with commanded 0.0.
                 string railKey = rail == MotionRail.top ? "Right" : "Left";
-                double c = own <= 0 ? 1 : 0;
-                moveWhole(c, new JObject { { railKey, own <= 0 ? MotionProtocol.cOpen : MotionProtocol.cClose } });
+                moveWhole(own <= 0 ? 1 : 0, new JObject { { railKey, own <= 0 ? MotionProtocol.cOpen : MotionProtocol.cClose } });
                 return;
             }
             int value;
@@ -481,8 +480,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(string.Format(@"({0}) calculated again (adjusted value) - value: {1}", ID, value));
             string key = rail == MotionRail.top ? "Right" : "Left";
             // Converts a device position to a cover fraction, so 60 gives 0.4.
-            double c2 = (100 - value) / 100.0;
-            moveWhole(c2, new JObject { { key, value } });
+            moveWhole((100 - value) / 100.0, new JObject { { key, value } });
         }
 
         /// <summary>
