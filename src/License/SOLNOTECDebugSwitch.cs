@@ -98,14 +98,14 @@ namespace SOLNOTEC.License
             mLog0 = new SOLNOTECFileFlag("log", "0");
             foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[] { mLog, mLog0 })
             {
-                flag.onException = new Action<string, Exception>(odebugString);
+                flag.onException = new Action<string, Exception>(flagException);
                 flag.onChanged = new Action<bool>(evaluate);
                 flag.Start();
             }
             if (alsoOn == null) { return; }
             mPoll = new SOLNOTECPolling();
             mPoll.lowPriority = false;
-            mPoll.onException = new Action<string, Exception>(evaluate);
+            mPoll.onException = new Action<string, Exception>(pollException);
             mPoll.onTimedout = new Action(poll);
             mPoll.Start(30);
             // Called once right away, so the initial alsoOn result applies without waiting for the
@@ -155,22 +155,22 @@ namespace SOLNOTEC.License
         {
             Logger.Start();
             // When no display sink is set, logger messages are printed to the console with the
-            // module name in front, through evaluate(string).
+            // module name in front, through printMessage.
             if (Logger.displayMessage == null)
             {
-                Logger.displayMessage = new Action<string>(evaluate);
+                Logger.displayMessage = new Action<string>(printMessage);
             }
         }
 
-        private void odebugString(string m, Exception e) { onException?.Invoke(m, e);  }
+        private void flagException(string m, Exception e) { onException?.Invoke(m, e);  }
 
         /// <summary>
         /// Adapter whose change callback ignores the flag's value and re-evaluates all inputs.
         /// </summary>
         private void evaluate(bool b) { evaluate();  }
 
-        private void evaluate(string m, Exception e) { onException?.Invoke(m, e);  }
+        private void pollException(string m, Exception e) { onException?.Invoke(m, e);  }
 
-        private void evaluate(string t) { CrestronConsole.PrintLine(mModule + " " + t);  }
+        private void printMessage(string t) { CrestronConsole.PrintLine(mModule + " " + t);  }
     }
 }
