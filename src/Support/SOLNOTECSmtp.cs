@@ -338,9 +338,8 @@ namespace SOLNOTEC.Support
             SslStream secure = new SslStream(ioStream, false,
                 (sender, certificate, chain, errors) => errors == SslPolicyErrors.None);
 
-            const SslProtocols tls13 = (SslProtocols)12288;
             SslProtocols wanted = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
-            if (typeof(object).Assembly.GetName().Name != "mscorlib") wanted |= tls13;
+            if (typeof(object).Assembly.GetName().Name != "mscorlib") wanted |= SslProtocols.Tls13;
 
             secure.AuthenticateAsClient(host.Trim(), null, wanted, false);
 
