@@ -36,8 +36,8 @@ namespace SOLNOTEC.Support
         private int activeConnectTimeout;
         private int activeTimeout;
 
-        private readonly object mutexor = new object();
-        private List<string> lastProducedAdvertisements = new List<string>();
+        private readonly object semaphore = new object();
+        private List<string> extensions = new List<string>();
 
         public string Host { get => host; set => host = value; }
         public int Port { get => port; set => port = value; }
@@ -72,7 +72,7 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke(string.Format("SOLNOTECSmtp Send Host:'{0}' Port:{1} Subject:'{2}'",
                 Host, Port, message?.Subject));
 
-            lock (mutexor)
+            lock (semaphore)
             {
                 try
                 {
@@ -147,7 +147,7 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke(string.Format("SOLNOTECSmtp Check Host:'{0}' Port:{1} Security:{2} ConnectSeconds:{3} ReadSeconds:{4}",
                 Host, Port, Security, connectSeconds, readSeconds));
 
-            lock (mutexor)
+            lock (semaphore)
             {
                 try
                 {
@@ -366,11 +366,11 @@ namespace SOLNOTEC.Support
             List<string> advertisements = readReply(out int code);
             if (code == 250)
             {
-                lastProducedAdvertisements = advertisements.Skip(1).Select(ad => ad.Trim()).ToList();
+                extensions = advertisements.Skip(1).Select(ad => ad.Trim()).ToList();
                 return true;
             }
 
-            lastProducedAdvertisements = new List<string>();
+            extensions = new List<string>();
             return command("HELO " + name, 250);
         }
 
@@ -378,12 +378,12 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("SOLNOTECSmtp authenticate Username:'" + username);
 
-            List<string> methods = lastProducedAdvertisements
+            List<string> methods = extensions
                 .Where(ad => ad.ToUpperInvariant().StartsWith("AUTH"))
                 .SelectMany(ad => ad.Substring(4).ToUpperInvariant().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 .ToList();
 
-            if (lastProducedAdvertisements.Count > 0 && methods.Count == 0)
+            if (extensions.Count > 0 && methods.Count == 0)
             {
                 lastError = lastEncrypted
                     ? "The server does not offer an authentication mechanism this client supports, it offers none."
@@ -536,7 +536,7 @@ namespace SOLNOTEC.Support
         private bool offersExtension(string extension)
         {
             onConsole?.Invoke("SOLNOTECSmtp offersExtension extension:" + extension);
-            return lastProducedAdvertisements.Any(ad => ad.StartsWith(extension, StringComparison.OrdinalIgnoreCase));
+            return extensions.Any(ad => ad.StartsWith(extension, StringComparison.OrdinalIgnoreCase));
         }
 
         private bool validateMessage(SOLNOTECSmtpMessage message)
