@@ -85,7 +85,7 @@ namespace SOLNOTEC.Support
 
                     if (!command("MAIL FROM:<" + sanitizeAddress(message.From) + ">", 250))
                     {
-                        return fail(false);
+                        return quit(false);
                     }
 
                     int accepted = 0;
@@ -97,12 +97,12 @@ namespace SOLNOTEC.Support
                     if (accepted == 0)
                     {
                         lastError = "The server refused every recipient: " + lastError;
-                        return fail(false);
+                        return quit(false);
                     }
 
                     if (!command("DATA", 354))
                     {
-                        return fail(false);
+                        return quit(false);
                     }
 
                     write(toDataText(buildMessage(message)) + "\r\n.\r\n", false);
@@ -117,14 +117,14 @@ namespace SOLNOTEC.Support
                     setReadTimeout(activeTimeout);
                     if (!queued)
                     {
-                        return fail(false);
+                        return quit(false);
                     }
 
                     onConsole?.Invoke(string.Format("SOLNOTECSmtp Message accepted for {0} of {1} recipients",
                         accepted, message.To.Count));
 
                     lastError = string.Empty;
-                    return fail(true);
+                    return quit(true);
                 }
                 catch (Exception e)
                 {
@@ -157,7 +157,7 @@ namespace SOLNOTEC.Support
                     if (!connect()) return false;
 
                     lastError = string.Empty;
-                    return fail(true);
+                    return quit(true);
                 }
                 catch (Exception e)
                 {
@@ -255,9 +255,9 @@ namespace SOLNOTEC.Support
 
             if (implicitTls) upgradeToTls();
 
-            if (!command(220)) return fail(false);
+            if (!command(220)) return quit(false);
 
-            if (!hello()) return fail(false);
+            if (!hello()) return quit(false);
 
             if (!implicitTls && security != SOLNOTECSmtpSecurity.None)
             {
@@ -268,22 +268,22 @@ namespace SOLNOTEC.Support
 
                 if (offersExtension("STARTTLS"))
                 {
-                    if (!command("STARTTLS", 220)) return fail(false);
+                    if (!command("STARTTLS", 220)) return quit(false);
 
                     upgradeToTls();
 
-                    if (!hello()) return fail(false);
+                    if (!hello()) return quit(false);
                 }
                 else if (security == SOLNOTECSmtpSecurity.StartTls)
                 {
                     lastError = "The server does not advertise STARTTLS, the security method STARTTLS was requested.";
-                    return fail(false);
+                    return quit(false);
                 }
                 else if (!string.IsNullOrEmpty(username))
                 {
                     lastError = "The server does not advertise STARTTLS, the credentials are not sent over an unencrypted connection. "
                               + "Set the Security request parameter to None to log in without encryption.";
-                    return fail(false);
+                    return quit(false);
                 }
             }
 
@@ -389,7 +389,7 @@ namespace SOLNOTEC.Support
                     ? "The server does not offer an authentication mechanism this client supports, it offers none."
                     : "The server offers no authentication mechanism over this connection and will not accept a plain text login. "
                       + "Set the Security request parameter to STARTTLS or TLS / SSL";
-                return fail(false);
+                return quit(false);
             }
 
             bool logged;
@@ -408,10 +408,10 @@ namespace SOLNOTEC.Support
 
             lastLoginRefused = lastReply == 535 || lastReply == 534;
             lastError = "The credentials were rejected: " + lastError;
-            return fail(false);
+            return quit(false);
         }
 
-        private bool fail(bool result)
+        private bool quit(bool result)
         {
             onConsole?.Invoke("SOLNOTECSmtp fail result:" + result);
             //
