@@ -49,7 +49,7 @@ public class SOLNOTECAnalog : IDisposable
     private ushort _min;
     private ushort _max;
     private ushort _ticktimer;
-    private ushort _stiktimer;
+    private ushort _starttimer;
 
     private readonly object _semaphore = new object();
     /// <summary>
@@ -115,8 +115,8 @@ public class SOLNOTECAnalog : IDisposable
     /// </summary>
     public ushort startTimer
     {
-        get { return _stiktimer; }
-        set { _stiktimer = value; }
+        get { return _starttimer; }
+        set { _starttimer = value; }
     }
 
     /// <summary>
@@ -261,12 +261,12 @@ public class SOLNOTECAnalog : IDisposable
     /// <summary>
     /// Converts A Crestron Value to a Percentage
     /// </summary>
-    public static ushort FromCrestron(ushort percentage)
+    public static ushort FromCrestron(ushort value)
     {
         // Rounds to nearest: 32900 / 658 + 0.5 = 50.5, truncated to 50. 65535 maps to 100
         // directly.
-        if (percentage == Crestron100Percent) { return 100; }
-        return (ushort)(percentage / (float)Crestron1Percent + 0.5f);
+        if (value == Crestron100Percent) { return 100; }
+        return (ushort)(value / (float)Crestron1Percent + 0.5f);
     }
 
     /// <summary>
@@ -296,11 +296,11 @@ public class SOLNOTECAnalog : IDisposable
         return percentage;
     }
 
-    /* trigger:
+    /* isRaising:
       true = increment
       false = decrement
     */
-    private void hold(bool trigger)
+    private void hold(bool isRaising)
     {
         // Takes one step at once. Only if room remains does it start a one-shot startTimer delay,
         // whose callback replaces itself with a repeating incrementTimer timer under the ticket
@@ -309,7 +309,7 @@ public class SOLNOTECAnalog : IDisposable
         lock (_semaphore)
         {
             invalidateTimer();
-            if (localOperation(trigger))
+            if (step(isRaising))
             {
                 var ticket = _ticket;
                 _timer = new Timer(Math.Max((int)startTimer, 1)) { AutoReset = false };
@@ -328,7 +328,7 @@ public class SOLNOTECAnalog : IDisposable
                             {
                                 if (ticket != _ticket) { return; }
                                 // Stops repeating once the step reaches Max or Min.
-                                if (!localOperation(trigger)) { invalidateTimer(); }
+                                if (!step(isRaising)) { invalidateTimer(); }
                             }
                             dispatchEvents();
                         };
@@ -344,20 +344,20 @@ public class SOLNOTECAnalog : IDisposable
     }
 
     /// <summary>
-    /// Moves one step toward Max when trigger is true, or toward Min otherwise, staying put at the
+    /// Moves one step toward Max when isRaising is true, or toward Min otherwise, staying put at the
     /// bound. It returns whether another step is still possible. Example: with Max 100, level 99
     /// becomes 100 and the result is false. Caller must hold _semaphore.
     /// </summary>
-    private bool localOperation(bool trigger)
+    private bool step(bool isRaising)
     {
         var analog = _analog;
-        var next = trigger
+        var next = isRaising
             ? analog < Max ? (ushort)(analog + 1) : Max
             : analog > Min ? (ushort)(analog - 1) : Min;
 
         handleEvent(next);
 
-        return trigger ? next < Max : next > Min;
+        return isRaising ? next < Max : next > Min;
     }
 
     /// <summary>
