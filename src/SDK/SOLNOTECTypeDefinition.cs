@@ -273,12 +273,12 @@ namespace SOLNOTEC.SDK {
                                                                                     _availableValues?.ToList();
       // The base value type comes from T, not from _type. FromType uses string for enums and
       // object for objects.
-      var solnotecType = SOLNOTECGetType.getPropertyType<T>();
+      var propertyType = SOLNOTECGetType.getPropertyType<T>();
       // The item type stays at its default, because collections inside a definition are described
       // per property instead.
       DriverEntityValueType itemValueType = default(DriverEntityValueType);
-      var unmappedTypeRef = SOLNOTECGetType.getDriverEntityValueType<T>(_owner, solnotecType);
-      var type = new CPLLCSDKEntityTypeInstance(new DriverEntityTypeDefinition(unmappedTypeRef, itemValueType, null, null, null, availableValues, properties), _type);
+      var valueType = SOLNOTECGetType.getDriverEntityValueType<T>(_owner, propertyType);
+      var type = new CPLLCSDKEntityTypeInstance(new DriverEntityTypeDefinition(valueType, itemValueType, null, null, null, availableValues, properties), _type);
       // Registered under Name, which is also the name Remove uses later.
       _driver.AddTypeReference(Name,  type);
       onConsole?.Invoke("Type-" + Name + "/Create done");
