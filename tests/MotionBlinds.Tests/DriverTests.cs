@@ -15,7 +15,7 @@ using Xunit;
 
 namespace MotionBlinds.Tests
 {
-    [Collection("shared")]
+    [Collection(Ports.Name)]
     public class DriverTests
     {
         const string cRoller = "f0c77f1a2b3c0001", cRails = "f0c77f1a2b3c0002", cOneWay = "f0c77f1a2b3c0003";

@@ -22,13 +22,14 @@ using SOLNOTEC.SDK;
 using SOLNOTEC.SDK.MotionBlinds.Platform;
 using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.Support;
+using SOLNOTEC.Tests.Support;
 using Stubs.Bridge;
 using Xunit;
 using static MotionBlinds.Tests.Reflect;
 
 namespace MotionBlinds.Tests
 {
-    [Collection("shared")]
+    [Collection(Ports.Name)]
     public class PlatformTests
     {
         const string cRoller = "f0c77f1a2b3c0001", cRails = "f0c77f1a2b3c0002", cTop = "f0c77f1a2b3c0002#rtop", cBottom = "f0c77f1a2b3c0002#rbottom", cOneWay = "f0c77f1a2b3c0003";

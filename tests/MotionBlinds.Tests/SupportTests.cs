@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using SOLNOTEC.Support;
+using SOLNOTEC.Tests.Support;
 using Xunit;
 
 namespace MotionBlinds.Tests
@@ -84,7 +85,7 @@ namespace MotionBlinds.Tests
         }
     }
 
-    [Collection("shared")]
+    [Collection(Ports.Name)]
     public class PollingTests
     {
         [Fact]

@@ -9,11 +9,12 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using SOLNOTEC.License;
+using SOLNOTEC.Tests.Support;
 using Xunit;
 
 namespace MotionBlinds.Tests
 {
-    [Collection("shared")]
+    [Collection(Ports.Name)]
     public class LicenseDebugTests : IDisposable
     {
         readonly string _folder = Directory.CreateTempSubdirectory("flags").FullName;

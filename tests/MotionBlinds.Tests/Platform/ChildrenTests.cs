@@ -16,6 +16,7 @@ using SOLNOTEC.SDK;
 using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Platform;
+using SOLNOTEC.Tests.Support;
 using Xunit;
 
 namespace MotionBlinds.Tests
@@ -263,7 +264,7 @@ namespace MotionBlinds.Tests
     }
 
     /// <summary>Native-mode swaps; security needs the home version, so these share the version cache.</summary>
-    [Collection("shared")]
+    [Collection(Ports.Name)]
     public class NativeChildrenTests
     {
         static bool? native(object child) => (child as CPLLCSDKPairedSensor)?.isNative ?? (child as CPLLCSDKPairedSecurity)?.isNative;

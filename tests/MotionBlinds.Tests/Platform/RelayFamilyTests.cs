@@ -13,6 +13,7 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Platform;
+using SOLNOTEC.Tests.Support;
 using Xunit;
 using static MotionBlinds.Tests.HostSide;
 
@@ -283,7 +284,7 @@ namespace MotionBlinds.Tests
     }
 
     /// <summary>Native power depends on the home's version (process-wide), so this runs in the shared collection.</summary>
-    [Collection("shared")]
+    [Collection(Ports.Name)]
     public class RelayListPowerTests
     {
         [Fact]

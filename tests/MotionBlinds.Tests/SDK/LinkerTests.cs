@@ -7,11 +7,12 @@ using System.Collections.Generic;
 using System.Threading;
 using SOLNOTEC.SDK;
 using SOLNOTEC.Support;
+using SOLNOTEC.Tests.Support;
 using Xunit;
 
 namespace MotionBlinds.Tests
 {
-    [Collection("shared")]
+    [Collection(Ports.Name)]
     public class LinkerTests
     {
         static SOLNOTECPolling poller(CPLLCSDKLinker linker) { return (SOLNOTECPolling)Reflect.get(linker, "_linkPolling"); }
