@@ -202,7 +202,7 @@ namespace MotionBlinds.Tests
                 // CheckLive probes a bridge only after cSilentSeconds without news, and takes it
                 // offline at the second miss; the bridge's last news is moved back instead of waiting.
                 IDictionary bridges = (IDictionary)Reflect.get(r.driver, "_bridges");
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < SOLNOTECMotionBlinds.cMisses; i++)
                 {
                     foreach (object b in bridges.Values) b.GetType().GetField("last").SetValue(b, DateTime.UtcNow.AddHours(-1));
                     Assert.True(r.driver.blinds.All(d => d.isAvailable), "offline after one miss");

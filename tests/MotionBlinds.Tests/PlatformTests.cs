@@ -49,7 +49,7 @@ namespace MotionBlinds.Tests
             public Rig(bool bridgeUp = true, bool debug = false)
             {
                 Environment.SetEnvironmentVariable("MOTION_BROADCAST", "127.0.0.1");
-                if (bridgeUp) { bridge = new StandInBridge("127.0.0.1", 32100) { travelMs = 200, heartbeatMs = 600000 }; bridge.Start(); }
+                if (bridgeUp) { bridge = new StandInBridge("127.0.0.1", MotionProtocol.cPort) { travelMs = 200, heartbeatMs = 600000 }; bridge.Start(); }
                 make(debug);
             }
 
@@ -191,7 +191,7 @@ namespace MotionBlinds.Tests
 
                 r.bridge.silent = true;
                 IDictionary bridges = (IDictionary)get(r.motion, "_bridges");
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < SOLNOTECMotionBlinds.cMisses; i++)
                 {
                     foreach (object b in bridges.Values) b.GetType().GetField("last").SetValue(b, DateTime.UtcNow.AddHours(-1));
                     call(r.motion, "CheckLive");
