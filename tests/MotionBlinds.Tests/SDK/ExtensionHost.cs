@@ -107,7 +107,7 @@ namespace MotionBlinds.Tests
     /// </summary>
     public sealed class HostSide : IDisposable
     {
-        public readonly string dir = Path.Combine(Path.GetTempPath(), "i4-" + Guid.NewGuid().ToString("N"));
+        public readonly string dir = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
         public readonly ConcurrentQueue<KeyValuePair<string, DriverEntityValue>> published = new ConcurrentQueue<KeyValuePair<string, DriverEntityValue>>();
         public readonly ConcurrentQueue<string> events = new ConcurrentQueue<string>();
 
