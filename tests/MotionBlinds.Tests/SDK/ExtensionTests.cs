@@ -241,8 +241,7 @@ namespace MotionBlinds.Tests
             nd.addList("Mode", "", "Mode", null, new[] { "Auto", "Manual" }, false);
             nd.addCrestronIcons();
             CPLLCIO.fillIn(nd.Args.Definition.Items);
-            ConfigurationItemKind kind = nd.Args.Definition.Items.Single(i => i.Id == "UI Icon Close").Kind;
-            Assert.Equal(ConfigurationItemKind.List, kind);
+            Assert.Equal(ConfigurationItemKind.List, nd.Args.Definition.Items.Single(i => i.Id == "UI Icon Close").Kind);
             Assert.Single(nd.Args.Definition.Items, i => i.Id == "UI Icon Close");
             Assert.Equal("Auto", nd.Args.Definition.Items.Single(i => i.Id == "Mode").Default?.AsString());
             Assert.Equal("Mode", nd.Args.Definition.Items.Single(i => i.Id == "Mode").Label);
