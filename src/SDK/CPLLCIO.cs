@@ -1,5 +1,5 @@
 /*
- * The driver's configuration IO (its "Integrator", nd): declares setup steps and items in the
+ * The driver's configuration IO (its Integrator): declares setup steps and items in the
  * definition of the controller args and keeps every item in the attribute dictionary it was given,
  * under the item's id. It reads applied values back (an item never applied reads as its default),
  * records item errors, keeps saved values and pushes live values to the configuration controller.

@@ -23,7 +23,7 @@ namespace SOLNOTEC.SDK
 		{
 		CPLLCSDKExtensionBase						Base				{ get; }
 		ReflectedAttributeDriverEntity				Entity				{ get; }
-		CPLLCIO										nd					{ get; }
+		CPLLCIO										Integrator					{ get; }
 		CPLLCSDKDeviceSettings						Settings			{ get; }
 		Dictionary<string, ICPLLCProperty>			Properties			{ get; }
 		Dictionary<string, ICPLLCTypeDefinition>	TypeDefinitions		{ get; }

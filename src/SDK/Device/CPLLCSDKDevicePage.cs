@@ -81,7 +81,7 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"{name}.RetrieveAttributes() for {baseDevice.Name}");
             owner.Base.initializeUISettings();
-            settings.units = owner.nd.getLong("Units");
+            settings.units = owner.Integrator.getLong("Units");
             owner.Base.initializeFeedbackOnly();
             pinCode?.retrieveAttributes();
             settings.hasPin = pinCode?.hasPinCode == true;

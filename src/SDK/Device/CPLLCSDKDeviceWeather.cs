@@ -314,23 +314,23 @@ namespace SOLNOTEC.SDK.Device
         extensionUIScreen.establishAttributes();
         extensionUIPinCode.establishAttributes();
         extensionUIEnableDisable?.establishAttributes();
-        owner.nd.addTempScale();
+        owner.Integrator.addTempScale();
         // Defaults to 10 and ranges from 0 to 100; updateEvents treats 0 as any distance.
         if (device.hasLightning)
-          owner.nd.addNumber(ioLightningDistance, "Lightning Strike Distance", "Settings",
+          owner.Integrator.addNumber(ioLightningDistance, "Lightning Strike Distance", "Settings",
             10, 0, 100, false, false);
         // Defaults to 0, which leaves the wind event off until the user sets a gust limit.
         if (device.hasWind)
-          owner.nd.addNumber(ioWindLimit, "Wind Gust Limit", "Settings",
+          owner.Integrator.addNumber(ioWindLimit, "Wind Gust Limit", "Settings",
             0, 0, 200, false, false);
         if (device.hasAlerts)
         {
           // Defaults to the first severity, rank 0, which lets every alert through.
-          owner.nd.addList(ioAlertSeverity, ioAlertSeverity, "Settings",
+          owner.Integrator.addList(ioAlertSeverity, ioAlertSeverity, "Settings",
             AlertSeverities[0], AlertSeverities, false);
           // A comma-separated list of extra alert names, which RetrieveAttributes splits into
           // mSelectedAlerts.
-          owner.nd.addString(ioAlertEvents, ioAlertEvents, "Settings",
+          owner.Integrator.addString(ioAlertEvents, ioAlertEvents, "Settings",
             string.Empty, false, false);
         }
 
@@ -338,9 +338,9 @@ namespace SOLNOTEC.SDK.Device
         {
           // The temperature limits are strings, so a blank entry can leave the limit unset rather
           // than fixed at a number.
-          owner.nd.addString(ioTempHigh, "High Temperature Limit", "Settings",
+          owner.Integrator.addString(ioTempHigh, "High Temperature Limit", "Settings",
             string.Empty, false, false);
-          owner.nd.addString(ioTempLow, "Low Temperature Limit", "Settings",
+          owner.Integrator.addString(ioTempLow, "Low Temperature Limit", "Settings",
             string.Empty, false, false);
         }
         // Adds the humidity, UV and rain limit attributes described by humidityDefs.
@@ -349,7 +349,7 @@ namespace SOLNOTEC.SDK.Device
         // Elevation is asked for only when the station reports station-level pressure, which
         // pressure() then reduces to sea level.
         if (device.hasPressure && device.isStationPressure)
-          owner.nd.addString(ioElevation, "Elevation", "Settings", string.Empty,
+          owner.Integrator.addString(ioElevation, "Elevation", "Settings", string.Empty,
             false, false);
 
         // invoke the add attributes delegate, if any
@@ -382,14 +382,14 @@ namespace SOLNOTEC.SDK.Device
       {
         // read the temperature scale
         // read the other attributes
-        settings.tempScale = owner.nd.getString(CPLLCSDKDevice.ioTempScale);
+        settings.tempScale = owner.Integrator.getString(CPLLCSDKDevice.ioTempScale);
         // Features the device lacks get 0 or null, so the checks in updateEvents skip them.
-        mLightningDistance = device.hasLightning ? owner.nd.getLong(ioLightningDistance) : 0;
-        mWindLimit = device.hasWind ? owner.nd.getLong(ioWindLimit) : 0;
-        mHighTempLimit = device.hasTemperature ? CPLLCSDKDeviceWeather.rawValue(owner.nd.getString(ioTempHigh)) : null;
-        mLowTempLimit = device.hasTemperature ? CPLLCSDKDeviceWeather.rawValue(owner.nd.getString(ioTempLow)) : null;
+        mLightningDistance = device.hasLightning ? owner.Integrator.getLong(ioLightningDistance) : 0;
+        mWindLimit = device.hasWind ? owner.Integrator.getLong(ioWindLimit) : 0;
+        mHighTempLimit = device.hasTemperature ? CPLLCSDKDeviceWeather.rawValue(owner.Integrator.getString(ioTempHigh)) : null;
+        mLowTempLimit = device.hasTemperature ? CPLLCSDKDeviceWeather.rawValue(owner.Integrator.getString(ioTempLow)) : null;
         double? elevation = device.isStationPressure
-          ? CPLLCSDKDeviceWeather.rawValue(owner.nd.getString(ioElevation)) : null;
+          ? CPLLCSDKDeviceWeather.rawValue(owner.Integrator.getString(ioElevation)) : null;
         // A non-metric entry is taken as feet. For example, 1000 becomes 304.8 meters, while a
         // metric entry is kept as meters.
         mElevation = elevation.HasValue ? (usesMetric() ? elevation.Value : (elevation.Value * 0.3048)) : (double?)null;
@@ -400,14 +400,14 @@ namespace SOLNOTEC.SDK.Device
         // Math.Max turns into 0. For example, "Moderate" gives 1, which drops alerts that
         // severityRank scores 0.
         mMinAlertRank = device.hasAlerts
-          ? Math.Max(0, Array.IndexOf(AlertSeverities, owner.nd.getString(ioAlertSeverity) ?? string.Empty)) : 0;
+          ? Math.Max(0, Array.IndexOf(AlertSeverities, owner.Integrator.getString(ioAlertSeverity) ?? string.Empty)) : 0;
         // Makes the next alert pass a first pass, so alerts already active after a settings change
         // do not fire as newly issued.
         mActiveAlertIds = null;
         // For example, "Frost Advisory, ,frost advisory" yields the single entry "Frost Advisory":
         // blanks are dropped and duplicates collapse ignoring case.
         mSelectedAlerts = device.hasAlerts
-          ? (owner.nd.getString(ioAlertEvents) ?? string.Empty).Split(',')
+          ? (owner.Integrator.getString(ioAlertEvents) ?? string.Empty).Split(',')
               .Select(e => e.Trim()).Where(e => e.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
           : new List<string>();
 

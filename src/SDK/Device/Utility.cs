@@ -53,7 +53,7 @@ namespace SOLNOTEC.SDK.Device
             foreach (Utility u in defs.Where(d => d.supported))
             {
                 console?.Invoke($"Utility.refreshHumidityAttrs() - {u.attributeName}");
-                owner.nd.addString(u.attributeName, u.label, u.description, string.Empty, false, false);
+                owner.Integrator.addString(u.attributeName, u.label, u.description, string.Empty, false, false);
             }
         }
 
@@ -64,7 +64,7 @@ namespace SOLNOTEC.SDK.Device
         {
             foreach (Utility u in defs)
             {
-                u.limit = u.supported ? getNullableDouble(owner.nd.getString(u.attributeName)) : null;
+                u.limit = u.supported ? getNullableDouble(owner.Integrator.getString(u.attributeName)) : null;
                 u.changeEvent?.Reset();
                 console?.Invoke($"Utility.resetHumidity() - {u.attributeName} = {u.limit}");
             }

@@ -1,8 +1,8 @@
 /*
  * Runs a device driver's setup and configuration lifecycle. The constructor registers command
- * executors. beginExtension and endExtension then create nd and a configuration controller whose
+ * executors. beginExtension and endExtension then create Integrator and a configuration controller whose
  * apply callback is wrapped by handleApplyConfigurationItems. The prompt methods add setup items
- * in a fixed order. ApplyConfigurationItems passes submitted values to nd.Update, derives polling
+ * in a fixed order. ApplyConfigurationItems passes submitted values to Integrator.Update, derives polling
  * and Settings from them and collects errors in eDict. After each apply, either a resend timer (no
  * errors) or a release timer (errors) is armed, guarded by _lock and the disposed flag. Static
  * helpers write name-keyed Properties inside batched updates and link buttons, PIN entry, sliders
@@ -74,11 +74,11 @@ namespace SOLNOTEC.SDK.Extension
 		/// onUpdate does nothing and doNotUpdate returns true.
 		/// </summary>
 		public bool initializing { get; set; } = false;
-		public CPLLCIO nd { get; set; }												// SOLNOTEC IO Processor
+		public CPLLCIO Integrator { get; set; }												// SOLNOTEC IO Processor
 		public DriverControllerCreationArgs Args { get; set; }						// SOLNOTEC Extension
 		public DriverImplementationResources Resources { get; set; }				// SOLNOTEC Extension
 		/// <summary>
-		/// Assigned in endExtension and also copied onto nd there.
+		/// Assigned in endExtension and also copied onto Integrator there.
 		/// </summary>
 		public DataDrivenConfigurationController ConfigurationController { get; set; }	// SOLNOTEC Extension
 		public DataDrivenConfigurationControllerArgs cfgArgs { get; set; }			// SOLNOTEC Extension
@@ -136,7 +136,7 @@ namespace SOLNOTEC.SDK.Extension
 		public static double ConvertToDouble<T>(T value)		{ return Convert.ToDouble(value); }
 
 		/// <summary>
-		/// Must run before any other method that uses nd, because it creates nd: from cfgArgs for
+		/// Must run before any other method that uses Integrator, because it creates Integrator: from cfgArgs for
 		/// extensions, or from the device model otherwise. The connection steps run only when
 		/// establishSOLNOTEC is true.
 		/// </summary>
@@ -147,36 +147,36 @@ namespace SOLNOTEC.SDK.Extension
 			if (Settings.isExtension)
 				{
 				// Build the CPLLCIO from config values
-				nd				= new CPLLCIO(Attributes, cfgArgs);
+				Integrator				= new CPLLCIO(Attributes, cfgArgs);
 				}
 			else
 				{
 				// Build the CPLLCIO from a model
-				nd				= new CPLLCIO(Attributes, Device.Model, Device.ID, Logger);
+				Integrator				= new CPLLCIO(Attributes, Device.Model, Device.ID, Logger);
 				}
-			// Each call creates a fresh nd, so this subscription is never doubled on the same
+			// Each call creates a fresh Integrator, so this subscription is never doubled on the same
 			// instance.
-			nd.onException		+= this.onException;
-			// Console output reaches nd only when linking is requested and the driver is in
+			Integrator.onException		+= this.onException;
+			// Console output reaches Integrator only when linking is requested and the driver is in
 			// testing mode.
-			if ((link) && (isTesting))							{ nd.onConsole		= this.toConsole;			}
+			if ((link) && (isTesting))							{ Integrator.onConsole		= this.toConsole;			}
 			if (!establishSOLNOTEC)								{ return; }
 
 			// TCP variants are chosen in priority order: login first, then password only, then
 			// plain host and port.
-			if ((Settings.isTcp) && (Settings.hasLogin))		{ nd.establishIP(Settings.defHost, Settings.defPort, Settings.defUsername, Settings.defPassword, Settings.loginRequired); }
-			else if ((Settings.isTcp) && (Settings.hasPassword))	{ nd.establishIPPassword(Settings.defHost, Settings.defPort, Settings.defPassword, Settings.loginRequired); }
-			else if (Settings.isTcp)							{ nd.establishIP(Settings.defHost, Settings.defPort); }
+			if ((Settings.isTcp) && (Settings.hasLogin))		{ Integrator.establishIP(Settings.defHost, Settings.defPort, Settings.defUsername, Settings.defPassword, Settings.loginRequired); }
+			else if ((Settings.isTcp) && (Settings.hasPassword))	{ Integrator.establishIPPassword(Settings.defHost, Settings.defPort, Settings.defPassword, Settings.loginRequired); }
+			else if (Settings.isTcp)							{ Integrator.establishIP(Settings.defHost, Settings.defPort); }
 			// Checked separately from the TCP branch, so a device with both flags set gets both a
 			// TCP and a serial step; the serial settings are fixed here.
-			if (Settings.isSerial)								{ nd.establishSerial(9600, 8, 1, "CR,LF"); }
-			nd.addStep($"Device");
+			if (Settings.isSerial)								{ Integrator.establishSerial(9600, 8, 1, "CR,LF"); }
+			Integrator.addStep($"Device");
 			// Only extensions add this item, using Device.URL.
-			if (Settings.isExtension)							{ nd.addLM(this.Device.URL); }
+			if (Settings.isExtension)							{ Integrator.addLM(this.Device.URL); }
 			}
 
 		/// <summary>
-		/// Depends on nd from beginExtension. It wraps func so that every configuration apply ends
+		/// Depends on Integrator from beginExtension. It wraps func so that every configuration apply ends
 		/// by scheduling a resend or a release, and only serial devices get transport set/unset
 		/// callbacks.
 		/// </summary>
@@ -187,10 +187,10 @@ namespace SOLNOTEC.SDK.Extension
 
 
 			// If we prompted for icon Resources, build them into the config args if this is an extension
-			if (Settings.promptIcons)							{ nd.addCrestronIcons(); }
+			if (Settings.promptIcons)							{ Integrator.addCrestronIcons(); }
 			// Extensions fill in their definition items before the controller is built from
-			// nd.Args.
-			if (Settings.isExtension)							{ CPLLCIO.fillIn(nd.Args.Definition.Items); }
+			// Integrator.Args.
+			if (Settings.isExtension)							{ CPLLCIO.fillIn(Integrator.Args.Definition.Items); }
 
 
 			// Creaate the configuration controller for configuration changes of the driver
@@ -202,45 +202,45 @@ namespace SOLNOTEC.SDK.Extension
 				// The lambda captures func, so each apply runs through
 				// handleApplyConfigurationItems and its timer scheduling.
 				ConfigurationController
-								= new DelegateDataDrivenConfigurationController(nd.Args, 
+								= new DelegateDataDrivenConfigurationController(Integrator.Args, 
 									(a, b, c) => handleApplyConfigurationItems(func, a, b, c), Transport.SetTransportImplementation, Transport.UnsetTransportImplementation);
 				}
 			else
 				{
 				ConfigurationController
-								= new DelegateDataDrivenConfigurationController(nd.Args, 
+								= new DelegateDataDrivenConfigurationController(Integrator.Args, 
 									(a, b, c) => handleApplyConfigurationItems(func, a, b, c), null, null);
 				}
 
 
 
 			// Save the configuration controller for later updates
-			nd.ConfigurationController		= this.ConfigurationController;
+			Integrator.ConfigurationController		= this.ConfigurationController;
 			}
 		/// <summary>
-		/// Copies navigation and mode flags from nd into Settings, then clears isInitialized so the
+		/// Copies navigation and mode flags from Integrator into Settings, then clears isInitialized so the
 		/// next onUpdate reinitializes.
 		/// </summary>
 		public void initializeUISettings()							// SOLNOTEC Extension
 			{
 			onConsole?.Invoke($"     <DeviceDriver> initializeUISettings");
-			Settings.hasHome	= nd.getBool("Navigation Home");
-			Settings.hasRoom	= nd.getBool("Navigation Room");
-			Settings.hasClick	= nd.getBool("Navigation Click");
+			Settings.hasHome	= Integrator.getBool("Navigation Home");
+			Settings.hasRoom	= Integrator.getBool("Navigation Room");
+			Settings.hasClick	= Integrator.getBool("Navigation Click");
 
 
 			// Provide the current desired mode of operation
-			Settings.useOnlyFeedback	= nd.getBool("Use Only Feedback");
-			Settings.hasTileOnly		= nd.getBool("Tile Only");
-			Settings.hasAuto			= nd.getBool("Use Auto");
-			Settings.pinExpire			= nd.getLong("PIN Expire");
+			Settings.useOnlyFeedback	= Integrator.getBool("Use Only Feedback");
+			Settings.hasTileOnly		= Integrator.getBool("Tile Only");
+			Settings.hasAuto			= Integrator.getBool("Use Auto");
+			Settings.pinExpire			= Integrator.getLong("PIN Expire");
 
 			SOLNOTECBaseDeviceOpenCloseStop c		= Device as SOLNOTECBaseDeviceOpenCloseStop;
 			// Tri-state devices are excluded even when they pass the cast, so their hasStop is
 			// left untouched.
 			if ((c != null) && !(Device is SOLNOTECTriStateDevice))
 				{
-				c.hasStop					= nd.getBool("Has Stop");
+				c.hasStop					= Integrator.getBool("Has Stop");
 				// forceStop turns stop on even when the configured value is false.
 				c.hasStop					= c.hasStop || Settings.forceStop;
 				}
@@ -256,13 +256,13 @@ namespace SOLNOTEC.SDK.Extension
 			onConsole?.Invoke($"     <DeviceDriver> initializeFields");
 			if (!Settings.promptFields)										{ return; }
 			if (!(Device is SOLNOTECBaseDeviceOpenCloseStop))					{ return; }
-			Settings.coverType				= nd.getString("Cover Type");
-			Settings.iconClose				= nd.getString("UI Icon Close");
-			Settings.uiClose				= nd.getString("UI Text Close");
-			Settings.uiCloseFeedback		= nd.getString("UI Text Close Feedback");
-			Settings.iconOpen				= nd.getString("UI Icon Open");
-			Settings.uiOpen					= nd.getString("UI Text Open");
-			Settings.uiOpenFeedback			= nd.getString("UI Text Open Feedback");
+			Settings.coverType				= Integrator.getString("Cover Type");
+			Settings.iconClose				= Integrator.getString("UI Icon Close");
+			Settings.uiClose				= Integrator.getString("UI Text Close");
+			Settings.uiCloseFeedback		= Integrator.getString("UI Text Close Feedback");
+			Settings.iconOpen				= Integrator.getString("UI Icon Open");
+			Settings.uiOpen					= Integrator.getString("UI Text Open");
+			Settings.uiOpenFeedback			= Integrator.getString("UI Text Open Feedback");
 			isInitialized					= false;
 			}
 		/// <summary>
@@ -273,18 +273,18 @@ namespace SOLNOTEC.SDK.Extension
 			{
 			onConsole?.Invoke($"     <DeviceDriver> initializeHasAuto");
 			if (!(Device is SOLNOTECBaseDeviceOpenCloseStop))					{ return false; }
-			Settings.hasAuto				= nd.getBool("Use Auto");
-			Settings.units					= nd.getLong("Units");
+			Settings.hasAuto				= Integrator.getBool("Use Auto");
+			Settings.units					= Integrator.getLong("Units");
 			return Settings.hasAuto;
 			}
 		/// <summary>
 		/// Returns the effective flag: a forced setting wins over a false configured value, e.g.
-		/// false from nd with forceFeedback true gives true.
+		/// false from Integrator with forceFeedback true gives true.
 		/// </summary>
 		public bool initializeFeedbackOnly()						// SOLNOTEC Extension
 			{
 			onConsole?.Invoke($"     <DeviceDriver> initializeFeedbackOnly");
-			Settings.useOnlyFeedback		= nd.getBool("Use Only Feedback");
+			Settings.useOnlyFeedback		= Integrator.getBool("Use Only Feedback");
 			Settings.useOnlyFeedback		= Settings.useOnlyFeedback || Settings.forceFeedback;
 			return Settings.useOnlyFeedback;
 			}
@@ -295,7 +295,7 @@ namespace SOLNOTEC.SDK.Extension
 		public void updateState()									// SOLNOTEC Extension
 			{
 			onConsole?.Invoke($"     <DeviceDriver> updateState : {Settings.useSaveState}");
-			if (Settings.useSaveState)										{ Device.isOn = nd.getSaved("STATE", Device.isOn); }
+			if (Settings.useSaveState)										{ Device.isOn = Integrator.getSaved("STATE", Device.isOn); }
 			}
 		/// <summary>
 		/// Matches the reads in initializeFields but skips the promptFields check and leaves
@@ -305,13 +305,13 @@ namespace SOLNOTEC.SDK.Extension
 			{
 			onConsole?.Invoke($"     <DeviceDriver> updateFieldsSettings");
 			if (!(Device is SOLNOTECBaseDeviceOpenCloseStop))					{ return; }
-			Settings.coverType				= nd.getString("Cover Type");
-			Settings.iconClose				= nd.getString("UI Icon Close");
-			Settings.uiClose				= nd.getString("UI Text Close");
-			Settings.uiCloseFeedback		= nd.getString("UI Text Close Feedback");
-			Settings.iconOpen				= nd.getString("UI Icon Open");
-			Settings.uiOpen					= nd.getString("UI Text Open");
-			Settings.uiOpenFeedback			= nd.getString("UI Text Open Feedback");
+			Settings.coverType				= Integrator.getString("Cover Type");
+			Settings.iconClose				= Integrator.getString("UI Icon Close");
+			Settings.uiClose				= Integrator.getString("UI Text Close");
+			Settings.uiCloseFeedback		= Integrator.getString("UI Text Close Feedback");
+			Settings.iconOpen				= Integrator.getString("UI Icon Open");
+			Settings.uiOpen					= Integrator.getString("UI Text Open");
+			Settings.uiOpenFeedback			= Integrator.getString("UI Text Open Feedback");
 			}
 		/// <summary>
 		/// Converts configured transition times to milliseconds on open/close/stop devices, e.g. a
@@ -326,54 +326,54 @@ namespace SOLNOTEC.SDK.Extension
 			// before returning.
 			if (Attributes.ContainsKey("Shade Transition"))					
 				{
-				c.transitionOpen			= nd.getLong("Shade Transition") * 1000;
+				c.transitionOpen			= Integrator.getLong("Shade Transition") * 1000;
 				c.transitionClose			= c.transitionOpen;
 				return;
 				}
 
-			c.transitionOpen				= nd.getLong("Transition Open") * 1000;
-			c.transitionClose				= nd.getLong("Transition Close") * 1000;
+			c.transitionOpen				= Integrator.getLong("Transition Open") * 1000;
+			c.transitionClose				= Integrator.getLong("Transition Close") * 1000;
 			}
 
 
 
 
 		/// <summary>
-		/// Items are added to nd in the order called here. UI prompts are added only when hasUi is
+		/// Items are added to Integrator in the order called here. UI prompts are added only when hasUi is
 		/// set, while addMissingUI always runs with the default values.
 		/// </summary>
 		public void standardPromptsExtension()							// SOLNOTEC Extension
 			{
 			onConsole?.Invoke($"     <DeviceDriver> standardPromptsExtension : {Settings.isExtension} : {Settings.hasUi}");
-			if (Settings.isExtension)										{ nd.addLM(this.Device.URL); }
+			if (Settings.isExtension)										{ Integrator.addLM(this.Device.URL); }
 
 			if (Settings.hasUi)
 				{
-				if (Settings.promptScreen)									{ nd.addScreen(Settings.defHome, Settings.defRoom); }
-				if (Settings.promptClick)									{ nd.addClick(Settings.defClick); }
-				if (Settings.promptTileOnly)								{ nd.addTileOnly(Settings.defTileOnly); }
-				if (Settings.promptAuto)									{ nd.addAuto(Settings.defAuto); }
+				if (Settings.promptScreen)									{ Integrator.addScreen(Settings.defHome, Settings.defRoom); }
+				if (Settings.promptClick)									{ Integrator.addClick(Settings.defClick); }
+				if (Settings.promptTileOnly)								{ Integrator.addTileOnly(Settings.defTileOnly); }
+				if (Settings.promptAuto)									{ Integrator.addAuto(Settings.defAuto); }
 				// No stop prompt is added when forceStop already forces stop on, or for tri-state
 				// devices.
-				if ((Settings.promptStop) && (!Settings.forceStop) && (!(Device is SOLNOTECTriStateDevice)))													{ nd.addStop(Settings.defStop, true); }
-				if (Settings.promptFeedback)								{ nd.addFeedback(); }
-				if (Settings.promptPin)										{ nd.addPinCode(Settings.forcePin); }
+				if ((Settings.promptStop) && (!Settings.forceStop) && (!(Device is SOLNOTECTriStateDevice)))													{ Integrator.addStop(Settings.defStop, true); }
+				if (Settings.promptFeedback)								{ Integrator.addFeedback(); }
+				if (Settings.promptPin)										{ Integrator.addPinCode(Settings.forcePin); }
 				}
-			nd.addMissingUI(Settings.defHome, Settings.defRoom, Settings.defClick, Settings.defFeedback, Settings.defTileOnly);
+			Integrator.addMissingUI(Settings.defHome, Settings.defRoom, Settings.defClick, Settings.defFeedback, Settings.defTileOnly);
 
-			if (Settings.promptPolling)										{ nd.addPolling(Device, Settings.defPolling); }
+			if (Settings.promptPolling)										{ Integrator.addPolling(Device, Settings.defPolling); }
 			// Shade time and separate open/close transitions are mutually exclusive here, with
 			// shade time winning; both use a default of 5, which updateTransition turns into 5000.
-			if (Settings.promptShadeTime)									{ nd.addShadeTransition(5); }
-			else if (Settings.promptTransition)								{ nd.addTransition(5, 5); }
-			if (Settings.promptDrapeType)									{ nd.addDrapeType(Settings.defDrapeType); }
+			if (Settings.promptShadeTime)									{ Integrator.addShadeTransition(5); }
+			else if (Settings.promptTransition)								{ Integrator.addTransition(5, 5); }
+			if (Settings.promptDrapeType)									{ Integrator.addDrapeType(Settings.defDrapeType); }
 			// Added independently of the UI block and without the forceStop check used above.
-			if (Settings.promptShadeStop)									{ nd.addStop(Settings.defStop, true); }
+			if (Settings.promptShadeStop)									{ Integrator.addStop(Settings.defStop, true); }
 			if (Settings.promptFields)
 				{
-				nd.addControlsTitle(Settings.uiTitle);
-				nd.addControlsClose(Settings.iconClose, Settings.textClose, Settings.uiClose, Settings.uiCloseFeedback);
-				nd.addControlsOpen(Settings.iconOpen, Settings.textOpen, Settings.uiOpen, Settings.uiOpenFeedback);
+				Integrator.addControlsTitle(Settings.uiTitle);
+				Integrator.addControlsClose(Settings.iconClose, Settings.textClose, Settings.uiClose, Settings.uiCloseFeedback);
+				Integrator.addControlsOpen(Settings.iconOpen, Settings.textOpen, Settings.uiOpen, Settings.uiOpenFeedback);
 				}
 			}
 		/// <summary>
@@ -383,7 +383,7 @@ namespace SOLNOTEC.SDK.Extension
 		public void pollingExtension()									// SOLNOTEC Extension
 			{
 			if (!Device.hasPolling)											{ return; }
-			nd.addPolling(Device);
+			Integrator.addPolling(Device);
 			}
 		#endregion
 		#region Polling
@@ -575,7 +575,7 @@ namespace SOLNOTEC.SDK.Extension
 			// timers as they are.
 			if (action == DataDrivenConfigurationController.ApplyConfigurationAction.Reinitialize)
 				{
-				nd?.resendLive();
+				Integrator?.resendLive();
 				return null;
 				}
 
@@ -587,13 +587,13 @@ namespace SOLNOTEC.SDK.Extension
 			initializing							= true;
 			isInitialized							= false;
 			cancelTimers();
-			nd?.holdSaved();
+			Integrator?.holdSaved();
 			try
 				{
 				#region Update All from Values
-				// nd is used here without the null guard seen above, so a missing nd ends in the
+				// Integrator is used here without the null guard seen above, so a missing Integrator ends in the
 				// catch below.
-				nd.Update(values);
+				Integrator.Update(values);
 				#endregion
 
 				#region Program Attributes - Polling
@@ -603,8 +603,8 @@ namespace SOLNOTEC.SDK.Extension
 				if (Attributes.ContainsKey("Polling Interval"))
 					{
 					bool		enabled	= true;
-					if (Attributes.ContainsKey("Polling Enabled")) { enabled = nd.getBool("Polling Enabled"); }
-					this._pollingSeconds			= (int) nd.getLong("Polling Interval");
+					if (Attributes.ContainsKey("Polling Enabled")) { enabled = Integrator.getBool("Polling Enabled"); }
+					this._pollingSeconds			= (int) Integrator.getLong("Polling Interval");
 					this._hasPolling				= enabled && (this._pollingSeconds > 0);
 
 					if (this._hasPolling)
@@ -616,8 +616,8 @@ namespace SOLNOTEC.SDK.Extension
 						}
 					}
 				#endregion
-				// These refresh Settings and the device from the values nd just received, so they
-				// must follow nd.Update.
+				// These refresh Settings and the device from the values Integrator just received, so they
+				// must follow Integrator.Update.
 				initializeHasAuto();
 				initializeFeedbackOnly();
 				initializeFields();
@@ -703,7 +703,7 @@ namespace SOLNOTEC.SDK.Extension
 					this.polling?.Dispose();
 					this.polling		= null;
 					}
-				if ((nd != null) && (nd.isHolding)) { nd.releaseSaved(); }
+				if ((Integrator != null) && (Integrator.isHolding)) { Integrator.releaseSaved(); }
 				}
 			catch (Exception ex)					{ this.onException("Dispose", ex); }
 			base.Dispose();
@@ -777,10 +777,10 @@ namespace SOLNOTEC.SDK.Extension
 			{ return this._disposed; }
 
 		/// <summary>
-		/// Timer callback for the error path; it tolerates a null nd.
+		/// Timer callback for the error path; it tolerates a null Integrator.
 		/// </summary>
 		private void releaseSavedValues()											// SOLNOTEC Extension
-			{ nd?.releaseSaved(); }
+			{ Integrator?.releaseSaved(); }
 
 		/// <summary>
 		/// Invoked after resendProperties completes its batch, and skipped if the resend threw.
@@ -857,7 +857,7 @@ namespace SOLNOTEC.SDK.Extension
 			// Make sure we resend any saved properties so they get saved in the UI
 			try
 				{
-				nd?.releaseSaved();
+				Integrator?.releaseSaved();
 				using (PropertyChangeTracker.StartBatchedUpdate())							// This sets the Property Change wrapper
 					{
 					foreach (ICPLLCProperty p in Properties.Values.ToList())	{ p?.Resend(); }
@@ -880,8 +880,8 @@ namespace SOLNOTEC.SDK.Extension
 			onConsole?.Invoke($"     <DeviceDriver> enableUIDefinition : {Properties.ContainsKey("UI Device Page")}");
 			if (!Properties.ContainsKey("UI Device Page"))			                 { return; }
 
-			Settings.hasClick			= nd.getBool("Navigation Click");
-			Settings.hasTileOnly		= nd.getBool("Tile Only");
+			Settings.hasClick			= Integrator.getBool("Navigation Click");
+			Settings.hasTileOnly		= Integrator.getBool("Tile Only");
 			updateUiDefinition();
 			}
 		/// <summary>
@@ -925,7 +925,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		/// <summary>
 		/// Returns the stored delegate regardless of testing mode, which is why beginExtension
-		/// passes this one to nd.
+		/// passes this one to Integrator.
 		/// </summary>
 		public Action<string>					toConsole				{ get { return _console; } }
 		/// <summary>
@@ -1247,7 +1247,7 @@ namespace SOLNOTEC.SDK.Extension
 		/// Calls light on every use, so the current sub-light object is read at that moment. Absent
 		/// lights are not linked, dimmable lights get the slider and others the toggle, and each
 		/// change records the command before sending the light's new level or state through
-		/// owner.nd.
+		/// owner.Integrator.
 		/// </summary>
 		public static void linkSubLight											// SOLNOTEC Extension
 			(
@@ -1272,7 +1272,7 @@ namespace SOLNOTEC.SDK.Extension
 					{
 					slider.onConsole			= console;
 					slider.onException			+= exception;
-					slider.onValueChanged		+= (s) => { device.commandArrived(owner); owner.nd.sendProperty(light.Invoke().setLevel(s)); };
+					slider.onValueChanged		+= (s) => { device.commandArrived(owner); owner.Integrator.sendProperty(light.Invoke().setLevel(s)); };
 					// Initial slider value is the level times 100, rounded, e.g. 0.456 gives 46;
 					// without level, an on light shows 100 and an off light gets no initial value.
 					if (level)					{ slider.setValue((long)Math.Round(light.Invoke().level * 100)); }
@@ -1282,7 +1282,7 @@ namespace SOLNOTEC.SDK.Extension
 					{
 					toggle.onConsole			= console;
 					toggle.onException			+= exception;
-					toggle.onValueChanged		+= (s) => { device.commandArrived(owner); owner.nd.sendProperty(light.Invoke().setState(s)); };
+					toggle.onValueChanged		+= (s) => { device.commandArrived(owner); owner.Integrator.sendProperty(light.Invoke().setState(s)); };
 					toggle.setValue(light.Invoke().isOn);
 					}
 				}

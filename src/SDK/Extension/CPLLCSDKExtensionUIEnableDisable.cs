@@ -16,8 +16,8 @@ namespace SOLNOTEC.SDK.Extension
 		public Action<bool>									onValueChanged;
 		public bool											State				{ get; private set; } = true;
 
-		public void establishAttributes()					{ owner.nd.addSaved(name, true); }
-		public void retrieveAttributes()					{ State = owner.nd.getSaved(name, true); }
+		public void establishAttributes()					{ owner.Integrator.addSaved(name, true); }
+		public void retrieveAttributes()					{ State = owner.Integrator.getSaved(name, true); }
 		public void establishProperties()					{ _state = property<bool>(name, setState); }
 		public void establishEvents()
 			{
@@ -38,7 +38,7 @@ namespace SOLNOTEC.SDK.Extension
 			{
 			if (state == State)		{ return; }
 			State					= state;
-			owner.nd?.storeSaved(name, state, null);
+			owner.Integrator?.storeSaved(name, state, null);
 			initializeUI();
 			(state ? _enabled : _disabled)?.Trigger();
 			onValueChanged?.Invoke(state);

@@ -24,13 +24,13 @@ namespace SOLNOTEC.SDK.Extension
 		public bool											hasPinCode			{ get { lock (_lock) { return !string.IsNullOrEmpty(_pin); } } }
 		public bool											isLocked			{ get { lock (_lock) { return hasPinCode && _locked; } } }
 
-		public void establishAttributes()					{ owner.nd.addPinCode(_settings.forcePin); }
+		public void establishAttributes()					{ owner.Integrator.addPinCode(_settings.forcePin); }
 		public void retrieveAttributes()
 			{
 			lock (_lock)
 				{
-				_pin				= owner.nd.getString("PIN Code") ?? string.Empty;
-				_expire				= owner.nd.getLong("PIN Expire");
+				_pin				= owner.Integrator.getString("PIN Code") ?? string.Empty;
+				_expire				= owner.Integrator.getLong("PIN Expire");
 				}
 			}
 		public void establishProperties()

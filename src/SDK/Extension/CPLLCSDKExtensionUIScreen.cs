@@ -18,18 +18,18 @@ namespace SOLNOTEC.SDK.Extension
 
 		public void establishAttributes()
 			{
-			if (_settings.promptScreen)						{ owner.nd.addScreen(_settings.defHome, _settings.defRoom); }
-			if (_settings.promptClick)						{ owner.nd.addClick(_settings.defClick); }
-			if (_settings.promptTileOnly)					{ owner.nd.addTileOnly(_settings.defTileOnly); }
-			owner.nd.addMissingUI(_settings.defHome, _settings.defRoom, _settings.defClick, _settings.defFeedback, _settings.defTileOnly);
+			if (_settings.promptScreen)						{ owner.Integrator.addScreen(_settings.defHome, _settings.defRoom); }
+			if (_settings.promptClick)						{ owner.Integrator.addClick(_settings.defClick); }
+			if (_settings.promptTileOnly)					{ owner.Integrator.addTileOnly(_settings.defTileOnly); }
+			owner.Integrator.addMissingUI(_settings.defHome, _settings.defRoom, _settings.defClick, _settings.defFeedback, _settings.defTileOnly);
 			}
 
 		public void retrieveAttributes()
 			{
-			_settings.hasHome		= owner.nd.getBool("Navigation Home");
-			_settings.hasRoom		= owner.nd.getBool("Navigation Room");
-			_settings.hasClick		= owner.nd.getBool("Navigation Click");
-			_settings.hasTileOnly	= owner.nd.getBool("Tile Only");
+			_settings.hasHome		= owner.Integrator.getBool("Navigation Home");
+			_settings.hasRoom		= owner.Integrator.getBool("Navigation Room");
+			_settings.hasClick		= owner.Integrator.getBool("Navigation Click");
+			_settings.hasTileOnly	= owner.Integrator.getBool("Tile Only");
 			onConsole?.Invoke($"     <Screen> {_device?.Name} : {_settings.hasHome} : {_settings.hasRoom} : {_settings.hasClick} : {_settings.hasTileOnly}");
 			}
 

@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.Platform
 
             _lightDevice = new CPLLCSDKDeviceLight(Base, light);
             if (light is SOLNOTECRelayAsLight)
-                _lightDevice.addAttributes = () => nd.addAsLight(true);
+                _lightDevice.addAttributes = () => Integrator.addAsLight(true);
             _lightDevice.establishAttributes(ApplyConfigurationItems);
         }
 
@@ -208,8 +208,8 @@ namespace SOLNOTEC.SDK.Platform
             if (relay == null)
                 return;
 
-            if (nd != null && nd.wasReceived("Dynamic"))
-                Owner.setRelayAsPower(relay.Relay, nd.getBool("Dynamic"));
+            if (Integrator != null && Integrator.wasReceived("Dynamic"))
+                Owner.setRelayAsPower(relay.Relay, Integrator.getBool("Dynamic"));
 
             Update();
         }

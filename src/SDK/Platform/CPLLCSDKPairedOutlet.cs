@@ -174,11 +174,11 @@ namespace SOLNOTEC.SDK.Platform
 
         /// <summary>
         /// Runs during establishAttributes only when net dynamics are present, calling
-        /// nd.addAsLight with false.
+        /// Integrator.addAsLight with false.
         /// </summary>
         void addAttribs()
         {
-            nd.addAsLight(false);
+            Integrator.addAsLight(false);
         }
 
         /// <summary>
@@ -189,8 +189,8 @@ namespace SOLNOTEC.SDK.Platform
         {
             applyPage<CPLLCSDKDeviceRelay>(_relayDevice, _device, true);
 
-            if(_netDynamics != null && nd.wasReceived("Dynamic"))
-                _netDynamics.setDynamic(nd.getBool("Dynamic"));
+            if(_netDynamics != null && Integrator.wasReceived("Dynamic"))
+                _netDynamics.setDynamic(Integrator.getBool("Dynamic"));
         }
 
         #endregion

@@ -74,7 +74,7 @@ namespace SOLNOTEC.SDK.Platform
 
 			this._displayDevice = new CPLLCSDKDeviceRelay(this.Base, device);
 			if (presence != null)
-				this._displayDevice.addAttributes = () => this.nd.addDisconnectMonitor(false);
+				this._displayDevice.addAttributes = () => this.Integrator.addDisconnectMonitor(false);
 			this._displayDevice.establishAttributes(this.ApplyConfigurationItems);
 			this._displayDevice.establishProperties();
 		}
@@ -184,8 +184,8 @@ namespace SOLNOTEC.SDK.Platform
 
             // The setting is forwarded only when this step carried disconnectMonitor, so other
             // steps leave the monitor as it was.
-            if (this._presenceDevice != null && nd.wasReceived("disconnectMonitor"))
-                this._presenceDevice.connectMonitor(nd.getBool("disconnectMonitor"));
+            if (this._presenceDevice != null && Integrator.wasReceived("disconnectMonitor"))
+                this._presenceDevice.connectMonitor(Integrator.getBool("disconnectMonitor"));
 
             this.showDisplay();
 

@@ -285,7 +285,7 @@ namespace SOLNOTEC.SDK.Platform
     }
 
     /// <summary>
-    /// Registers every stored line with nd under category "Display", passing its id, title and
+    /// Registers every stored line with Integrator under category "Display", passing its id, title and
     /// current value.
     /// </summary>
     protected void addDisplayLines()
@@ -294,7 +294,7 @@ namespace SOLNOTEC.SDK.Platform
 
       foreach (var val in displayEntries)
       {
-        nd.addDisplay(val[0], val[1], "Display", val[2]);
+        Integrator.addDisplay(val[0], val[1], "Display", val[2]);
       }
     }
 
@@ -316,7 +316,7 @@ namespace SOLNOTEC.SDK.Platform
     /// <summary>
     /// Matches the first line whose title equals title exactly, and an unknown title is ignored.
     /// Example: setDisplay("Status", null) on a stored Status line stores an empty string and, if
-    /// showsDisplay, sends that value to nd.setLive under the line's DisplayN id.
+    /// showsDisplay, sends that value to Integrator.setLive under the line's DisplayN id.
     /// </summary>
     public void setDisplay(string title, string text)
     {
@@ -328,7 +328,7 @@ namespace SOLNOTEC.SDK.Platform
       
       temp[2] = text ?? string.Empty;
       if(showsDisplay)
-        nd?.setLive(temp[0], temp[2]);
+        Integrator?.setLive(temp[0], temp[2]);
     }
 
     /// <summary>
@@ -340,7 +340,7 @@ namespace SOLNOTEC.SDK.Platform
 
       foreach (var val in displayEntries)
       {
-        nd?.setLive(val[0], val[2]);
+        Integrator?.setLive(val[0], val[2]);
       }
     }
     #endregion

@@ -94,14 +94,14 @@ namespace MotionBlinds.Tests
         {
             this.thermostat = thermostat;
             beginExtension();
-            nd.addTempScale();
+            Integrator.addTempScale();
             endExtension(ApplyConfigurationItems);
             beginProperties();
             Properties["Heat Setpoint"] = new SOLNOTECProperty<double>(this, "Heat Setpoint", v => shown.setHeatTemp(v));
             Properties["Mode"] = new SOLNOTECProperty<string>(this, "Mode", v => shown.sendModeCommand(v));
         }
 
-        protected override void applied() => Settings.tempScale = nd.getString(CPLLCSDKDevice.ioTempScale);
+        protected override void applied() => Settings.tempScale = Integrator.getString(CPLLCSDKDevice.ioTempScale);
 
         public override void onInitialize()
         {

@@ -72,7 +72,7 @@ namespace MotionBlinds.Tests
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             base.ApplyConfigurationItems(action, stepId, values);
-            if (!IPAddress.TryParse(nd.getString(CPLLCIO.ioHost), out IPAddress ip)) { CPLLCIO.invalidIPAddress(eDict, nd); }
+            if (!IPAddress.TryParse(Integrator.getString(CPLLCIO.ioHost), out IPAddress ip)) { CPLLCIO.invalidIPAddress(eDict, Integrator); }
             if (eDict.Count == 0) { startPolling(); }
             onEnd();
             return handleApplyConfigurationItemsReturn();

@@ -26,7 +26,7 @@ namespace MotionBlinds.Tests
             using HostSide host = new HostSide();
             Gate gate = new Gate(1, 1);
             GateDriver first = new GateDriver(host.dir, "setup", gate);
-            first.nd.storeSaved("STATE", true, null);
+            first.Integrator.storeSaved("STATE", true, null);
             first.Dispose();
 
             GateDriver driver = host.watch(new GateDriver(host.dir, "setup", gate));
@@ -137,25 +137,25 @@ namespace MotionBlinds.Tests
         public void ValuesReadAsDefaultsUntilAppliedAndTrackChanges()
         {
             Dictionary<string, ICPLLCAttribute> attributes = new Dictionary<string, ICPLLCAttribute>();
-            CPLLCIO nd = io(null, "values", attributes);
-            nd.addString("Key", "Key", "Key", "abc", true, false);
-            nd.addMissingUI(false, true, false, false, true);
-            Assert.Equal("abc", nd.getString("Key"));
-            Assert.True(nd.getBool("Navigation Room"));
-            Assert.Null(nd.getString("Nothing"));
-            Assert.DoesNotContain(nd.Args.Definition.Items, i => i.Id == "Navigation Room");
+            CPLLCIO integrator = io(null, "values", attributes);
+            integrator.addString("Key", "Key", "Key", "abc", true, false);
+            integrator.addMissingUI(false, true, false, false, true);
+            Assert.Equal("abc", integrator.getString("Key"));
+            Assert.True(integrator.getBool("Navigation Room"));
+            Assert.Null(integrator.getString("Nothing"));
+            Assert.DoesNotContain(integrator.Args.Definition.Items, i => i.Id == "Navigation Room");
 
-            nd.Update(values("Key", "abc"));
-            Assert.True(nd.wasReceived("Key"));
+            integrator.Update(values("Key", "abc"));
+            Assert.True(integrator.wasReceived("Key"));
             Assert.False(attributes["Key"].Changed);
-            nd.Update(values("Key", "xyz"));
+            integrator.Update(values("Key", "xyz"));
             Assert.True(attributes["Key"].Changed);
-            Assert.Equal("xyz", nd.getString("Key"));
-            nd.Update(values("Key", null));
-            Assert.Equal("abc", nd.getString("Key"));
-            nd.Update(values());
-            Assert.False(nd.wasReceived("Key"));
-            Assert.Equal("abc", nd.getString("Key"));
+            Assert.Equal("xyz", integrator.getString("Key"));
+            integrator.Update(values("Key", null));
+            Assert.Equal("abc", integrator.getString("Key"));
+            integrator.Update(values());
+            Assert.False(integrator.wasReceived("Key"));
+            Assert.Equal("abc", integrator.getString("Key"));
         }
 
         [Theory]
@@ -165,23 +165,23 @@ namespace MotionBlinds.Tests
         [InlineData(120, false, 0)]
         public void PollingSecondsAreClampedToTheItemAndOffWhenDisabled(long applied, bool enabled, int seconds)
         {
-            CPLLCIO nd = io(null, "polling");
-            Assert.Equal(0, nd.getPollingSeconds());
-            nd.addPolling(300, 30, 3600, true, "Polling", "Seconds", null);
-            nd.Update(values("Polling Interval", applied, "Polling Enabled", enabled));
-            Assert.Equal(seconds, nd.getPollingSeconds());
+            CPLLCIO integrator = io(null, "polling");
+            Assert.Equal(0, integrator.getPollingSeconds());
+            integrator.addPolling(300, 30, 3600, true, "Polling", "Seconds", null);
+            integrator.Update(values("Polling Interval", applied, "Polling Enabled", enabled));
+            Assert.Equal(seconds, integrator.getPollingSeconds());
         }
 
         [Fact]
         public void ErrorsGoOnTheRegisteredItemsElseTheUsualOnesElseTheirOwnName()
         {
-            CPLLCIO nd = io(null, "errors");
-            nd.establishIP("", 80, "", "", true);
-            nd.addString("Key", "Key", "Key", "", true, false);
-            nd.errorsOn("invalidToken", new[] { "Key" });
+            CPLLCIO integrator = io(null, "errors");
+            integrator.establishIP("", 80, "", "", true);
+            integrator.addString("Key", "Key", "Key", "", true, false);
+            integrator.errorsOn("invalidToken", new[] { "Key" });
             Dictionary<string, string> errors = new Dictionary<string, string>();
-            CPLLCIO.invalidToken(errors, nd);
-            CPLLCIO.invalidUsernamePassword(errors, nd);
+            CPLLCIO.invalidToken(errors, integrator);
+            CPLLCIO.invalidUsernamePassword(errors, integrator);
             CPLLCIO.invalidURL(errors, null);
             Assert.Equal(new[] { "Key", "Password", "Username", "invalidURL" }, errors.Keys.OrderBy(k => k, StringComparer.Ordinal));
         }
@@ -194,58 +194,58 @@ namespace MotionBlinds.Tests
             using HostSide host = new HostSide();
             string dir = withDirectory ? host.dir : null;
             string id = "saved-" + Guid.NewGuid().ToString("N");
-            CPLLCIO nd = io(dir, id);
-            nd.addSaved("List", string.Empty);
+            CPLLCIO integrator = io(dir, id);
+            integrator.addSaved("List", string.Empty);
             int stored = 0;
-            nd.holdSaved();
-            nd.storeSaved("List", "a|b", () => stored++);
-            Assert.Equal("a|b", nd.getSaved("List", string.Empty));
+            integrator.holdSaved();
+            integrator.storeSaved("List", "a|b", () => stored++);
+            Assert.Equal("a|b", integrator.getSaved("List", string.Empty));
             Assert.Equal(string.Empty, io(dir, id).getSaved("List", string.Empty));
-            nd.releaseSaved();
+            integrator.releaseSaved();
             Assert.Equal(1, stored);
-            Assert.False(nd.isHolding);
+            Assert.False(integrator.isHolding);
             Assert.Equal("a|b", io(dir, id).getSaved("List", string.Empty));
             Assert.Equal(withDirectory, System.IO.Directory.Exists(host.dir));
 
-            nd.holdSaved();
-            nd.stopSavedLater();
-            nd.storeSaved("List", "c", null);
-            nd.releaseSaved();
-            nd.storeSaved("List", "d", null);
+            integrator.holdSaved();
+            integrator.stopSavedLater();
+            integrator.storeSaved("List", "c", null);
+            integrator.releaseSaved();
+            integrator.storeSaved("List", "d", null);
             Assert.Equal("c", io(dir, id).getSaved("List", string.Empty));
         }
 
         [Fact]
         public void LiveValuesReachTheControllerAndAreResent()
         {
-            CPLLCIO nd = io(null, "live");
-            nd.addDisplay("Display1", "Status", "Display", "idle");
-            nd.setLive("Display1", "moving");
-            DelegateDataDrivenConfigurationController c = new DelegateDataDrivenConfigurationController(nd.Args, (a, s, v) => null, null, null);
-            nd.ConfigurationController = c;
+            CPLLCIO integrator = io(null, "live");
+            integrator.addDisplay("Display1", "Status", "Display", "idle");
+            integrator.setLive("Display1", "moving");
+            DelegateDataDrivenConfigurationController c = new DelegateDataDrivenConfigurationController(integrator.Args, (a, s, v) => null, null, null);
+            integrator.ConfigurationController = c;
             Assert.Empty(c.LiveValues);
-            nd.resendLive();
+            integrator.resendLive();
             Assert.Equal("moving", c.LiveValues["Display1"].AsString());
             SOLNOTECRelayLightsDevice lights = new SOLNOTECRelayLightsDevice();
-            nd.sendProperty(new SOLNOTECSubLight(lights, "Display1", true).setState(true));
+            integrator.sendProperty(new SOLNOTECSubLight(lights, "Display1", true).setState(true));
             Assert.Equal("100%", c.LiveValues["Display1"].AsString());
         }
 
         [Fact]
         public void DeclaredItemsAreFilledInAndReplacedById()
         {
-            CPLLCIO nd = io(null, "fill");
-            nd.addStep("One");
-            nd.addControlsClose("icShadesClosed", "Close", "Close", "Closed");
-            nd.addControlsClose("icDrapesClosed", "Close", "Close", "Closed");
-            nd.addList("Mode", "", "Mode", null, new[] { "Auto", "Manual" }, false);
-            nd.addCrestronIcons();
-            CPLLCIO.fillIn(nd.Args.Definition.Items);
-            Assert.Equal(ConfigurationItemKind.List, nd.Args.Definition.Items.Single(i => i.Id == "UI Icon Close").Kind);
-            Assert.Single(nd.Args.Definition.Items, i => i.Id == "UI Icon Close");
-            Assert.Equal("Auto", nd.Args.Definition.Items.Single(i => i.Id == "Mode").Default?.AsString());
-            Assert.Equal("Mode", nd.Args.Definition.Items.Single(i => i.Id == "Mode").Label);
-            Assert.Equal("One", nd.Args.Definition.Items.Single(i => i.Id == "Mode").StepId);
+            CPLLCIO integrator = io(null, "fill");
+            integrator.addStep("One");
+            integrator.addControlsClose("icShadesClosed", "Close", "Close", "Closed");
+            integrator.addControlsClose("icDrapesClosed", "Close", "Close", "Closed");
+            integrator.addList("Mode", "", "Mode", null, new[] { "Auto", "Manual" }, false);
+            integrator.addCrestronIcons();
+            CPLLCIO.fillIn(integrator.Args.Definition.Items);
+            Assert.Equal(ConfigurationItemKind.List, integrator.Args.Definition.Items.Single(i => i.Id == "UI Icon Close").Kind);
+            Assert.Single(integrator.Args.Definition.Items, i => i.Id == "UI Icon Close");
+            Assert.Equal("Auto", integrator.Args.Definition.Items.Single(i => i.Id == "Mode").Default?.AsString());
+            Assert.Equal("Mode", integrator.Args.Definition.Items.Single(i => i.Id == "Mode").Label);
+            Assert.Equal("One", integrator.Args.Definition.Items.Single(i => i.Id == "Mode").StepId);
         }
     }
 
