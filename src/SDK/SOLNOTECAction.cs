@@ -18,7 +18,7 @@ namespace SOLNOTEC.SDK
 		/// Creates the action and registers it, replacing any action of the same id. The host's
 		/// command takes no title, so name is not kept.
 		/// </summary>
-		public static SOLNOTECAction SQ(ICPLLCOwner owner, string id, string name)
+		public static SOLNOTECAction Create(ICPLLCOwner owner, string id, string name)
 			{
 			SOLNOTECAction			a	= new SOLNOTECAction();
 			Remove(owner, id);

@@ -124,7 +124,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected void action(string id, string title, Action<IDictionary<string, DriverEntityValue>> work)
         {
-            SOLNOTECAction.SQ(owner, id, title).onExecuted = (i, args) => command(id, () => work(args));
+            SOLNOTECAction.Create(owner, id, title).onExecuted = (i, args) => command(id, () => work(args));
             remember(actions, id);
         }
 

@@ -39,7 +39,7 @@ namespace SOLNOTEC.SDK.Extension
 
 		protected void action(string id, string title, Action execute)
 			{
-			SOLNOTECAction.SQ(owner, id, title).onExecuted = (i, args) => run(id, execute);
+			SOLNOTECAction.Create(owner, id, title).onExecuted = (i, args) => run(id, execute);
 			_actions.Add(id);
 			}
 

@@ -167,8 +167,8 @@ namespace SOLNOTEC.SDK.Platform {
 			SOLNOTECAction.Remove(this, "setToFavorite");
 			SOLNOTECAction.Remove(this, "saveToFavorite");
 			if (cover == null) return;
-			if (cover.hasFavorite) SOLNOTECAction.SQ(this, "setToFavorite", "Set To Favorite").onExecuted = (id, args) => cover.setFavorite();
-			if (cover.hasSaveFavorite) SOLNOTECAction.SQ(this, "saveToFavorite", "Save As Favorite").onExecuted = (id, args) => cover.saveFavorite();
+			if (cover.hasFavorite) SOLNOTECAction.Create(this, "setToFavorite", "Set To Favorite").onExecuted = (id, args) => cover.setFavorite();
+			if (cover.hasSaveFavorite) SOLNOTECAction.Create(this, "saveToFavorite", "Save As Favorite").onExecuted = (id, args) => cover.saveFavorite();
 		}
 
 		protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values) =>

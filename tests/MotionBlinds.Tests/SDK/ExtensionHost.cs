@@ -60,7 +60,7 @@ namespace MotionBlinds.Tests
             standardPromptsExtension();
             endExtension(ApplyConfigurationItems);
             beginProperties();
-            SOLNOTECAction.SQ(this, "Open", "Open Gate").onExecuted = (a, args) =>
+            SOLNOTECAction.Create(this, "Open", "Open Gate").onExecuted = (a, args) =>
             {
                 ran.Enqueue(a + ":" + args["speed"].AsLong());
                 Events["Opened"].Trigger();
