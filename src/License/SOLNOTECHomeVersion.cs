@@ -21,7 +21,7 @@ namespace SOLNOTEC.License
         private static string sVersion = string.Empty;
         private static int sMajor;
         private static int sMinor;
-        private static int sSoapFailures;
+        private static int sSoapAttempts;
         private static int sSoapRetryAt;
 
         public static string version()
@@ -51,10 +51,10 @@ namespace SOLNOTEC.License
             if (sVersion != string.Empty) { return; }
             // After three attempts, further ones run at most once every 60000 milliseconds of
             // TickCount. Every attempt raises the counter, whether it succeeds or not.
-            if (sSoapFailures >= 3 && Environment.TickCount - sSoapRetryAt < 60000) { return; }
-            sSoapFailures++;
+            if (sSoapAttempts >= 3 && Environment.TickCount - sSoapRetryAt < 60000) { return; }
+            sSoapAttempts++;
             sSoapRetryAt = Environment.TickCount;
-            onConsole?.Invoke(string.Format("SOAP version fetch {0}", sSoapFailures));
+            onConsole?.Invoke(string.Format("SOAP version fetch {0}", sSoapAttempts));
             try
             {
                 string body = string.Empty;

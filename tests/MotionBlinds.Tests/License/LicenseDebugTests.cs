@@ -103,7 +103,7 @@ namespace MotionBlinds.Tests
 
         static void resetVersion()
         {
-            foreach (var (name, value) in new (string, object)[] { ("sVersion", ""), ("sSoapFailures", 0), ("sMajor", 0), ("sMinor", 0) })
+            foreach (var (name, value) in new (string, object)[] { ("sVersion", ""), ("sSoapAttempts", 0), ("sMajor", 0), ("sMinor", 0) })
                 typeof(SOLNOTECHomeVersion).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
         }
 
